@@ -1,0 +1,9 @@
+namespace CompanionService.Config
+{
+    public enum ConfigBranch
+    {
+        None,
+        User,
+        Machine,
+    }
+}

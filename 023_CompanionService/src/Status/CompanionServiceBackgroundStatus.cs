@@ -1,0 +1,30 @@
+using Newtonsoft.Json;
+using System;
+using CompanionService.Common;
+using VeldaNix.LibCs;
+
+namespace CompanionService.Status
+{
+    public class CompanionServiceBackgroundStatus : JsonableObject
+    {
+        public bool Running;
+        public bool Installed;
+        public string Version;
+
+        public static CompanionServiceBackgroundStatus Read()
+        {
+            try
+            {
+                var str = CompanionServiceUtils.ExecToString("VeldaNixCompanionSvc.exe", "--status");
+
+                CompanionServiceBackgroundStatus ret = JsonConvert.DeserializeObject<CompanionServiceBackgroundStatus>(str);
+
+                return ret;
+            }
+            catch
+            {
+                return new CompanionServiceBackgroundStatus();
+            }
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using System.Text;
+using VeldaNix.LibCs;
+using System.Diagnostics;
+
+namespace CompanionService
+{
+    public class Utils
+    {
+        /* -------------------------------------------------------------------------- */
+
+        public static string ComputeId(byte[] data)
+        {
+            return StrUtils.Base64UrlEncode(BinUtils.MD5(data));
+        }
+
+        /* -------------------------------------------------------------------------- */
+
+        public static string ComputeId(string data)
+        {
+            return StrUtils.Base64UrlEncode(BinUtils.MD5(Encoding.UTF8.GetBytes(data)));
+        }
+
+        /* -------------------------------------------------------------------------- */
+
+        public static string ExecToString(string FileName, string Arguments = null)
+        {
+            Process process = new Process();
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.FileName = FileName;
+            process.StartInfo.Arguments = Arguments;
+            process.StartInfo.CreateNoWindow = true;
+            process.Start();
+
+            string stdout = process.StandardOutput.ReadToEnd();
+
+            process.WaitForExit();
+
+            return stdout;
+        }
+
+        public static void ExecDetached(string FileName, string Arguments = null)
+        {
+            Process process = new Process();
+            process.StartInfo.UseShellExecute = false;
+            process.StartInfo.RedirectStandardOutput = true;
+            process.StartInfo.FileName = FileName;
+            process.StartInfo.Arguments = Arguments;
+            process.StartInfo.CreateNoWindow = true;
+            process.Start();
+        }
+    }
+}
