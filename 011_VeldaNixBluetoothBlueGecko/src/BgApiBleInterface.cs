@@ -104,8 +104,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
         private void BgApiScanResponse(ref BgApiBle.PERIPHERAL_ST peripheral)
         {
             BgApiBle.ScanResponseData ad = new BgApiBle.ScanResponseData(peripheral.data, peripheral.data_length);
-            // Every scan response is reported as connectable and not connected, and the RSSI is
-            // treated as valid.
+            // Every scan response is reported as advertising, and the RSSI is treated as valid.
             BleDeviceInfo data = new BgApiBleDeviceInfo(new BluetoothAddress(peripheral.addr), ad, peripheral.rssi);
 
             OnScanResponseInternal(data);
@@ -120,7 +119,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
                 this.PrimaryServiceUuid = Data.Uuid;
                 this.rssiValue = Rssi;
                 this.rssiValid = true;
-                this.DeviceStatus = BleDeviceStatus.NOT_CONNECTED | BleDeviceStatus.CONNECTABLE;
+                this.DeviceStatus = BleDeviceStatus.Advertising;
                
             }
         }
@@ -179,7 +178,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
         /// Returns the first service whose UUID matches, or -1 when none matches or the GATT tree
         /// has not been read yet. The Int64 return type lets -1 sit outside the UInt16 id range.
         /// </summary>
-        private Int64 DeviceFindService(BluetoothUuid serviceUuid)
+        private Int64 DeviceFindService(VeldaNix.Bluetooth.BluetoothUuid serviceUuid)
         {
             if (this.deviceServices != null)
             {
@@ -198,7 +197,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
         /// Same lookup as DeviceFindService, applied to characteristics. If two services expose the
         /// same characteristic UUID, the first one in list order wins.
         /// </summary>
-        private Int64 DeviceFindCharacteristic(BluetoothUuid characteristicUuid)
+        private Int64 DeviceFindCharacteristic(VeldaNix.Bluetooth.BluetoothUuid characteristicUuid)
         {
             if (this.deviceCharacteristics != null)
             {
@@ -258,7 +257,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
             BgApiBle.DeleteAllBondings();
         }
 
-        public override bool DeviceEnableCharacteristicEvents(BluetoothUuid characteristicUuid)
+        public override bool DeviceEnableCharacteristicEvents(VeldaNix.Bluetooth.BluetoothUuid characteristicUuid)
         {
             // 0x02 is the flag value passed to StartNotifications for enabling; 0x00 disables, as
             // in DeviceDisableAllCharacteristicsEvents.
@@ -297,7 +296,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
             return false;
         }
 
-        public override bool DeviceWriteCharacteristic(BluetoothUuid characteristicUuid, Byte[] value)
+        public override bool DeviceWriteCharacteristic(VeldaNix.Bluetooth.BluetoothUuid characteristicUuid, Byte[] value)
         {
             return DeviceWriteCharacteristic(characteristicUuid, value, DefaultUseWriteLong); 
         }
@@ -306,7 +305,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
         /// useWriteLong selects WriteLongCharacteristic; otherwise WriteCharacteristic is used. The
         /// overload without this flag takes DefaultUseWriteLong.
         /// </summary>
-        public bool DeviceWriteCharacteristic(BluetoothUuid characteristicUuid, Byte[] value, bool useWriteLong)
+        public bool DeviceWriteCharacteristic(VeldaNix.Bluetooth.BluetoothUuid characteristicUuid, Byte[] value, bool useWriteLong)
         {
             Int64 characteristicId = DeviceFindCharacteristic(characteristicUuid);
             if (characteristicId == -1)
@@ -330,7 +329,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
         /// <summary>
         /// Returns null when the characteristic UUID is not in the cached GATT tree.
         /// </summary>
-        public override byte[] DeviceReadCharacteristic(BluetoothUuid characteristicUuid)
+        public override byte[] DeviceReadCharacteristic(VeldaNix.Bluetooth.BluetoothUuid characteristicUuid)
         {
             Int64 characteristicId = DeviceFindCharacteristic(characteristicUuid);
             if (characteristicId == -1)
@@ -403,7 +402,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
         /// Returns null until a connect has read the GATT tree. The array follows the device's
         /// service order.
         /// </summary>
-        public override BluetoothUuid[] GetDeviceGattServices()
+        public override VeldaNix.Bluetooth.BluetoothUuid[] GetDeviceGattServices()
         {
             if (this.deviceServices == null)
             {
@@ -424,7 +423,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
         /// fills it. Returns null if the tree has not been read or the service UUID is unknown, and
         /// an empty array if the service has no characteristics.
         /// </summary>
-        public override BluetoothUuid[] GetDeviceGattCharacteristics(BluetoothUuid serviceUuid)
+        public override VeldaNix.Bluetooth.BluetoothUuid[] GetDeviceGattCharacteristics(VeldaNix.Bluetooth.BluetoothUuid serviceUuid)
         {
             if (this.deviceCharacteristics == null)
             {

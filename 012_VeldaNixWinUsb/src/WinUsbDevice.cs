@@ -41,11 +41,15 @@ namespace VeldaNix.WinUsb
 		public byte Protocol { get; protected set; }
 		public uint MaxPacketSizeEndPoint0 { get; protected set; }
 		public UsbInterface[] Interfaces { get; protected set; }
+
+		protected VeldaNix.LibCs.Logger logger;
 		#endregion
 
 		#region Factory
 		public static WinUsbDevice Create(string devicePathName)
 		{
+			if ((Environment.OSVersion.Platform == PlatformID.Unix) || (Environment.OSVersion.Platform == PlatformID.MacOSX))
+				return new LibUsbDevice(devicePathName);
 			return new WinUsbDeviceWindows(devicePathName);
 		}
 		#endregion
@@ -54,6 +58,11 @@ namespace VeldaNix.WinUsb
 		protected WinUsbDevice()
 		{
 
+		}
+
+		protected WinUsbDevice(string devicePathName)
+		{
+			logger = new VeldaNix.LibCs.Logger(this, devicePathName);
 		}
 		#endregion
 
@@ -80,6 +89,10 @@ namespace VeldaNix.WinUsb
 			public byte Address { get; internal set; }
 			public UInt32 MaxPacketSize { get; internal set; }
 			public byte Interval { get; internal set; }
+
+			/* libusb transfers, set by LibUsbDevice.ConfigureEndPoint */
+			internal LibUsbDotNet.UsbEndpointReader reader;
+			internal LibUsbDotNet.UsbEndpointWriter writer;
 			#endregion
 
 			#region Constructors

@@ -1,0 +1,8 @@
+namespace VeldaNix.LibCs
+{
+    public enum InteractionType
+    {
+        KO,
+        Error
+    }
+}
