@@ -83,7 +83,7 @@ namespace VeldaNix.Licenses
 		{
 			X9ECParameters p = SecNamedCurves.GetByName(EccCurve);
 			ECDomainParameters dp = new ECDomainParameters(p.Curve, p.G, p.N, p.H, p.GetSeed());
-			ECPoint Q = p.G.Multiply(key.D);
+			Org.BouncyCastle.Math.EC.ECPoint Q = p.G.Multiply(key.D);
 			return new ECPublicKeyParameters(EccAlgorithm, Q, dp);
 		}
 

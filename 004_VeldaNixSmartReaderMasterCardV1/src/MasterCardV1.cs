@@ -6,7 +6,7 @@ namespace VeldaNix.SmartReader.MasterCardV1
 
 	using System.Runtime.InteropServices;
 	using VeldaNix.LibCs;
-	using VeldaNix.SmartReader.Config;
+	using VeldaNix.DrariLio.Config;
 
 	public class MasterCardV1
 	{

@@ -2,7 +2,7 @@ using VeldaNix.LibCs;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Interactions;
+using static VeldaNix.DrariLio.Config.Interactions;
 
 namespace VeldaNix.DrariLio.Config
 {
@@ -1359,7 +1359,9 @@ namespace VeldaNix.DrariLio.Config
 
                 foreach (KeyValuePair<TAG, string> tagSection in TAG_SECTION_NAMES)
                 {
-                    data.AddMultiConfContent(iniFile, tagSection.Value, tagSection.Key);
+                    // the register section was read above, with its 2- and 4-digit addresses
+                    if (tagSection.Value != registerSection)
+                        data.AddMultiConfContent(iniFile, tagSection.Value, tagSection.Key);
                 }
 
                 data.Title = iniFile.ReadString("general", ConfigData.strTitle, "");
@@ -1416,6 +1418,8 @@ namespace VeldaNix.DrariLio.Config
         {
             DrariLioTransport = 0x0000,
             DrariLioFactory = 0xffff,
+            TRANSPORT_ECC1 = DrariLioTransport,
+            Default = DrariLioTransport,
         }
 
         ///<summary>

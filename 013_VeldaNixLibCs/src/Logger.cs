@@ -108,17 +108,20 @@ namespace VeldaNix.LibCs
             {
                 CloseLogFile();
                 string dir = Path.GetDirectoryName(Path.GetFullPath(path));
-                Directory.CreateDirectory(dir);
-                if (dateInName && purgeWeeks > 0)
+                try
                 {
-                    string pattern = Path.GetFileNameWithoutExtension(path) + "-*" + Path.GetExtension(path);
-                    foreach (string old in Directory.GetFiles(dir, pattern))
+                    Directory.CreateDirectory(dir);
+                    if (dateInName && purgeWeeks > 0)
                     {
-                        if (File.GetLastWriteTime(old) < DateTime.Now.AddDays(-7 * purgeWeeks))
-                        {
-                            try { File.Delete(old); } catch (IOException) { }
-                        }
+                        string pattern = Path.GetFileNameWithoutExtension(path) + "-*" + Path.GetExtension(path);
+                        foreach (string old in Directory.GetFiles(dir, pattern))
+                            if (File.GetLastWriteTime(old) < DateTime.Now.AddDays(-7 * purgeWeeks))
+                                File.Delete(old);
                     }
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    // The file is then opened (and fails) at each write; the program goes on without it.
                 }
                 filePath = path;
                 fileDateInName = dateInName;

@@ -7,40 +7,16 @@ namespace VeldaNix.LibCs.Windows.Forms
     public class CPassphraseInteraction : IPasswordInteraction
     {
         private string title;
-        private string remark;
         private string prompt;
-        private bool rememberable;
-        private bool showable;
-        private bool remember;
 
         public void SetTitle(string title)
         {
             this.title = title;
         }
 
-        public void SetRemark(string remark)
-        {
-            this.remark = remark;
-        }
-
         public void SetPrompt(string prompt)
         {
             this.prompt = prompt;
-        }
-
-        public void SetRememberable(bool yesno)
-        {
-            rememberable = yesno;
-        }
-
-        public void SetShowable(bool yesno)
-        {
-            showable = yesno;
-        }
-
-        public bool RememberPassword()
-        {
-            return remember;
         }
 
         /// <summary>Shows the dialog; false when it is cancelled.</summary>
@@ -57,16 +33,9 @@ namespace VeldaNix.LibCs.Windows.Forms
                 form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
                 FlowLayoutPanel panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
-                if (!string.IsNullOrEmpty(remark))
-                    panel.Controls.Add(new Label { AutoSize = true, Text = remark });
                 panel.Controls.Add(new Label { AutoSize = true, Text = string.IsNullOrEmpty(prompt) ? T._("Enter password") : prompt });
                 TextBox box = new TextBox { Width = 280, UseSystemPasswordChar = true };
                 panel.Controls.Add(box);
-                CheckBox show = new CheckBox { AutoSize = true, Text = T._("Show"), Visible = showable };
-                show.CheckedChanged += (s, e) => box.UseSystemPasswordChar = !show.Checked;
-                panel.Controls.Add(show);
-                CheckBox rememberBox = new CheckBox { AutoSize = true, Text = T._("Remember"), Visible = rememberable };
-                panel.Controls.Add(rememberBox);
 
                 FlowLayoutPanel buttons = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Right };
                 Button ok = new Button { Text = T._("OK"), DialogResult = DialogResult.OK };
@@ -80,7 +49,6 @@ namespace VeldaNix.LibCs.Windows.Forms
 
                 bool result = form.ShowDialog() == DialogResult.OK;
                 password = result ? box.Text : "";
-                remember = result && rememberBox.Checked;
                 return result;
             }
         }
