@@ -4,7 +4,7 @@ using VeldaNix.LibCs;
 using VeldaNix.PCSC;
 using VeldaNix.PCSC.CardHelpers;
 using VeldaNix.DrariLio.Config;
-using VeldaNix.DrariLio.Config.Interactions;
+using static VeldaNix.DrariLio.Config.Interactions;
 
 namespace VeldaNix.DrariLio.MasterCardV2
 {

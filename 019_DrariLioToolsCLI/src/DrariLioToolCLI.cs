@@ -60,7 +60,9 @@ namespace DrariLioToolsCLI
             Companion,
             DirectOrCompanion,
             PcscControl,
-            PcscTransmit
+            PcscTransmit,
+            Dfu,
+            DfuSerial
         }
 
         protected enum DirectMode
@@ -112,6 +114,17 @@ namespace DrariLioToolsCLI
             UnknownError = -50,
             InternalError = -51,
             GenericError = -59,
+            // The names the Flash, SE and Tool programs use for the same codes
+            OK = Success,
+            BadParameter = BadArguments,
+            IoError = DeviceExchangeFailed,
+            CommunicationError = DeviceSEError,
+            AuthenticationError = DeviceSEAuthFailed,
+            InvalidDfuPackage = FileInvalid,
+            CommandLineError = SamReaderNotFound,
+            CardCommunicationError = SamNotFound,
+            DfuProcessingError = UnknownError,
+            AppCommunicationError = GenericError,
         }
 
         // Misc.
@@ -211,7 +224,7 @@ namespace DrariLioToolsCLI
             Console.WriteLine("     --quiet              Suppress most feedback messages");
         }
 
-        protected bool StartupCommon(out ExitCode result, string[] args, BlockingCollection<DirectDevice.IncomingEvent> eventQueue = null)
+        protected bool StartupCommon(ref ExitCode result, string[] args, BlockingCollection<DirectDevice.IncomingEvent> eventQueue = null)
         {
             // benchT0 is reset again just before the USB, serial or network open, so the reported
             // time excludes enumeration in those modes.
@@ -1073,7 +1086,7 @@ namespace DrariLioToolsCLI
             if (accessMode == AccessMode.PcscTransmit)
                 options |= DirectDevice.DeviceCreateOptionsE.DEVICE_CREATE_FORCE_PCSC_TRANSMIT;
 
-            if (deviceIndex > devices.Count)
+            if (deviceIndex >= devices.Count)
             {
                 Console.WriteLine("No DrariLio device at index {0}", deviceIndex);
                 return null;

@@ -118,7 +118,7 @@ namespace VeldaNix.LibCs.Windows
                 d.wVendorId = Platform.HexValue(d.HardwareId, "VID_");
                 d.wProductId = Platform.HexValue(d.HardwareId, "PID_");
                 if (d.VersionId != "")
-                    d.Version = string.Format("{0}.{1}", Convert.ToInt32(d.VersionId.Substring(0, 2), 16), d.VersionId.Substring(2));
+                    d.Version = d.VersionId.Substring(0, 2).TrimStart('0').PadLeft(1, '0') + "." + d.VersionId.Substring(2);
                 d.SerialNumber = d.GetHidInstanceId();
 
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\" + d.PnpDeviceId))

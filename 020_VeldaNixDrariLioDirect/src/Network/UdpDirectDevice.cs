@@ -841,7 +841,7 @@ namespace VeldaNix.DrariLio.Direct.Network
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
@@ -1479,6 +1479,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                         if (recvSta == 0xF0)
                         {
                             logger.trace("Time extension");
+                            extended = true;
                             continue;
                         }
                         logger.trace("Protocol error {0:X02} signaled by the device", recvSta);

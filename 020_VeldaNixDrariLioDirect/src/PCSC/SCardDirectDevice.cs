@@ -122,7 +122,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Dispose(true);
             GC.SuppressFinalize(this);
@@ -425,7 +425,11 @@ namespace VeldaNix.DrariLio.Direct.PCSC
             DeviceNotConnected,
             DeviceNotCompliant,
             NotOpen,
-            OtherError
+            OtherError,
+            ProbeOk = Success,
+            LIKELY_DIRECT = Success,
+            ReaderNotFound = DeviceNotConnected,
+            NOT_DIRECT = NotOpen
         }
 
         /// <summary>
@@ -497,15 +501,19 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                         return ProbeResultE.DeviceNotCompliant;
 
                     case 1:
+                    case 0x8010001F: /* SCARD_E_UNSUPPORTED_FEATURE */
                         return ProbeResultE.DriverNotCompliant;
 
                     case 6:
+                    case 0x80100003: /* SCARD_E_INVALID_HANDLE */
                         return ProbeResultE.NotOpen;
 
                     case 21:
+                    case 0x80100017: /* SCARD_E_READER_UNAVAILABLE */
                         return ProbeResultE.DeviceNotConnected;
 
                     case 22:
+                    case 0x80100016: /* SCARD_E_NOT_TRANSACTED */
                         return ProbeResultE.DeviceNotCompliant;
 
                     default:

@@ -353,7 +353,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 		}
 
 		// Ce code est ajouté pour implémenter correctement le modèle supprimable.
-		public void Dispose()
+		public override void Dispose()
 		{
 			// Ne modifiez pas ce code. Placez le code de nettoyage dans Dispose (bool).
 			Dispose(true);
@@ -798,7 +798,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 				// Points at the second 4-byte counter by stepping back over the nonce, if present,
 				// and then 4 bytes.
 				int seqIdx = idx - (((flags & FLAG_NONCE) != 0) ? 16 : 0) - 4;
-				recvSequence = BinUtils.ToDword(BinUtils.Copy(recvBuffer, seqIdx, 4), BinUtils.Endianness.Little);
+				recvSequence = BinUtils.ToDword(BinUtils.Copy(recvBuffer, seqIdx, 4));
 			}
 
 			if ((flags & FLAG_HMAC) != 0)

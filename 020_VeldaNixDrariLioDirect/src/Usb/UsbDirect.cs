@@ -1,6 +1,6 @@
 using VeldaNix.LibCs;
 using VeldaNix.LibCs.Windows;
-using VeldaNix.LibCs.Windows.DeviceManagement;
+using static VeldaNix.LibCs.Windows.DeviceManagement;
 using VeldaNix.WinUsb;
 using System;
 using System.Collections.Generic;

@@ -24,6 +24,7 @@ namespace CompanionService.Common
         public static DeviceListObject Devices;
         public static PcscReaderListObject PcscReaders;
         public static LookupSetupBase LookupSetupInstance;
+        public static FoundDeviceListObject FoundDevices = new FoundDeviceListObject();
         public static Object LookupSetupLock = new Object();
 
         public static RestServer RestApiServer;
@@ -116,7 +117,8 @@ namespace CompanionService.Common
 
             Platform = SystemInfo.GetRuntimeSystem().ToString().ToLower();
             Mode = serviceObject.GetMode();
-            Install = Globals.ServiceConfig.InstallFlavour.ToString().ToLower();
+            // EInstallFlavour has alias members, whose names ToString() may give: take the first name declared for the value
+            Install = Array.Find(typeof(Config.CompanionServiceConfig.EInstallFlavour).GetFields(BindingFlags.Public | BindingFlags.Static), f => f.GetValue(null).Equals(Globals.ServiceConfig.InstallFlavour)).Name.ToLower();
 
             API = Globals.ServiceConfig.Settings.ApiVersion.GetEnumDescriptionOrName();
 

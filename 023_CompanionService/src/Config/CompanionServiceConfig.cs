@@ -27,8 +27,30 @@ namespace CompanionService.Config
           Portable = 0,
           User = 1,
           Global = 2,
-          System = 3
+          System = 3,
+          FLAVOUR_APPLICATION_ONLY = Portable,
+          FLAVOUR_APPLICATION_AND_TRAY = User,
+          FLAVOUR_SERVICE = Global,
+          FLAVOUR_BG_SERVICE = System,
+          SystemTrayAppOnly = Portable,
+          SystemTrayAppAndService = User,
+          SystemTrayAppAndServiceOnDemand = Global,
+          SystemServiceOnly = System,
+          WithoutServiceWithTray = Portable,
+          WithServiceWithTray = User,
+          WithServiceWithTrayAutoRun = Global,
+          WithService = System
           };
+
+        /// <summary>Where settings are read and written: in the branch of the install flavour (Auto) or in the Machine branch (GlobalOnly)</summary>
+        public enum ReadConfigMode
+        {
+            Auto,
+            GlobalOnly
+        };
+
+        protected ReadConfigMode baseReadConfigMode = ReadConfigMode.Auto;
+        protected ReadConfigMode logReadConfigMode = ReadConfigMode.Auto;
         
         public CompanionServiceSettings Settings;
         public CompanionServiceBindings Bindings;
@@ -250,6 +272,9 @@ namespace CompanionService.Config
         /// </summary>
         internal ConfigBranch GetCurrentBranch()
         {
+            if (baseReadConfigMode == ReadConfigMode.GlobalOnly)
+                return ConfigBranch.Machine;
+
             switch (InstallFlavour)
             {
                 case (EInstallFlavour.User):
@@ -260,6 +285,15 @@ namespace CompanionService.Config
                     return ConfigBranch.Machine;
             }
             return ConfigBranch.User;
+        }
+
+        /// <summary>The branch of one setting: the log settings (SysLog*, Log*) follow logReadConfigMode</summary>
+        private ConfigBranch GetBranch(string Name)
+        {
+            if (Name.Contains("Log") && (logReadConfigMode == ReadConfigMode.GlobalOnly))
+                return ConfigBranch.Machine;
+
+            return GetCurrentBranch();
         }
 
         public string ServiceDirectory
@@ -734,32 +768,32 @@ namespace CompanionService.Config
         }
         internal bool WriteString(string Name, string Value)
         {
-            return config.WriteString(GetCurrentBranch(), Name, Value);
+            return config.WriteString(GetBranch(Name), Name, Value);
         }
 
         internal string ReadString(string Name, string DefaultValue)
         {
-            return config.ReadString(GetCurrentBranch(), Name, DefaultValue);
+            return config.ReadString(GetBranch(Name), Name, DefaultValue);
         }
 
         internal bool WriteInteger(string Name, int Value)
         {
-            return config.WriteInteger(GetCurrentBranch(), Name, Value);
+            return config.WriteInteger(GetBranch(Name), Name, Value);
         }
 
         internal int ReadInteger(string Name, int DefaultValue)
         {
-            return config.ReadInteger(GetCurrentBranch(), Name, DefaultValue);
+            return config.ReadInteger(GetBranch(Name), Name, DefaultValue);
         }
 
         internal bool WriteBoolean(string Name, bool Value)
         {
-            return config.WriteBoolean(GetCurrentBranch(), Name, Value);
+            return config.WriteBoolean(GetBranch(Name), Name, Value);
         }
 
         internal bool ReadBoolean(string Name, bool DefaultValue)
         {
-            return config.ReadBoolean(GetCurrentBranch(), Name, DefaultValue);
+            return config.ReadBoolean(GetBranch(Name), Name, DefaultValue);
         }
     }
 }

@@ -5,5 +5,6 @@ namespace CompanionService.Config
         None,
         User,
         Machine,
+        Auto,
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 
 using Newtonsoft.Json;
 
@@ -126,29 +127,44 @@ namespace CompanionService.Config
             return cfg.WriteBoolean(Name, Value);
         }
 
+        // A section is the prefix "Section/" of the names in the file: there is nothing to create
         public override bool CreateSection(ConfigBranch Branch, string Section)
         {
-            throw new NotImplementedException("CreateSection");
+            return true;
         }
 
         public override bool EraseSection(ConfigBranch Branch, string Section)
         {
-            throw new NotImplementedException("EraseSection");
+            CfgFile cfg = OpenConfigFile(Branch, true);
+            if (cfg == null)
+                return false;
+
+            foreach (var key in cfg.Read(false).Where(k => k.StartsWith(Section + "/")).ToArray())
+                if (! cfg.Erase(key))
+                    return false;
+
+            return true;
         }
 
         public override string[] ListSections(ConfigBranch Branch, string ParentSection = null)
         {
-            throw new NotImplementedException("ListSections");
+            CfgFile cfg = OpenConfigFile(Branch, false);
+            if (cfg == null)
+                return new string[0];
+
+            string prefix = (ParentSection == null) ? "" : ParentSection + "/";
+            return cfg.Read(false).Where(k => k.StartsWith(prefix) && k.IndexOf('/', prefix.Length) > prefix.Length)
+                .Select(k => k.Substring(prefix.Length, k.IndexOf('/', prefix.Length) - prefix.Length)).Distinct().ToArray();
         }
 
         public override string ReadString(ConfigBranch Branch, string Section, string Name, string DefaultValue)
         {
-            throw new NotImplementedException("ReadString in Section");
+            return ReadString(Branch, Path.Combine(Section, Name), DefaultValue);
         }
 
         public override bool WriteString(ConfigBranch Branch, string Section, string Name, string Value)
         {
-            throw new NotImplementedException("WriteString in Section");
+            return WriteString(Branch, Path.Combine(Section, Name), Value);
         }
     }
 }

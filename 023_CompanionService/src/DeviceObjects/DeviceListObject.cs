@@ -274,6 +274,7 @@ namespace CompanionService.DeviceObjects
 
                     string deviceId = CompanionServiceUtils.ComputeId("network", networkDevice.Descriptor.IpAddress);
                     Device device = Device.CreatePnp(Device.EChannel.Network, deviceId, networkDevice);
+                    device.Found = Globals.FoundDevices.Get(deviceId);
 
                     device.AssignDescriptor(networkDevice.Descriptor);
 

@@ -382,6 +382,7 @@ namespace CompanionService.LookupSetup
 		{
 			if (!foundDevices.ContainsKey(foundDevice.DeviceId))
 				foundDevices[foundDevice.DeviceId] = foundDevice;
+			Globals.FoundDevices.Set(foundDevice);
 
 			JsonRpcEvent evt = new JsonRpcEvent("DeviceLookup.Found", foundDevice);
 			Globals.Service.BroadcastEventMessage(evt);
@@ -620,6 +621,9 @@ namespace CompanionService.LookupSetup
 
 		protected void OnDeviceFound(DirectDevice directDevice)
 		{
+			var descriptor = ((NetworkDirectDevice)directDevice).Descriptor;
+			string announce = string.Format("Type={0}\nMacAddress={1}\nIpv4Address={2}\n", descriptor.ProductName, descriptor.EthernetAddress, descriptor.IpAddress);
+			OnDeviceFound(FoundDevice.CreateNetwork(CompanionServiceUtils.ComputeId("network", descriptor.IpAddress), new NdduDevice(announce)));
 		}
 
 		protected override bool Start(out string errorMsg)

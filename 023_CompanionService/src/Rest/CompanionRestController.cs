@@ -953,7 +953,7 @@ namespace CompanionService.Rest
             var handle = StripSlashes(context.Request.Url.Segments[context.Request.Url.Segments.Length - 2]);
             logger.trace("{0} /device/{1}/bind", context.Request.HttpMethod, handle);
 
-            if (Globals.ServiceConfig.Settings.ApiVersion < 111)
+            if (Globals.ServiceConfig.Settings.ApiVersion < Config.CompanionServiceSettings.EApiVersion.v1_11)
                 return SendResponseError(context, HttpCode.Method_Not_Allowed, "API version is too old");
 
             var device = Globals.Devices.Get(handle);
@@ -977,7 +977,7 @@ namespace CompanionService.Rest
             var handle = StripSlashes(context.Request.Url.Segments[context.Request.Url.Segments.Length - 2]);
             logger.trace("{0} /device/{1}/bind", context.Request.HttpMethod, handle);
 
-            if (Globals.ServiceConfig.Settings.ApiVersion < 111)
+            if (Globals.ServiceConfig.Settings.ApiVersion < Config.CompanionServiceSettings.EApiVersion.v1_11)
                 return SendResponseError(context, HttpCode.Method_Not_Allowed, "API version is too old");
 
             var device = Globals.Devices.Get(handle);
@@ -1013,7 +1013,7 @@ namespace CompanionService.Rest
         {
             logger.trace("{0} /lookup/begin", context.Request.HttpMethod);
 
-            if (Globals.ServiceConfig.Settings.ApiVersion < 110)
+            if (Globals.ServiceConfig.Settings.ApiVersion < Config.CompanionServiceSettings.EApiVersion.v1_10)
                 return SendResponseError(context, HttpCode.Method_Not_Allowed, "API version is too old");
 
             lock (Globals.LookupSetupLock)
@@ -1035,7 +1035,7 @@ namespace CompanionService.Rest
         {
             logger.trace("{0} /lookup/end", context.Request.HttpMethod);
 
-            if (Globals.ServiceConfig.Settings.ApiVersion < 110)
+            if (Globals.ServiceConfig.Settings.ApiVersion < Config.CompanionServiceSettings.EApiVersion.v1_10)
                 return SendResponseError(context, HttpCode.Method_Not_Allowed, "API version is too old");
 
             lock (Globals.LookupSetupLock)

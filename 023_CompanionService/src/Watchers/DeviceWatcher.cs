@@ -135,6 +135,8 @@ namespace CompanionService.Watchers
 					{
 						logger.debug("\tCreating the JSON counterpart of the event");
 						JsonRpcEvent jsonRpcEvent = JsonRpcDeviceEvent.Create(deviceEvent);
+						if (jsonRpcEvent == null)
+							continue;
 
 						logger.debug("\tBroadcasting the event to the service's internals");
 						Globals.Service.BroadcastEventMessage(jsonRpcEvent);

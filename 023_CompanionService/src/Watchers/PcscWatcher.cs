@@ -75,6 +75,7 @@ namespace CompanionService.Watchers
 
 		public void Stop()
 		{
+			timerStart.Change(-1, -1);
 			if (timerWatch!=null)
 				timerWatch.Change(-1, -1);
 

@@ -244,8 +244,8 @@ namespace CompanionService.WebSocket
             {
                 try
                 {
-                    PcscCommands.DropClient(owner);
                     wsClients.Remove(context);
+                    PcscCommands.DropClient(owner);
                 }
                 catch { }
             }

@@ -362,8 +362,8 @@ namespace DrariLioDirectCli
 
             options.Add(new LongOpt("no-load-default", Argument.No, null, 'k'));
             options.Add(new LongOpt("no-load-defaults", Argument.No, null, 'k'));
-            options.Add(new LongOpt("no-reset", Argument.No, null, 'N'));
-            options.Add(new LongOpt("no-force-reset", Argument.No, null, 'N'));
+            options.Add(new LongOpt("no-reset", Argument.No, null, 'a'));
+            options.Add(new LongOpt("no-force-reset", Argument.No, null, 'a'));
 
 
             options.Add(new LongOpt("read-pn-config-nvm", Argument.No, null, 'R'));
@@ -755,7 +755,7 @@ namespace DrariLioDirectCli
                 // one with any other status, is treated as a failure.
                 if (res.Length > 1 && (res[0] == 0xFF || res[0] == 0x00))
                 {
-                    ConsoleColor(ConsoleColor.Yellow);
+                    ConsoleColor(System.ConsoleColor.Yellow);
                     string str = BinConvert.ToHex(res);
                     if (!quiet)
                     {
@@ -1071,7 +1071,7 @@ namespace DrariLioDirectCli
                     // stored.
                     if (res.Length == 1 && (res[0] == 0xFF || res[0] == 0x00))
                     {
-                        ConsoleColor(ConsoleColor.Yellow);
+                        ConsoleColor(System.ConsoleColor.Yellow);
                         // This starts decoding at offset 1 of a one-byte reply, so there is no
                         // text after the status byte and the string is empty.
                         string str = StrUtils.ToStr_UTF8(res, 1);
@@ -1117,7 +1117,7 @@ namespace DrariLioDirectCli
             }
             if (res.Length == 1 && res[0] == 0x00)
             {
-                ConsoleColor(ConsoleColor.Yellow);
+                ConsoleColor(System.ConsoleColor.Yellow);
                 string str = StrUtils.ToStr_UTF8(res, 1);
                 if (!quiet)
                 {
@@ -1158,7 +1158,7 @@ namespace DrariLioDirectCli
             // the device is reset unless resets were disabled.
             if (res.Length > 1 && res[0] == 0x00)
             {
-                ConsoleColor(ConsoleColor.Yellow);
+                ConsoleColor(System.ConsoleColor.Yellow);
                 string str = StrUtils.ToStr_UTF8(res, 1);
                 if (!quiet)
                 {
@@ -1211,7 +1211,7 @@ namespace DrariLioDirectCli
 
                 if (res.Length > 1 && res[0] == 0x00)
                 {
-                    ConsoleColor(ConsoleColor.Yellow);
+                    ConsoleColor(System.ConsoleColor.Yellow);
                     string str = StrUtils.ToStr_UTF8(res, 1);
                     if (!quiet)
                     {

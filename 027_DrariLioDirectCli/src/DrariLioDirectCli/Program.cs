@@ -5,7 +5,6 @@ using System.Linq;
 using VeldaNix.LibCs;
 
 using VeldaNix.DrariLio;
-using VeldaNix.DrariLio.References;
 using VeldaNix.DrariLio.Direct;
 
 namespace DrariLioDirectCli

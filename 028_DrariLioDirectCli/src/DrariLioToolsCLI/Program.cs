@@ -462,7 +462,7 @@ namespace DrariLioToolsCLI
                 case 11:
                     action = Action.ForceReflash;
                     break;
-                case 'b':
+                case 515:
                     // The readback addresses are parsed as hexadecimal 32-bit values and widened
                     // to long.
                     readbackBeginAddress = BinConvert.ParseHexInt32(arg);
@@ -479,7 +479,7 @@ namespace DrariLioToolsCLI
                     // earlier --no-force-reset.
                     resetAfterWrite = true;
                     break;
-                case 'N':
+                case 514:
                     resetAfterWrite = false;
                     break;
                 case 'M':
@@ -491,7 +491,7 @@ namespace DrariLioToolsCLI
                 case 'F':
                     filenameFlag = true;
                     break;
-                case 'S':
+                case 513:
                     singleFlag = true;
                     break;
                 case 'E':
@@ -544,8 +544,8 @@ namespace DrariLioToolsCLI
             options.Add(new LongOpt("autoflash", Argument.Required, null, 'Z'));
 
             // Readback begin address
-            options.Add(new LongOpt("begin", Argument.Required, null, 'b'));
-            options.Add(new LongOpt("begin-addr", Argument.Required, null, 'b'));
+            options.Add(new LongOpt("begin", Argument.Required, null, 515));
+            options.Add(new LongOpt("begin-addr", Argument.Required, null, 515));
             // Readback end address
             options.Add(new LongOpt("end", Argument.Required, null, 'e'));
             options.Add(new LongOpt("end-addr", Argument.Required, null, 'e'));
@@ -553,7 +553,7 @@ namespace DrariLioToolsCLI
             // Context retrieval
             options.Add(new LongOpt("context", Argument.None, null, 'c'));
 
-            options.Add(new LongOpt("single", Argument.None, null, 'S'));
+            options.Add(new LongOpt("single", Argument.None, null, 513));
             options.Add(new LongOpt("escape", Argument.None, null, 'E'));
             options.Add(new LongOpt("filename", Argument.None, null, 'F'));
 
@@ -563,8 +563,8 @@ namespace DrariLioToolsCLI
             options.Add(new LongOpt("mcu-only", Argument.None, null, 'M'));
             options.Add(new LongOpt("only-mcu", Argument.None, null, 'M'));
             options.Add(new LongOpt("force-reset", Argument.None, null, 'R'));
-            options.Add(new LongOpt("no-force-reset", Argument.None, null, 'N'));
-            options.Add(new LongOpt("dont-force-reset", Argument.None, null, 'N'));
+            options.Add(new LongOpt("no-force-reset", Argument.None, null, 514));
+            options.Add(new LongOpt("dont-force-reset", Argument.None, null, 514));
             // Code 512 lies outside the character range, so this option has no short form.
             options.Add(new LongOpt("no-signature-error", Argument.None, null, 512));
         }

@@ -87,7 +87,7 @@ namespace DrariLioDirectCli
         {
             switch (c)
             {
-                case 'p':
+                case 0x200:
                     doStop = false;
                     break;
 
@@ -105,7 +105,7 @@ namespace DrariLioDirectCli
         protected override void OverrideArgsOptions(ref List<LongOpt> options)
         {
             options.Add(new LongOpt("no-start", Argument.No, null, 's'));
-            options.Add(new LongOpt("no-stop", Argument.No, null, 'p'));
+            options.Add(new LongOpt("no-stop", Argument.No, null, 0x200));
         }
 
         protected override void OverrideArgsString(ref string optstring)

@@ -63,6 +63,7 @@ namespace DrariLioDirectCli
 
             flagRequireDevice = false;
             flagRequireSmartcard = true;
+            deviceIndex = 0;
             if (!StartupCommon(out result, args))
                 return CleanupCommon(result);
 

@@ -759,7 +759,7 @@ namespace DrariLioDirectCli
                         listMode = DirectDevice.ListMode.ModePcsc | DirectDevice.ListMode.PcscAllNames;
                         break;
 
-                    case 'T':
+                    case 'T' when !ImplementsOnlyPcsc:
                         if (accessMode == AccessMode.PcscControl)
                         {
                             accessMode = AccessMode.PcscTransmit;
@@ -1144,7 +1144,7 @@ namespace DrariLioDirectCli
                 options |= DirectDevice.DeviceCreateOptionsE.CCID_FOR_SMARTCARD;
             }
 
-            if (deviceIndex > devices.Count)
+            if (deviceIndex >= devices.Count)
             {
                 Console.WriteLine("No DrariLio device at index {0}", deviceIndex);
                 return null;

@@ -1353,7 +1353,7 @@ namespace DrariLioToolsCLI
             options.Add(new LongOpt("reader", Argument.Required, null, 'r'));
             options.Add(new LongOpt("key-index", Argument.Required, null, 'k'));
             options.Add(new LongOpt("key-file", Argument.Required, null, 'K'));
-            options.Add(new LongOpt("names", Argument.No, null, 'n'));
+            options.Add(new LongOpt("names", Argument.No, null, 524));
             options.Add(new LongOpt("date", Argument.Required, null, 512));
             options.Add(new LongOpt("time", Argument.Required, null, 513));
             options.Add(new LongOpt("no-names", Argument.No, null, 514));
@@ -1485,7 +1485,7 @@ namespace DrariLioToolsCLI
                     useUtcNotLocal = true;
                     break;
 
-                case 'n':
+                case 524:
                     showNames = true;
                     break;
 

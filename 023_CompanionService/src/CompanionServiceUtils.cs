@@ -4,7 +4,7 @@ using System.Diagnostics;
 
 namespace CompanionService
 {
-    public class Utils
+    public class CompanionServiceUtils
     {
         /* -------------------------------------------------------------------------- */
 
@@ -18,6 +18,16 @@ namespace CompanionService
         public static string ComputeId(string data)
         {
             return StrUtils.Base64UrlEncode(BinUtils.MD5(Encoding.UTF8.GetBytes(data)));
+        }
+
+        public static string ComputeId(string prefix, object data)
+        {
+            return ComputeId(prefix + "$" + data);
+        }
+
+        public static string ComputeGuid(byte[] data)
+        {
+            return new System.Guid(data).ToString().ToUpper();
         }
 
         /* -------------------------------------------------------------------------- */
