@@ -12,6 +12,7 @@ using CompanionService;
 using CompanionService.Config;
 using CompanionService.Library;
 using Newtonsoft.Json.Linq;
+using VeldaNix.DrariLio.Direct;
 using Xunit;
 
 namespace VeldaNix.Tests.Companion
@@ -32,9 +33,12 @@ namespace VeldaNix.Tests.Companion
             while (!File.Exists(Path.Combine(root, "tests", "pcsc-up.sh")))
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             Process.Start("/bin/sh", Path.Combine(root, "tests", "pcsc-up.sh")).WaitForExit(60000);
-            // the service reads virtual-devices.json from its working directory
-            string devices = Directory.GetFiles(root, "virtual-devices.json", SearchOption.AllDirectories).First();
-            Directory.SetCurrentDirectory(Path.GetDirectoryName(devices));
+            // the service reads virtual-devices.json (and keeps the virtual devices' data) in its working directory
+            string devices = Path.Combine(root, "020_VeldaNixDrariLioDirect", "virtual-devices.json");
+            string work = Path.Combine(Path.GetTempPath(), "companion-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            File.Copy(devices, Path.Combine(work, "virtual-devices.json"));
+            Directory.SetCurrentDirectory(work);
             VirtualName = "virtual:" + JArray.Parse(File.ReadAllText(devices)).FirstOrDefault(d => !(bool?)d["Implicit"] ?? true)?["UniqueId"];
 
             var config = new CompanionServiceConfig();
@@ -79,7 +83,8 @@ namespace VeldaNix.Tests.Companion
         public string GetPublicKey() { return Core.PublicKey; }
     }
 
-    [CollectionDefinition("Companion")]
+    // runs alone: the process-wide working directory, virtual devices and vpcd reader are shared with other areas
+    [CollectionDefinition("Companion", DisableParallelization = true)]
     public class CompanionCollection : ICollectionFixture<CompanionFixture> { }
 
     [Collection("Companion")]
@@ -260,6 +265,7 @@ namespace VeldaNix.Tests.Companion
         {
             using (var ws = new WsClient(f.WsPort))
             {
+                VeldaNix.DrariLio.Direct.Virtual.VirtualDirect.DetachNonPnpDevice(f.VirtualName);
                 Json("POST", "/lookup/begin", "{\"Channel\":\"virtual\",\"Timeout\":3,\"VirtualName\":\"" + f.VirtualName + "\"}");
                 Assert.Equal("virtual", (string)ws.Event("DeviceLookup.Begin")["params"]["Channel"]);
                 string found = (string)ws.Event("DeviceLookup.Found")["params"]["DeviceId"];
@@ -275,6 +281,20 @@ namespace VeldaNix.Tests.Companion
                 Json("DELETE", "/device/" + found + "/bind");
                 Assert.DoesNotContain(found, new CompanionServiceConfig().Bindings.List());
             }
+        }
+
+        [Fact]
+        public void ToolsReachTheVirtualDeviceThroughTheCompanionChannel()
+        {
+            CompanionDirectDevice.UserApiUrl = f.Http.BaseAddress.ToString();
+            var list = DirectDevice.GetList(DirectDevice.ListMode.ModeCompanion);
+            DirectDevice d = DirectDevice.Create(list, list.IndexOf("companion:" + VirtualDeviceId()), DirectDevice.DeviceCreateOptionsE.NONE, null);
+            Assert.True(d.Open());
+            Assert.True(d.ReadDescriptor());
+            Assert.Equal("DrariLio Virtual", d.Descriptor.ProductName);
+            Assert.True(d.Control.Wink());
+            d.Close();
+            CompanionDirectDevice.UserApiUrl = null;
         }
 
         [Fact]

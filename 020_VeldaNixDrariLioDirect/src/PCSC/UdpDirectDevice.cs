@@ -580,8 +580,8 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 				byte[] seq = BinUtils.Copy(buffer, idx, 8);
 				idx += 8;
 				logger.debug("\tSequenceCounters:{0}", BinConvert.ToHex(seq));
-				logger.trace("\tAckSequence={0}", BinUtils.ToDword(BinUtils.Copy(seq, 0, 4), BinUtils.Endianness.Little));
-				logger.trace("\tNextSequence={0}", BinUtils.ToDword(BinUtils.Copy(seq, 4, 4), BinUtils.Endianness.Little));
+				logger.trace("\tAckSequence={0}", BinUtils.ToDword(BinUtils.Copy(seq, 0, 4)));
+				logger.trace("\tNextSequence={0}", BinUtils.ToDword(BinUtils.Copy(seq, 4, 4)));
 			}
 			if ((flags & FLAG_NONCE) != 0)
 			{
