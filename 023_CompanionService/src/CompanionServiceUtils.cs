@@ -1,6 +1,7 @@
 using System.Text;
 using VeldaNix.LibCs;
 using System.Diagnostics;
+using System.IO;
 
 namespace CompanionService
 {
@@ -37,7 +38,7 @@ namespace CompanionService
             Process process = new Process();
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.FileName = FileName;
+            process.StartInfo.FileName = File.Exists(Path.Combine(AppInfo.ExecutionDirectory, FileName)) ? Path.Combine(AppInfo.ExecutionDirectory, FileName) : FileName;
             process.StartInfo.Arguments = Arguments;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
@@ -54,7 +55,7 @@ namespace CompanionService
             Process process = new Process();
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.FileName = FileName;
+            process.StartInfo.FileName = File.Exists(Path.Combine(AppInfo.ExecutionDirectory, FileName)) ? Path.Combine(AppInfo.ExecutionDirectory, FileName) : FileName;
             process.StartInfo.Arguments = Arguments;
             process.StartInfo.CreateNoWindow = true;
             process.Start();

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Windows.Forms;
+using CompanionService.Config;
 using CompanionService.Status;
 using VeldaNix.LibCs;
 
@@ -8,7 +10,9 @@ namespace PridaFen
     internal class Program
     {
         private static bool pause = false;
+        private static bool window = false;
 
+        [STAThread]
         private static void Main(string[] args)
         {
             if (!ParseArgs(args))
@@ -17,8 +21,12 @@ namespace PridaFen
             }
             else
             {
-                CompanionServiceStatus status = CompanionServiceStatus.ReadCurrent();
-                if (status == null)
+                CompanionServiceStatus status = CompanionServiceStatus.Read();
+                if (window)
+                {
+                    Application.Run(new StatusForm(status, new CompanionServiceConfig()));
+                }
+                else if (status == null)
                 {
                     Console.WriteLine("{}");
                 }
@@ -40,6 +48,7 @@ namespace PridaFen
             Console.WriteLine("Usage: {0} [options]", "PridaFen.exe");
             Console.WriteLine("\toptions:");
             Console.WriteLine("\t\t--verbose [level]");
+            Console.WriteLine("\t\t--window");
         }
 
         private static bool ParseArgs(string[] args)
@@ -50,6 +59,7 @@ namespace PridaFen
             longOptions.Add(new LongOpt("verbose", Argument.Optional, null, 'v'));
             longOptions.Add(new LongOpt("pause", Argument.No, null, 'w'));
             longOptions.Add(new LongOpt("help", Argument.No, null, 'h'));
+            longOptions.Add(new LongOpt("window", Argument.No, null, 'W'));
 
             Getopt g = new Getopt("PridaFen.exe", args, "v::wh", longOptions.ToArray());
             g.Opterr = true;
@@ -80,6 +90,10 @@ namespace PridaFen
 
                     case 'w':
                         pause = true;
+                        break;
+
+                    case 'W':
+                        window = true;
                         break;
 
                     case 'h':

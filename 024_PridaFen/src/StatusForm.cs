@@ -6,6 +6,7 @@
  * each call, so no earlier state carries over.
  */
 using System;
+using System.Reflection;
 using System.Windows.Forms;
 
 using VeldaNix.LibCs;
@@ -41,6 +42,29 @@ namespace PridaFen
             showStatus(serviceStatus, serviceConfig);
         }        
 
+        /// <summary>
+        /// The single open status window, or null. It is set by DoShowDetached and cleared when the window closes.
+        /// </summary>
+        static StatusForm instance = null;
+
+        /// <summary>
+        /// Shows the status window modelessly with the current status and config; a later call only brings the open
+        /// window forward.
+        /// </summary>
+        public static void DoShowDetached()
+        {
+            if (null == instance)
+            {
+                instance = new StatusForm(CompanionServiceStatus.Read(), new CompanionServiceConfig());
+                instance.FormClosed += (sender, e) => instance = null;
+                instance.Show();
+            }
+            else
+            {
+                instance.BringToFront();
+            }
+        }
+
         private void btnClose_Click(object sender, EventArgs e)
         {
             Close();
@@ -55,6 +79,14 @@ namespace PridaFen
             CompanionServiceStatus companionServiceStatus = CompanionServiceStatus.Read();
             showStatus(companionServiceStatus, serviceConfig);
             timerShowStatus.Enabled = true;
+        }
+
+        /// <summary>
+        /// EInstallFlavour has alias members, and ToString() may give any of them: this gives the first name declared.
+        /// </summary>
+        private static string FlavourName(CompanionServiceConfig.EInstallFlavour flavour)
+        {
+            return Array.Find(typeof(CompanionServiceConfig.EInstallFlavour).GetFields(BindingFlags.Public | BindingFlags.Static), f => f.GetValue(null).Equals(flavour)).Name;
         }
 
         private void showStatus(CompanionServiceStatus serviceStatus, CompanionServiceConfig serviceConfig)
@@ -74,7 +106,7 @@ namespace PridaFen
                     pContentNotRunning.Dock = DockStyle.Fill;
                     pContentNotRunning.Visible = true;
 
-                    eInstallationMode2.Text = serviceConfig.InstallFlavour.ToString();
+                    eInstallationMode2.Text = FlavourName(serviceConfig.InstallFlavour);
 
                     lbServiceNotInstalled.Visible = false;
                     lbServiceRunning.Visible = false;
@@ -104,7 +136,7 @@ namespace PridaFen
                 eREST.Text = serviceStatus.RestUri;
                 eWebSocket.Text = serviceStatus.WebSocketUri;
                 // The installation mode comes from the config, not from the live status.
-                eInstallationMode1.Text = serviceConfig.InstallFlavour.ToString();
+                eInstallationMode1.Text = FlavourName(serviceConfig.InstallFlavour);
                 eExecutionMode.Text = serviceStatus.Mode;
                 eServiceGUID.Text = serviceStatus.UniqueId;
                 eServicePublicKey.Text = serviceStatus.PublicKey;

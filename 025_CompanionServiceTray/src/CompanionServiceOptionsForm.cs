@@ -612,7 +612,7 @@ namespace CompanionServiceTray
             if (!admin)
                 command += " --elevate";
 
-            CompanionServiceUtils.ExecDetached("ElnoBex.exe", command);
+            CompanionServiceUtils.ExecDetached("VeldaNixCompanionSvc.exe", command);
 
             timerUpdateServiceState.Enabled = true;
         }
@@ -631,7 +631,7 @@ namespace CompanionServiceTray
             if (!admin)
                 command += " --elevate";
 
-            CompanionServiceUtils.ExecDetached("ElnoBex.exe", command);
+            CompanionServiceUtils.ExecDetached("VeldaNixCompanionSvc.exe", command);
 
             timerUpdateServiceState.Enabled = true;
         }
@@ -650,7 +650,7 @@ namespace CompanionServiceTray
             if (!admin)
                 command += " --elevate";
 
-            CompanionServiceUtils.ExecDetached("ElnoBex.exe", command);
+            CompanionServiceUtils.ExecDetached("VeldaNixCompanionSvc.exe", command);
             UpdateServiceState();
 
             timerUpdateServiceState.Enabled = true;
@@ -670,7 +670,7 @@ namespace CompanionServiceTray
             if (!admin)
                 command += " --elevate";
 
-            CompanionServiceUtils.ExecDetached("ElnoBex.exe", command);
+            CompanionServiceUtils.ExecDetached("VeldaNixCompanionSvc.exe", command);
 
             timerUpdateServiceState.Enabled = true;
         }

@@ -30,6 +30,8 @@ using CompanionService.Library;
 using CompanionService.Library.Reader;
 using CompanionService.Status;
 
+using PridaFen;
+
 using static VeldaNix.LibCs.T;
 
 namespace CompanionServiceTray
@@ -426,7 +428,7 @@ namespace CompanionServiceTray
 
 		private void miStatus_Click(object sender, EventArgs e)
 		{
-			CompanionServiceStatusForm.DoShowDetached();
+			StatusForm.DoShowDetached();
 		}
 
 		private void miAbout_Click(object sender, EventArgs e)
@@ -538,7 +540,7 @@ namespace CompanionServiceTray
 			var cmdline = "--options-global";
 			if (!admin)
 				cmdline += " --elevate";
-			CompanionServiceUtils.ExecDetached("BelmeRo.exe", cmdline);
+			CompanionServiceUtils.ExecDetached("VeldaNixCompanionTray.exe", cmdline);
 		}
 
 		/// <summary>
@@ -583,9 +585,9 @@ namespace CompanionServiceTray
 		}
 
 		/// <summary>
-		/// Only Reader.TagRead is handled. A missing field makes an indexer return null, and the
-		/// resulting exception is caught and logged, so a malformed message never reaches the
-		/// caller.
+		/// Only Reader.TagRead is handled. TagData and TagDetails are left out of events that have
+		/// none, and they read as null. Any exception is caught and logged, so a malformed message
+		/// never reaches the caller.
 		/// </summary>
 		public void BroadcastEventMessage(string json_message)
 		{
@@ -600,8 +602,8 @@ namespace CompanionServiceTray
 						{
 							var is_remove = message["params"]["IsRemove"].ToString();
 							var tag_id = message["params"]["TagId"].ToString();
-							var tag_data = message["params"]["TagData"].ToString();
-							var tag_details = message["params"]["TagDetails"].ToString();
+							var tag_data = message["params"]["TagData"]?.ToString();
+							var tag_details = message["params"]["TagDetails"]?.ToString();
 
 							var remove = false;
 							// An empty IsRemove counts as an arrival, and removal events type
