@@ -1,5 +1,5 @@
 /*
- * Stand-in for a DrariLio network reader, so that the UDP transport (-N 127.0.0.1) can run on a machine
+ * Stand-in for a DrariLio network reader, so that the UDP transport (--network=127.0.0.1) can run on a machine
  * without the hardware. It is not the device firmware: it listens on 127.0.0.1 only (port 3978 by
  * default), unwraps the frame that Network/UdpDirectDevice.cs sends (PCB, CLA, FLAGS, 00, LEN, the optional
  * fields given by FLAGS, payload), and answers to the sender with the minimal frame 80 CLA 00 00 LEN payload.
