@@ -33,12 +33,19 @@ namespace CompanionService
 
         /* -------------------------------------------------------------------------- */
 
+        // Windows finds an exe beside the program first; Mono only starts it by its full path
+        private static string BesideProgram(string FileName)
+        {
+            string local = Path.Combine(AppInfo.ExecutionDirectory, FileName);
+            return File.Exists(local) ? local : FileName;
+        }
+
         public static string ExecToString(string FileName, string Arguments = null)
         {
             Process process = new Process();
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.FileName = File.Exists(Path.Combine(AppInfo.ExecutionDirectory, FileName)) ? Path.Combine(AppInfo.ExecutionDirectory, FileName) : FileName;
+            process.StartInfo.FileName = BesideProgram(FileName);
             process.StartInfo.Arguments = Arguments;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
@@ -55,7 +62,7 @@ namespace CompanionService
             Process process = new Process();
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.FileName = File.Exists(Path.Combine(AppInfo.ExecutionDirectory, FileName)) ? Path.Combine(AppInfo.ExecutionDirectory, FileName) : FileName;
+            process.StartInfo.FileName = BesideProgram(FileName);
             process.StartInfo.Arguments = Arguments;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
