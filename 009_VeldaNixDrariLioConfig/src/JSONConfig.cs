@@ -132,6 +132,8 @@ namespace VeldaNix.DrariLio.Config
 			}
 			if (IsProtected)
 				return true;
+			if (Type == TypeE.None)
+				return false;
 
 			string first, second;
 			if (!AskPassword(T._("Enter new password"), out first) || !AskPassword(T._("Confirm new password"), out second))

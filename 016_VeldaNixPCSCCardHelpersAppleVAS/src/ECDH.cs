@@ -66,7 +66,7 @@ namespace VeldaNix.PCSC.CardHelpers.Apple.VAS
 
             ECPrivateKeyParameters sk = null;
 
-            sk = new ECPrivateKeyParameters(Algorithm, new BigInteger(encoded), cp);
+            sk = new ECPrivateKeyParameters(Algorithm, new BigInteger(1, encoded), cp);
 
             if (sk != null)
                 Logger.Debug("\tPrivate key imported");

@@ -89,6 +89,12 @@ namespace CompanionService
                 target = AppInfo.ExecutionDirectory;
             string launcher = Path.Combine(target, CompanionServiceConfig.LauncherFileName);
 
+            if (string.IsNullOrEmpty(sourceDirectory) || !Directory.Exists(sourceDirectory))
+            {
+                logger.error("Nothing to copy: the source folder '{0}' does not exist", sourceDirectory);
+                return;
+            }
+
             if (SystemInfo.GetRuntimeSystem() == SystemInfo.RuntimeSystem.Windows)
                 CompanionServiceUtils.ExecDetached("cmd.exe", string.Format("/c timeout /t 2 >nul & xcopy /e /y /q \"{0}\" \"{1}\\\" & start \"\" \"{2}\" open", sourceDirectory, target, launcher));
             else

@@ -348,6 +348,10 @@ namespace CompanionServiceTray
 				serviceCore.Dispose();
 				serviceCore = null;
 			}
+
+			// The icon leaves the tray with the form, not later from the finalizer
+			notifyIcon.Visible = false;
+			notifyIcon.Dispose();
 		}
 
 		private void timerHide_Tick(object sender, EventArgs e)

@@ -107,12 +107,38 @@ namespace VeldaNix.Tests.Cli
         [InlineData("DrariLioRDR", "--virtual -i 0", -6, "Failed")]
         [InlineData("DrariLioSE", "--virtual -d x509 getcrt 0", -59, "Failed")]
         [InlineData("DrariLioTool", "--virtual infos", 0, "DrariLio Virtual")]
+        [InlineData("DrariLioTool", "--virtual pass-to-key user \"my phrase\"", 0, "Success")]
         public void ToolJob(string exe, string args, int code, string text)
         {
             var r = Run(exe, args, "\n");
             Assert.True(r.output.Contains(text), r.output);
             Assert.DoesNotContain("No DrariLio device found", r.output);
             Assert.Equal((byte)code, r.code);
+        }
+
+        [Fact]
+        public void ToolInfosAsJson()
+        {
+            string output = Run("DrariLioTool", "--virtual infos --json").output;
+            var json = Newtonsoft.Json.Linq.JObject.Parse(output.Substring(output.IndexOf('{')));
+            Assert.Equal("DrariLio Virtual", (string)json["ProductName"]);
+        }
+
+        [Fact]
+        public void ConfigRefusesToProtectUntypedJson()
+        {
+            File.WriteAllText(Path.Combine(work, "my.cfg"), "01=01020304\n");
+            Check("DrariLioConfig", "--cfg-to-json my.cfg -o plain.json", 0, "Success");
+            Check("DrariLioConfig", "--protect plain.json -o p.json --pass=S3cret", -50, "Failed to enable the protection");
+            Assert.False(File.Exists(Path.Combine(work, "p.json")));
+        }
+
+        [Fact]
+        public void SeRefusesKeyNotOnP256()
+        {
+            File.WriteAllText(Path.Combine(work, "k384.pem"), "-----BEGIN EC PRIVATE KEY-----\n" +
+                "MD4CAQEEMIoobJRFp6g0XaANVK+1WQby6A0eHh091yFJtbIJoDyHu0Sam2Zuk5J4\nBNe2EHIaLaAHBgUrgQQAIg==\n-----END EC PRIVATE KEY-----\n");
+            Check("DrariLioSE", "--virtual atecc 2 setkey k384.pem", -59, "The private key shall be a 256-bit");
         }
 
         [Fact]

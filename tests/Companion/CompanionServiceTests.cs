@@ -173,6 +173,15 @@ namespace VeldaNix.Tests.Companion
             Assert.Matches("^[0-9A-F]{8}-[0-9A-F]{4}-", (string)info["ConfigId"]);
         }
 
+        [Fact]
+        public void StatsNameTheCountersByTheLowByteOfTheirRegister()
+        {
+            // a counter of the device itself: set in the NVM file that the virtual device keeps in the working directory
+            string id = (string)JArray.Parse(File.ReadAllText("virtual-devices.json")).First(d => (bool?)d["Implicit"] == true)["UniqueId"];
+            File.AppendAllText(id + ".dat", "0407=00000007\n");
+            Assert.Equal(7, (int)Json("GET", "/device/" + VirtualDeviceId() + "/stats")["07"]);
+        }
+
         [Theory]
         [InlineData("GET", "/device/NoSuchDevice", null, 410)]
         [InlineData("POST", "/device/NoSuchDevice/wink", null, 410)]

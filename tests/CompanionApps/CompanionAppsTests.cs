@@ -148,9 +148,11 @@ namespace VeldaNix.Tests.CompanionApps
                 {
                     Assert.True(WaitRunning(true));
                     Assert.True(JToken.DeepEquals(new JObject { ["Running"] = true, ["Installed"] = true, ["Version"] = CompanionService.Library.ModuleInfo.FullVersion }, SvcStatus()));
+                    JObject service;
                     using (var web = new WebClient())
                     {
-                        Assert.Equal("service", (string)JObject.Parse(web.DownloadString("http://127.0.0.1:" + port + "/service"))["Mode"]);
+                        service = JObject.Parse(web.DownloadString("http://127.0.0.1:" + port + "/service"));
+                        Assert.Equal("service", (string)service["Mode"]);
                         // "reset" stops the core and starts it again in the same process
                         web.UploadString("http://127.0.0.1:" + port + "/service/control", "{\"Command\":\"reset\"}");
                     }
@@ -158,8 +160,11 @@ namespace VeldaNix.Tests.CompanionApps
                     Assert.True(WaitRunning(true));
                     Assert.False(host.HasExited);
 
+                    // another process sees the running service: PridaFen prints its status, the launcher's close stops it
+                    Process status = Process.Start(new ProcessStartInfo("mono", "PridaFen.exe") { WorkingDirectory = Bin, UseShellExecute = false, RedirectStandardOutput = true });
+                    Assert.Equal((string)service["UniqueId"], (string)JObject.Parse(status.StandardOutput.ReadToEnd())["UniqueId"]);
                     string output;
-                    Assert.Equal(0, Main(Svc, out output, "--stop"));
+                    Main(Launcher, out output, "close");
                     Assert.True(host.WaitForExit(20000));
                     Assert.Equal(0, host.ExitCode);
                     Assert.False((bool)SvcStatus()["Running"]);
@@ -253,6 +258,7 @@ namespace VeldaNix.Tests.CompanionApps
                 for (int i = 0; i < 50 && !ui.Do(() => tray.IsDisposed); i++)
                     Thread.Sleep(100);
                 Assert.True(ui.Do(() => tray.IsDisposed));
+                Assert.False(ui.Do(() => Ui.Field<NotifyIcon>(tray, "notifyIcon").Visible));
             }
         }
 

@@ -313,7 +313,9 @@ namespace VeldaNix.Tests.MasterCard
             string work = Path.Combine(Path.GetTempPath(), "mc-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
             File.WriteAllText(Path.Combine(work, "c.json"), "{\"type\":\"multiconf\",\"config\":{\"0201\":\"01020304\"}}");
-            foreach (string action in new[] { "--dump -t", "--erase -t", "-f c.json -t" })
+            // the same config protected by the password P: --file-pass opens it before the card is looked at
+            File.WriteAllText(Path.Combine(work, "p.json"), "{\"type\":\"multiconf\",\"protected\":\"$E5DFD2$173293B9$1387F6126963BF4582A78034285E94A7F92F950DB2017C8C870B57490BE13513C6BE47BC0C9D68A60CC4E7BA7C81D7FAA81CB2A3C079D3791EA1A9237470B871E4DA5497\"}");
+            foreach (string action in new[] { "--dump -t", "--erase -t", "-f c.json -t", "-f p.json --file-pass=P -t" })
             {
                 var run = Tool("-n \"Virtual PCD 00 00\" " + action, work);
                 for (int i = 0; i < 20 && run.output.Contains("already in use"); i++)

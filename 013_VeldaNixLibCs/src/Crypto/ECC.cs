@@ -13,7 +13,7 @@ namespace VeldaNix.LibCs.Crypto
     /// <summary>Elliptic-curve keys in PEM files; curves by name ("P-256", "secp256r1", ...).</summary>
     public static class ECC
     {
-        /// <summary>The private scalar of the key in the PEM file, as many bytes as the curve size. Throws if the file holds no key on that curve.</summary>
+        /// <summary>The private scalar of the key in the PEM file, as many bytes as the curve size. Empty if the file holds no key on that curve.</summary>
         public static byte[] GetPrivateKeyFromPemFile(string fileName, string curve)
         {
             object pem;
@@ -22,7 +22,7 @@ namespace VeldaNix.LibCs.Crypto
             ECPrivateKeyParameters key = ((pem is AsymmetricCipherKeyPair) ? ((AsymmetricCipherKeyPair)pem).Private : pem) as ECPrivateKeyParameters;
             X9ECParameters p = ECNamedCurveTable.GetByName(curve);
             if ((key == null) || (p == null) || !key.Parameters.Curve.Equals(p.Curve))
-                throw new ArgumentException(string.Format("{0} holds no {1} private key", fileName, curve));
+                return new byte[0];
             return Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray((p.Curve.FieldSize + 7) / 8, key.D);
         }
 

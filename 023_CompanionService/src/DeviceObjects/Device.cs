@@ -1712,7 +1712,7 @@ namespace CompanionService.DeviceObjects
 
                         try
                         {
-                            name = Enum.GetName(typeof(DirectDevice.Statistics.Registers), index);
+                            name = Enum.GetName(typeof(DirectDevice.Statistics.Registers), index) ?? BinConvert.ToHex((byte)(index & 0xFF));
                         }
                         catch
                         {

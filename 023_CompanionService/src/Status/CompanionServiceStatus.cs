@@ -1,8 +1,11 @@
 using VeldaNix.LibCs;
 using VeldaNix.DrariLio.Direct;
 using System;
+using System.Net;
+using Newtonsoft.Json.Linq;
 
 using CompanionService.Common;
+using CompanionService.Config;
 using System.Web;
 
 namespace CompanionService.Status
@@ -84,6 +87,8 @@ namespace CompanionService.Status
 
         public static bool AlreadyRunning()
         {
+            if (!SharedStatus.AlreadyRunning() && SystemInfo.GetRuntimeSystem() != SystemInfo.RuntimeSystem.Windows)
+                return ReadRestApi() != null;
             return SharedStatus.AlreadyRunning();
         }
 
@@ -151,6 +156,8 @@ namespace CompanionService.Status
             {
                 if (!SharedStatus.AlreadyRunning())
                 {
+                    if (SystemInfo.GetRuntimeSystem() != SystemInfo.RuntimeSystem.Windows)
+                        return ReadRestApi();
                     Logger.Debug("Not running");
                     return null;
                 }
@@ -176,6 +183,35 @@ namespace CompanionService.Status
             ret.WebSocketSecure = sharedStatus.ReadBoolean("WebSocketSecure");
 
             return ret;
+        }
+
+        /// <summary>
+        /// Off Windows, the shared status of a service running in another process can't be seen: ask its REST API
+        /// </summary>
+        private static CompanionServiceStatus ReadRestApi()
+        {
+            CompanionServiceConfig config = new CompanionServiceConfig();
+            try
+            {
+                JObject service;
+                using (WebClient client = new WebClient())
+                    service = JObject.Parse(client.DownloadString(MakeRestUri(config.RestApiSecure, null, config.RestPort) + "/service"));
+
+                CompanionServiceStatus ret = new CompanionServiceStatus();
+                ret.Mode = (string)service["Mode"];
+                ret.Version = (string)service["Version"];
+                ret.UniqueId = (string)service["UniqueId"];
+                ret.PublicKey = (string)service["PublicKey"];
+                ret.WebSocketPort = (int)service["WebSocketPort"];
+                ret.RestPort = config.RestPort;
+                ret.RestSecure = config.RestApiSecure;
+                return ret;
+            }
+            catch (Exception e)
+            {
+                Logger.Debug("Not running ({0})", e.Message);
+                return null;
+            }
         }
     }
 }

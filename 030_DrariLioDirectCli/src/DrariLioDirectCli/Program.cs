@@ -276,6 +276,10 @@ namespace DrariLioDirectCli
                 case ArgumentE.KeysetPass:
                     keysetPassword = arg;
                     return true;
+
+                case ArgumentE.FilePass:
+                    Interactions.ConfigPasswordInteraction = new QuietPasswordInteraction(arg);
+                    return true;
             }
 
             return false;

@@ -138,7 +138,7 @@ namespace DrariLioToolsCLI
             else if (value is double)
                 strValue = string.Format(new CultureInfo("en-US"), "{0:##0.00}", (double)value);
             else if (value is string)
-                strValue = (string)value;
+                strValue = jsonOutput ? string.Format("\"{0}\"", value) : (string)value;
             else
             {
                 strValue = value.ToString();
@@ -1040,10 +1040,9 @@ namespace DrariLioToolsCLI
                     break;
 
                 case Action.PassToKeyAes:
-                    // The key printed is already diversified unless --no-div was given. This
-                    // action leaves actionSucceeded false, so the exit code reports an error even
-                    // when the key is printed.
+                    // The key printed is already diversified unless --no-div was given.
                     Console.WriteLine(BinConvert.ToHex(secretKey));
+                    actionSucceeded = true;
                     break;
 
                 case Action.AuthenticateEcdh:
