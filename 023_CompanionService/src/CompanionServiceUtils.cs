@@ -42,13 +42,7 @@ namespace CompanionService
 
         public static string ExecToString(string FileName, string Arguments = null)
         {
-            Process process = new Process();
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.RedirectStandardOutput = true;
-            process.StartInfo.FileName = BesideProgram(FileName);
-            process.StartInfo.Arguments = Arguments;
-            process.StartInfo.CreateNoWindow = true;
-            process.Start();
+            Process process = ExecDetached(FileName, Arguments);
 
             string stdout = process.StandardOutput.ReadToEnd();
 
@@ -57,7 +51,7 @@ namespace CompanionService
             return stdout;
         }
 
-        public static void ExecDetached(string FileName, string Arguments = null)
+        public static Process ExecDetached(string FileName, string Arguments = null)
         {
             Process process = new Process();
             process.StartInfo.UseShellExecute = false;
@@ -66,6 +60,7 @@ namespace CompanionService
             process.StartInfo.Arguments = Arguments;
             process.StartInfo.CreateNoWindow = true;
             process.Start();
+            return process;
         }
     }
 }

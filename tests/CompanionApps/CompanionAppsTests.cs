@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -97,15 +96,6 @@ namespace VeldaNix.Tests.CompanionApps
         static Type Svc = Assembly.LoadFrom(Path.Combine(Bin, "VeldaNixCompanionSvc.exe")).GetType("VeldaNixCompanionSvc.Program");
         static Type Launcher = Assembly.LoadFrom(Path.Combine(Bin, "VeldaNixCompanion.exe")).GetType("VeldaNixCompanion.CompanionServiceMain");
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static JObject SvcStatus()
         {
             string output;
@@ -120,8 +110,8 @@ namespace VeldaNix.Tests.CompanionApps
             int rest = config.RestPort, ws = config.WebSocketPort;
             try
             {
-                config.RestPort = FreePort();
-                config.WebSocketPort = FreePort();
+                config.RestPort = VeldaNix.Tests.Companion.CompanionFixture.FreePort();
+                config.WebSocketPort = VeldaNix.Tests.Companion.CompanionFixture.FreePort();
                 body(config.RestPort);
             }
             finally

@@ -87,9 +87,9 @@ namespace CompanionService.Status
 
         public static bool AlreadyRunning()
         {
-            if (!SharedStatus.AlreadyRunning() && SystemInfo.GetRuntimeSystem() != SystemInfo.RuntimeSystem.Windows)
-                return ReadRestApi() != null;
-            return SharedStatus.AlreadyRunning();
+            if (SharedStatus.AlreadyRunning())
+                return true;
+            return (SystemInfo.GetRuntimeSystem() != SystemInfo.RuntimeSystem.Windows) && (ReadRestApi() != null);
         }
 
         public static bool AllowedToRun()
