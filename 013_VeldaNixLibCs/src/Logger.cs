@@ -172,7 +172,7 @@ namespace VeldaNix.LibCs
             lock (locker)
             {
                 if (level <= ConsoleLevel)
-                    WriteConsole(level, label, source, text, now);
+                    try { WriteConsole(level, label, source, text, now); } catch (NotSupportedException) { } // the console is already closed at the process's exit
                 if (level <= fileLevel)
                     WriteFile(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,-7} {2}{3}", now, label, source == null ? "" : "[" + source + "] ", text), now);
                 if (level <= sysLogLevel)

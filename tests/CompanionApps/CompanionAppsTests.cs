@@ -133,7 +133,7 @@ namespace VeldaNix.Tests.CompanionApps
         {
             OnFreePorts(port =>
             {
-                Process host = Process.Start(new ProcessStartInfo("mono", "VeldaNixCompanionSvc.exe --start") { WorkingDirectory = Bin, UseShellExecute = false });
+                Process host = Process.Start(new ProcessStartInfo("mono", "VeldaNixCompanionSvc.exe --start --verbose=4") { WorkingDirectory = Bin, UseShellExecute = false });
                 try
                 {
                     Assert.True(WaitRunning(true));
