@@ -155,7 +155,8 @@ namespace VeldaNix.Tests.CompanionApps
                     Assert.Equal((string)service["UniqueId"], (string)JObject.Parse(status.StandardOutput.ReadToEnd())["UniqueId"]);
                     string output;
                     Main(Launcher, out output, "close");
-                    Assert.True(host.WaitForExit(20000));
+                    // Mono's shutdown at times waits on its finalizer thread for its 40 s limit before the host ends
+                    Assert.True(host.WaitForExit(60000));
                     Assert.Equal(0, host.ExitCode);
                     Assert.False((bool)SvcStatus()["Running"]);
                     VeldaNix.LibCs.Logger.ConsoleLevel = VeldaNix.LibCs.Logger.Level.ERROR; // other tests of this process may have silenced the console
