@@ -421,18 +421,11 @@ namespace VeldaNix.PCSC.CardHelpers
         }
 
         /// <summary>
-        /// The DESFire CRC32: IEEE 802.3 polynomial, preset to FFFFFFFF, no final inversion, LSB first
+        /// The DESFire CRC32: the IEEE 802.3 CRC without its final inversion, LSB first
         /// </summary>
         internal static byte[] Crc32(byte[] data)
         {
-            uint crc = 0xFFFFFFFF;
-            foreach (byte b in data)
-            {
-                crc ^= b;
-                for (int i = 0; i < 8; i++)
-                    crc = ((crc & 1) != 0) ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
-            }
-            return BitConverter.GetBytes(crc);
+            return BinUtils.FromDword(~BinUtils.ToDword(VeldaNix.LibCs.Crypto.CRC32.Hash(data)), BinUtils.Endianness.LittleEndian);
         }
 
         private static byte[] Rotate(byte[] b)
