@@ -64,6 +64,8 @@ namespace VeldaNix.SmartReader.MasterCardV1
 		[DllImport(DllName, CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
 		static extern void IWM2MC_SetTraceCallback(TraceCallback callback);
 
+		private static readonly TraceCallback traceCallbackDelegate = new TraceCallback(traceCallback);
+
 		static void traceCallback(string line)
 		{
 			Logger.Trace(line);
@@ -90,7 +92,7 @@ namespace VeldaNix.SmartReader.MasterCardV1
 		{
 			Logger.Trace("MasterCardV1 creator");
 			IWM2MC_SetVerbose(true);
-			IWM2MC_SetTraceCallback(new TraceCallback(traceCallback));
+			IWM2MC_SetTraceCallback(traceCallbackDelegate);
 			P_IWM2MC_CTX = IWM2MC_Create();
 		}
 
