@@ -1348,7 +1348,7 @@ namespace VeldaNix.DrariLio.Config
 				{
 					if (key.Equals("clear"))
 					{
-						biniv1.Add(0xff, null);
+						biniv1[0xff] = null;
 						continue;
 					}
 						
@@ -1401,7 +1401,7 @@ namespace VeldaNix.DrariLio.Config
 					{
 						if (key.Equals("clear"))
 						{
-							biniv2.Add(0xff, null);
+							biniv2[0xff] = null;
 							continue;
 						}
 
