@@ -118,7 +118,7 @@ namespace VeldaNix.AppleVas
             {
                 byte[] data = new byte[0];
                 data = BinUtils.Concat(data, BinConvert.HexToBytes("30770201010420"));
-                data = BinUtils.Concat(data, privateKey.D.ToByteArrayUnsigned());
+                data = BinUtils.Concat(data, Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, privateKey.D));
                 data = BinUtils.Concat(data, BinConvert.HexToBytes("A00A06082A8648CE3D030107A144034200"));
                 data = BinUtils.Concat(data, AppleVasCrypto.ECC.ExtractPublicKey(privateKey).Q.GetEncoded());
                 return "" + data.Base64Encode(lineLength);
@@ -210,7 +210,7 @@ namespace VeldaNix.AppleVas
                 }
                 ECDHBasicAgreement generator = new ECDHBasicAgreement();
                 generator.Init(privateKey);
-                byte[] sharedSecret = generator.CalculateAgreement(publicKey).ToByteArray();
+                byte[] sharedSecret = Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, generator.CalculateAgreement(publicKey));
                 if (sharedSecret != null)
                 {
                     if (sharedSecret.Length > 32)
@@ -291,7 +291,7 @@ namespace VeldaNix.AppleVas
 
             KeyParameter key = ParameterUtilities.CreateKeyParameter("AES", keyValue);
             byte[] iv = new byte[16]; // 16 bytes of 0
-            AeadParameters aeadParams = new AeadParameters(key, 128, iv, additionalAuthenticationData);
+            AeadParameters aeadParams = new AeadParameters(key, 128, iv, null);
             cipher.Init(false, aeadParams);
 
             if (additionalAuthenticationData != null)
