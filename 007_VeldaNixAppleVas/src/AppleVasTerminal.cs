@@ -730,8 +730,8 @@ namespace VeldaNix.AppleVas
         /// Walks the decoding chain one step at a time on a fixed reply: build the merchant config
         /// from the seed string and load its private key, extract the 9F27 message, and check its
         /// first four bytes against SHA-256 of the public key's last 32 bytes. It then decrypts the
-        /// rest of the message, decodes the time and public key, and finally decodes the whole
-        /// reply through AppleVasData.Create.
+        /// rest of the message, decodes the time and public key, and finally decodes the extracted
+        /// message through AppleVasData.Create.
         /// </summary>
         internal static bool SelfTest_PassTypeId(bool throwException = true)
         {
@@ -807,7 +807,7 @@ namespace VeldaNix.AppleVas
 
             // The combined route must succeed too, so a change that breaks only Create, or only
             // the separate steps, still fails the test.
-            var data = AppleVasData.Create(config, response_data, out error);
+            var data = AppleVasData.Create(config, rawMessage, out error);
             if (data == null)
                 return false;
 
@@ -869,9 +869,9 @@ namespace VeldaNix.AppleVas
 
             AppleVasData.IsTimestampAllowed(transactionTime, System.DateTime.UtcNow, 100);
 
-            // As in the pass-type test, the full reply is also decoded through
+            // As in the pass-type test, the extracted message is also decoded through
             // AppleVasData.Create, so both routes must succeed on this sample.
-            var data = AppleVasData.Create(config, response_data, out error);
+            var data = AppleVasData.Create(config, rawMessage, out error);
             if (data == null)
             {
                 System.Console.WriteLine(error);
