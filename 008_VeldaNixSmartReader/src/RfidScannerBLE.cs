@@ -128,7 +128,10 @@ namespace VeldaNix.SmartReader
 			bleDevice.Disconnect();
 			State = StateE.Disconnected;
 
-			Params.OnSuccess();
+			if (null != Params.OnSuccess)
+			{
+				Params.OnSuccess();
+			}
 		}
 
 		public void DisconnectAsync(Promise OnDisconnect = null)
