@@ -161,11 +161,13 @@ namespace VeldaNix.Bluetooth
         public abstract bool DeleteAllBondings();
 
         private Thread asyncThread;
+        private int timedScanId;
 
         private class WaitScanEndParameters
         {
             public uint timeout;
             public ScanTerminatedCallback OnScanTerminated;
+            public int scanId;
         }
 
         private Dictionary<String, BleDeviceInfo> scanFoundDevices;
@@ -181,6 +183,11 @@ namespace VeldaNix.Bluetooth
             // The timeout is in milliseconds. The scan is stopped only after it elapses, then the
             // merged list is handed over.
             Thread.Sleep((int)parameters.timeout);
+            if (parameters.scanId != Thread.VolatileRead(ref timedScanId))
+            {
+                // A newer timed scan has replaced this one and owns the scan now.
+                return;
+            }
             this.StopScan();
             BleDeviceInfo[] scanList = this.ScanResult();
             if (scanList == null)
@@ -221,6 +228,7 @@ namespace VeldaNix.Bluetooth
             WaitScanEndParameters parameters = new WaitScanEndParameters();
             parameters.timeout = timeout;
             parameters.OnScanTerminated = onScanTerminated;
+            parameters.scanId = Interlocked.Increment(ref timedScanId);
             asyncThread = new Thread(new ParameterizedThreadStart(this.WaitScanEndAsync));
             asyncThread.Start(parameters);
             return true;
