@@ -470,14 +470,14 @@ namespace VeldaNix.Bluetooth.BlueGecko
 
             public static bool WriteLongCharacteristic(UInt16 characteristicID, byte[] data)
             {
-                // The length goes through a byte cast before widening, so the same 255-byte wrap
-                // applies to the long write. For example, 256 bytes becomes length 0.
-                return WriteLongCharacteristic(characteristicID, (UInt16)(byte)data.Length, data);
+                // The length is passed as a 16-bit value, so the long write is not bound by the
+                // 255-byte wrap of the short write.
+                return WriteLongCharacteristic(characteristicID, (UInt16)data.Length, data);
             }
 
             public static bool WriteLongCharacteristic(GattCharacteristic characteristic, byte[] data)
             {
-                return WriteLongCharacteristic(characteristic.Id, (UInt16)(byte)data.Length, data);
+                return WriteLongCharacteristic(characteristic.Id, (UInt16)data.Length, data);
             }
 
             public static byte[] ReadCharacteristic(UInt16 characteristicID)
@@ -615,10 +615,10 @@ namespace VeldaNix.Bluetooth.BlueGecko
                 this.scanResponseCallback = new NativeMethods.ScanResponseCallback(this.BgApiScanResponse);
                 NativeMethods.RegisterScanResponseCallback(this.scanResponseCallback);
 
-                // Verbose output to the console is switched on here whatever the verbose argument
-                // says, so the check above only affects output produced before the callbacks are
-                // registered.
-                NativeMethods.SetVerbose(0xFF, "CON");
+                // Verbose output to the console is switched on again here, after the callbacks are
+                // registered, only when the verbose argument asks for it.
+                if (verbose)
+                    NativeMethods.SetVerbose(0xFF, "CON");
 
                 this.commDevice = commDevice;
             }
@@ -900,8 +900,8 @@ namespace VeldaNix.Bluetooth.BlueGecko
                     return false;
                 }
 
-                // The long write is the default (DefaultUseWriteLong), and both paths are bound by
-                // the 255-byte length wrap in NativeMethods.
+                // The long write is the default (DefaultUseWriteLong). Only the short path is bound
+                // by the 255-byte length wrap in NativeMethods.
                 if (useWriteLong)
                 {
                     Logger.Debug(String.Format("Writing (long) on characteristic {0} ({1:X04})", characteristicUuid.ToString(), characteristicId));
