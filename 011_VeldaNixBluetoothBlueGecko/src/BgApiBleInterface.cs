@@ -54,7 +54,10 @@ namespace VeldaNix.Bluetooth.BlueGecko
             scanResponseCallback = new BgApiBle.ScanResponseCallback(BgApiScanResponse);
             BgApiBle.RegisterScanResponseCallback(scanResponseCallback);
 
-            BgApiBle.SetVerbose(255, "CON");
+            if (verbose)
+            {
+                BgApiBle.SetVerbose(255, "CON");
+            }
 
             this.commDevice = commDevice;
 
@@ -272,9 +275,14 @@ namespace VeldaNix.Bluetooth.BlueGecko
 
             Logger.Debug(String.Format("Enable notification/indication on characteristic {0} ({1:X04}, {2})", characteristicUuid.ToString(), characteristicId, notify_and_indication));
 
-            // The id is not added to activeNotifications, so DeviceDisableAllCharacteristicsEvents
-            // only clears ids recorded elsewhere.
-            return BgApiBle.StartNotifications((UInt16)characteristicId, notify_and_indication);
+            // The id is added to activeNotifications so that DeviceDisableAllCharacteristicsEvents
+            // can clear it later.
+            bool result = BgApiBle.StartNotifications((UInt16)characteristicId, notify_and_indication);
+            if (result && !activeNotifications.Contains((UInt16)characteristicId))
+            {
+                activeNotifications.Add((UInt16)characteristicId);
+            }
+            return result;
         }
 
         public bool DeviceDisableAllCharacteristicsEvents()
