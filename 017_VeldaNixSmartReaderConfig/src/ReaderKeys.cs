@@ -222,7 +222,11 @@ namespace VeldaNix.SmartReader.Config
 
 			// An incomplete key-set yields null rather than a partly filled object.
 			if (!ret.LoadFromJSON(jsonReader.Content, out interaction))
+			{
+				if (interaction == null)
+					interaction = new Interaction(InteractionType.KO, Translation.T("The key-set in file '{0}' is incomplete"), FileName);
 				return null;
+			}
 
 			return ret;
 		}
@@ -244,7 +248,11 @@ namespace VeldaNix.SmartReader.Config
 			ReaderKeys ret = new ReaderKeys();
 
 			if (!ret.LoadFromCfg(cfgFile, out interaction))
+			{
+				if (interaction == null)
+					interaction = new Interaction(InteractionType.KO, Translation.T("The key-set in file '{0}' is incomplete"), FileName);
 				return null;
+			}
 
 			return ret;
 		}
