@@ -129,9 +129,6 @@ namespace VeldaNix.SmartReader.Config
 		/// <returns>true if the key-set is valid; otherwise false</returns>
 		protected override bool LoadFromCfg(CfgFile cfgFile, out Interaction interaction)
 		{
-			if (!base.LoadFromCfg(cfgFile, out interaction))
-				return false;
-
 			// The legacy names private and write map to PrivateKey and AuthKeyWrite. As in the
 			// base class, an absent or empty entry leaves the property null.
 			string str = cfgFile.ReadString("private", "");
@@ -147,6 +144,8 @@ namespace VeldaNix.SmartReader.Config
 				AuthKeyWrite = BinConvert.HexToBytes(str);
 				Logger.Debug("AuthKeyWrite=(hidden)");
 			}
+
+			base.LoadFromCfg(cfgFile, out interaction);
 
 			return Valid;
 		}
