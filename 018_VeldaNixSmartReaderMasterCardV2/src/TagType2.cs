@@ -103,6 +103,9 @@ namespace VeldaNix.SmartReader.MasterCardV2
         /// </summary>
         public override bool Erase()
         {
+            if (mifareUlCard == null)
+                return RawWrite(new byte[TotalCapacity]);
+
             int j = 0x04;
             int k = 0;
 
@@ -247,7 +250,16 @@ namespace VeldaNix.SmartReader.MasterCardV2
                 nfcData.Append(tlvs[i].Serialize());
             }
 
-            // The TLVs are cut or padded to TotalCapacity, so Write needs IsFormatted to have run
+            if (nfcData.Length > TotalCapacity)
+            {
+                Logger.Debug("The content does not fit in the card");
+                if (parentCard.interactions != null)
+                    parentCard.interactions.SetMessage(InteractionType.Error, Translation.T("The content is too large for the card"));
+
+                return false;
+            }
+
+            // The TLVs are padded to TotalCapacity, so Write needs IsFormatted to have run
             // before it.
             return RawWrite(nfcData.GetBytes(0, TotalCapacity));
         }
