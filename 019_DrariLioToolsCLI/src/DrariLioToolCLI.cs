@@ -370,7 +370,7 @@ namespace DrariLioToolsCLI
             long_options.Add(new LongOpt("no-verbose-colors", Argument.No, null, 261));
             long_options.Add(new LongOpt("no-console-colors", Argument.No, null, 262));
             long_options.Add(new LongOpt("no-colors", Argument.No, null, 262));
-            long_options.Add(new LongOpt("colors", Argument.No, null, 262));
+            long_options.Add(new LongOpt("colors", Argument.No, null, 263));
             long_options.Add(new LongOpt("help", Argument.No, null, 'h'));
             long_options.Add(new LongOpt("version", Argument.No, null, 'V'));
             long_options.Add(new LongOpt("versions", Argument.No, null, 258));
@@ -380,7 +380,7 @@ namespace DrariLioToolsCLI
 
             // A single colon means the option needs an argument. A double colon means the argument
             // is optional. Subclasses may change this string through OverrideArgsString.
-            string opt_string = "lLi:n:p::P::U:A:bqC::D::TN::S:v:hVBC::";
+            string opt_string = "lLi:n:p::P::U:A:bqC::D::TN::S:v::hVBC::";
             OverrideArgsString(ref opt_string);
 
             VeldaNix.LibCs.Getopt opts = new VeldaNix.LibCs.Getopt(AppInfo.Name, args, opt_string, long_options.ToArray());
@@ -517,6 +517,9 @@ namespace DrariLioToolsCLI
                         break;
                     case 262:
                         UseColors = false;
+                        break;
+                    case 263:
+                        UseColors = true;
                         break;
                     case 266:
                         accessMode = AccessMode.Direct;
@@ -957,8 +960,7 @@ namespace DrariLioToolsCLI
             if (authUser || authAdmin)
             {
                 // Authentication runs only after a device has been opened on one of the paths
-                // above. Its failure is reported as DeviceExchangeFailed, not as
-                // DeviceAuthenticationFailed.
+                // above. Its failure is reported as DeviceAuthenticationFailed.
                 bool result_;
                 if (authUser)
                     result_ = device.AuthenticateAES(DirectDevice.KeySelect.User, authKey);
@@ -967,7 +969,7 @@ namespace DrariLioToolsCLI
                 if (!result_)
                 {
                     Console.WriteLine("Authentication failed");
-                    result = ExitCode.DeviceExchangeFailed;
+                    result = ExitCode.DeviceAuthenticationFailed;
                     return false;
                 }
             }
@@ -1345,6 +1347,10 @@ namespace DrariLioToolsCLI
             {
                 Console.WriteLine("Too many devices, please select one device using the --index option!");
                 return false;
+            }
+            else if (deviceIndex < 0)
+            {
+                deviceIndex = 0;
             }
             else if (deviceIndex > (deviceList.Count - 1))
             {
