@@ -170,6 +170,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                 parms = new LookupParameters();
 
             int waitBefore = parms.waitBeforeMs;
+            UdpDirectDevice lookupDevice = null;
             try
             {
                 bool heading = true;
@@ -183,7 +184,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                 {
                     logger.debug("Preparing to look for DrariLio devices on the local network...");
 
-                    UdpDirectDevice lookupDevice = UdpDirectDevice.CreateBroadcast();
+                    lookupDevice = UdpDirectDevice.CreateBroadcast();
 
                     bool lookupInit = lookupDevice.Init();
                     if (!lookupInit)
@@ -210,6 +211,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                             {
                                 DeviceEntry mine = null;
                                 bool ipClash = false;
+                                bool ipChanged = false;
                                 System.Net.IPAddress previousIpAddress = null;
                                 lock (locker)
                                 {
@@ -223,7 +225,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                                             {
                                                 /* IP address of the device has changed */
                                                 previousIpAddress = d.deviceDescriptor.IpAddressRaw;
-                                                d.deviceDescriptor = null;
+                                                ipChanged = true;
                                             }
                                             break;
                                         }
@@ -238,7 +240,7 @@ namespace VeldaNix.DrariLio.Direct.Network
 
                                 if (mine != null)
                                 {
-                                    if (mine.deviceDescriptor != null)
+                                    if (!ipChanged)
                                     {
                                         logger.debug("Device is already known");
                                         mine.lastSeen = DateTime.UtcNow;
@@ -336,6 +338,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                     {
                         lookupDevice.Close();
                         lookupDevice.Dispose();
+                        lookupDevice = null;
                     }
 
                     if (waitBetween <= 0)
@@ -349,6 +352,15 @@ namespace VeldaNix.DrariLio.Direct.Network
             catch (Exception ex)
             {
                 logger.trace(ex.Message);
+                if (lookupDevice != null)
+                {
+                    try
+                    {
+                        lookupDevice.Close();
+                        lookupDevice.Dispose();
+                    }
+                    catch { }
+                }
             }
         }
 
@@ -613,11 +625,14 @@ namespace VeldaNix.DrariLio.Direct.Network
 
             if (deviceList != null)
             {
-                foreach (DeviceEntry d in deviceList)
+                lock (locker)
                 {
-                    if (d.deviceDescriptor != null)
+                    foreach (DeviceEntry d in deviceList)
                     {
-                        list.Add(d.deviceDescriptor);
+                        if (d.deviceDescriptor != null)
+                        {
+                            list.Add(d.deviceDescriptor);
+                        }
                     }
                 }
                 list.Sort();
