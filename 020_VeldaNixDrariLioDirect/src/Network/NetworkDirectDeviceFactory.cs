@@ -43,7 +43,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                     }
                 }
 
-                if (uri.Port > 0 && uri.Port < 65535)
+                if (uri.Port > 0 && uri.Port <= 65535)
                 {
                     port = (ushort)uri.Port;
                 }
