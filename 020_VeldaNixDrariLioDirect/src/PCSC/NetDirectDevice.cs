@@ -31,7 +31,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
             // Bytes 2 & 3 : length of data, MINUS 1
             buf_send[2] = 0x00;
             buf_send[3] = 0x00;
-            if (send != null)
+            if (send_length > 0)
             {
                 buf_send[2] = (byte)((send_length - 1) / 256);
                 buf_send[3] = (byte)((send_length - 1) % 256);
@@ -84,7 +84,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                     }
                 }
 
-                if (parsed.Port > 0 && parsed.Port < 65535)
+                if (parsed.Port > 0 && parsed.Port <= 65535)
                     port = (ushort)parsed.Port;
 
                 // Determine host (server)
