@@ -145,6 +145,8 @@ namespace VeldaNix.DrariLio.Direct.PCSC
             if ((channel != null) && channel.Connected)
                 channel.DisconnectLeave();
 
+            if (channel != null)
+                channel.Dispose();
             channel = null;
 
             if (readerNames != null)
@@ -160,16 +162,19 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                         if (!channel.CardPresent)
                         {
                             logger.debug("No card in the reader...");
+                            channel.Dispose();
                             channel = null;
                         }
                         else if (!channel.CardAvailable)
                         {
                             logger.debug("The card in the reader is already in use by another application...");
+                            channel.Dispose();
                             channel = null;
                         }
                         else if (!channel.ConnectExclusive())
                         {
                             logger.debug("Failed to connect to the card...");
+                            channel.Dispose();
                             channel = null;
                         }
                     }
@@ -178,6 +183,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                         if (!channel.ConnectDirect())
                         {
                             logger.debug("Failed...");
+                            channel.Dispose();
                             channel = null;
                         }
                     }
@@ -208,16 +214,19 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                     if (!channel.CardPresent)
                     {
                         message = "No card in the reader...";
+                        channel.Dispose();
                         channel = null;
                     }
                     else if (!channel.CardAvailable)
                     {
                         message = "The card in the reader is already in use by another application...";
+                        channel.Dispose();
                         channel = null;
                     }
                     else if (!channel.ConnectExclusive())
                     {
                         message = "Connection to the card has failed";
+                        channel.Dispose();
                         channel = null;
                     }
 
@@ -232,6 +241,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                 {
                     if (!channel.ConnectDirect())
                     {
+                        channel.Dispose();
                         channel = null;
                         logger.warning("Failed to open PC/SC Direct device over reader {0}", readerName);
                         logger.warning("Check the options of the PC/SC driver, make sure the device is not already used by PC/SC by another application!");
@@ -245,7 +255,8 @@ namespace VeldaNix.DrariLio.Direct.PCSC
         }
 
         /// <summary>
-        /// The channel is disconnected and disposed only while it is still connected; in every case
+        /// The channel is disconnected only while it is still connected, and disposed whenever it
+        /// exists; in every case
         /// the reference is cleared, so Active and ChannelIsOK report closed afterwards.
         /// </summary>
         public override void Close()
@@ -254,8 +265,9 @@ namespace VeldaNix.DrariLio.Direct.PCSC
             {
                 logger.debug("Closing the PC/SC Direct device");
                 channel.DisconnectLeave();
-                channel.Dispose();
             }
+            if (channel != null)
+                channel.Dispose();
             channel = null;
         }
 
@@ -691,7 +703,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                                 {
                                     ProductName = "";
                                     SlotName = "";
-                                    ReaderIndex = subparts[0];
+                                    ReaderIndex = subparts[1];
                                     break;
                                 }
                             case 3:
@@ -728,7 +740,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                             case 2:
                                 {
                                     ProductName = "";
-                                    ReaderIndex = subparts[0];
+                                    ReaderIndex = subparts[1];
                                     SlotName = "";
                                     break;
                                 }
