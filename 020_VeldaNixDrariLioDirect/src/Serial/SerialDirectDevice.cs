@@ -4,6 +4,7 @@ using VeldaNix.DrariLio.Direct;
 using VeldaNix.LibCs;
 using System.Threading;
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 
 namespace VeldaNix.DrariLio.Direct.Serial
 {
@@ -23,6 +24,7 @@ namespace VeldaNix.DrariLio.Direct.Serial
         byte seq;
         int[] BitrateList = new int[] { 38400, 115200, 230400, 460800, 921600 };
         int WaitAfterBitrateChange = 250;
+        bool probing = false;
         
         protected void SerialDirectDeviceExEx(string PortName, int MaxBitRate)
         { 
@@ -45,7 +47,7 @@ namespace VeldaNix.DrariLio.Direct.Serial
         /// <summary>Constructor</summary>
         /// <param name="deviceInfo">The device information</param>
         /// <param name="eventQueue">Event queue (not used in this implementation)</param>
-        public SerialDirectDevice(string deviceInfo, BlockingCollection<DirectDevice.IncomingEvent> eventQueue) : base(deviceInfo)
+        public SerialDirectDevice(string deviceInfo, BlockingCollection<DirectDevice.IncomingEvent> eventQueue) : this(deviceInfo)
         { 
         }
 
@@ -103,7 +105,7 @@ namespace VeldaNix.DrariLio.Direct.Serial
             send_frame[1] = cla;
             send_frame[2] = 0x00;
             send_frame[3] = 0x00;
-            if (send != null)
+            if (send_len > 0)
             {
                 send_frame[2] = (byte)((send_len - 1) / 256);
                 send_frame[3] = (byte)((send_len - 1) % 256);
@@ -151,7 +153,10 @@ namespace VeldaNix.DrariLio.Direct.Serial
             }
 
             logger.debug("Probing, is there a device on {0}?", serialPort.PortName);
-            if (!Probe())
+            probing = true;
+            bool probed = Probe();
+            probing = false;
+            if (!probed)
             {
                 logger.warning("No connexion to device on {0} at {1}bps", serialPort.PortName, bitrate);
                 serialPort.Close();
@@ -285,9 +290,15 @@ namespace VeldaNix.DrariLio.Direct.Serial
             return serialPort.IsOpen;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override void Dispose()
         {
             logger.debug("Disposing device...");
+            if (monitorTimer != null)
+            {
+                monitorTimer.Dispose();
+                monitorTimer = null;
+            }
             Close();
             base.Dispose();
         }
@@ -358,6 +369,7 @@ namespace VeldaNix.DrariLio.Direct.Serial
         /// <param name="recv">The buffer to receive the status and output datas</param>
         /// <param name="options">The different options such as \a hideExchanges and \a timeoutMs</param>
         /// <returns>Flag indicating success</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public override bool Exchange(byte cla, byte[] send, out byte[] recv, DirectDevice.ExchangeOptions options)
         {
             bool hideExchanges = false;
@@ -385,7 +397,7 @@ namespace VeldaNix.DrariLio.Direct.Serial
             send_frame[2] = cla;
             send_frame[3] = 0x00;
             send_frame[4] = 0x00;
-            if (send != null)
+            if (send_len > 0)
             {
                 send_frame[3] = (byte)((send_len - 1) / 256);
                 send_frame[4] = (byte)((send_len - 1) % 256);
@@ -608,6 +620,9 @@ namespace VeldaNix.DrariLio.Direct.Serial
             if (serialPort.IsOpen)
                 serialPort.Close();
 
+            if (probing)
+                return;
+
             SerialDirect.DetachDevice(serialPort.PortName);
 
             if (onDeviceLost != null)
@@ -653,6 +668,7 @@ namespace VeldaNix.DrariLio.Direct.Serial
         /// Timer-based monitoring function, used to detect a lost device
         /// </summary>
         /// <param name="state">The state of the object</param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void MonitorTimerProc(object state)
         {
             bool found = false;
