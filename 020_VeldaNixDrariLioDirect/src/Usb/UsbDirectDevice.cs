@@ -392,6 +392,18 @@ namespace VeldaNix.DrariLio.Direct.Usb
                 logger.debug("Done destroying the Bulk In IPC event");
             }
 
+            if (bulkInReady != null)
+            {
+                bulkInReady.Close();
+                bulkInReady = null;
+            }
+
+            if (interruptInReady != null)
+            {
+                interruptInReady.Close();
+                interruptInReady = null;
+            }
+
             bulkInPipe = null;
             bulkOutPipe = null;
             interruptInPipe = null;
@@ -616,7 +628,7 @@ namespace VeldaNix.DrariLio.Direct.Usb
                         if ((eventCounter & 0x0F) != c)
                         {
                             eventCounter += 15;
-                            eventCounter &= 15;
+                            eventCounter &= 0xFFFFFFF0;
                             eventCounter |= c;
                         }
                     }
@@ -878,7 +890,7 @@ namespace VeldaNix.DrariLio.Direct.Usb
                 in_buffer[1] = cla;
                 in_buffer[2] = 0x00;
                 in_buffer[3] = 0x00;
-                if (send != null)
+                if (dataLength > 0)
                 {
                     in_buffer[2] = (byte)((dataLength - 1) / 256);
                     in_buffer[3] = (byte)((dataLength - 1) % 256);
@@ -933,7 +945,7 @@ namespace VeldaNix.DrariLio.Direct.Usb
                     SetLastDeviceError(DeviceError.ProtocolViolation);
                     return false;
                 }
-                if (!isRecvExtension && (0x80 != (in_buffer[0] | 0x80)))
+                if (!isRecvExtension && (0x80 != (out_buffer[0] & 0x80)))
                 {
                     logger.warning("Wrong PCB");
                     SetLastDeviceError(DeviceError.ProtocolViolation);
