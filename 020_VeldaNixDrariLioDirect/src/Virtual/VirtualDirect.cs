@@ -103,8 +103,9 @@ namespace VeldaNix.DrariLio.Direct.Virtual
 				devices[deviceInfo] = dev;
 				return dev;
 			}
-			catch
+			catch (Exception e)
 			{
+				logger.error("Exception {0} while creating device {1}", e.Message, deviceInfo);
 				return null;
 			}
 		}
