@@ -179,7 +179,7 @@ namespace VeldaNix.DrariLio.Direct.Virtual
         private void VirtualLoadFactoryConfig()
         {
             CfgFile cfg = CfgFile.OpenReadWrite(nvmFileName);
-            for (UInt16 addr = 0x200; addr < 0x3FF; addr++)
+            for (UInt16 addr = 0x200; addr <= 0x3FF; addr++)
             {
                 string key = string.Format("{0:X04}", addr);
                 cfg.Erase(key);
