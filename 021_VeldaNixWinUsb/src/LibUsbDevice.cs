@@ -166,7 +166,7 @@ namespace VeldaNix.WinUsb
                 do
                 {
                     ec = endPoint.reader.Read(buffer, 200, out transferedLength);
-                } while ((transferedLength == 0) || (ec != ErrorCode.None));
+                } while ((transferedLength == 0) && ((ec == ErrorCode.None) || (ec == ErrorCode.IoTimedOut)));
                     
             }
 
