@@ -29,6 +29,7 @@ namespace VeldaNixCompanion
                 }
             };
             process.Start();
+            process.Dispose();
         }
 
         static void ParseActionAndQuery(string uri, out string action, out Dictionary<string, string> query)
