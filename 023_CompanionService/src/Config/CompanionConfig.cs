@@ -13,7 +13,7 @@ namespace CompanionService.Config
     public abstract class CompanionConfig
     {
         Logger logger;
-        int instance = 0;
+        static int instance = 0;
 
         protected CompanionConfig()
         {
@@ -224,7 +224,7 @@ namespace CompanionService.Config
             set { serviceConfig.WriteBoolean(KeyboardWedgeStartReadersKey, value); }
         }
 
-        public bool ShouldSerializeKeyboardWedgeStartStopReaders()
+        public bool ShouldSerializeKeyboardWedgeStartReaders()
         {
             return KeyboardWedgeEnabled;
         }
