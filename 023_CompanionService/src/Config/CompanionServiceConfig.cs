@@ -122,6 +122,8 @@ namespace CompanionService.Config
                         config.WriteInteger(ConfigBranch.User, InstallFlavourKey, 0);
                         break;
                 }
+
+                _InstallFlavour = EInstallFlavour.Unknown;
             }
             get
             {
