@@ -19,7 +19,13 @@ namespace CompanionService.Config
             string dirName = Path.GetDirectoryName(MachineConfigFile);
             if (!Directory.Exists(dirName))
             {
-                Directory.CreateDirectory(dirName);
+                try
+                {
+                    Directory.CreateDirectory(dirName);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
             }
             dirName = Path.GetDirectoryName(UserConfigFile);
             if (!Directory.Exists(dirName))
