@@ -38,13 +38,19 @@ namespace CompanionService.Config
             switch (Branch)
             {
                 case ConfigBranch.User:
-                    if (Registry.CurrentUser.OpenSubKey(ApplicationRegistrySubKey) != null)
-                        return true;
+                    using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ApplicationRegistrySubKey))
+                    {
+                        if (key != null)
+                            return true;
+                    }
                     break;
 
                 case ConfigBranch.Machine:
-                    if (Registry.LocalMachine.OpenSubKey(ApplicationRegistrySubKey) != null)
-                        return true;
+                    using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ApplicationRegistrySubKey))
+                    {
+                        if (key != null)
+                            return true;
+                    }
                     break;
             }
 
@@ -77,6 +83,7 @@ namespace CompanionService.Config
                         lines.Add(string.Format("\t{0}={1}", name, value));
                     }
                 }
+                key.Close();
             }
 
             key = OpenKey(ConfigBranch.User, false);
@@ -92,6 +99,7 @@ namespace CompanionService.Config
                         lines.Add(string.Format("\t{0}={1}", name, value));
                     }
                 }
+                key.Close();
             }
 
             if (lines.Count == 0)
@@ -171,11 +179,13 @@ namespace CompanionService.Config
         {
             try
             {
-                RegistryKey key = OpenKey(Branch, false);
-                if (key == null)
-                    return DefaultValue;
-                
-                return (string)key.GetValue(Name, DefaultValue);
+                using (RegistryKey key = OpenKey(Branch, false))
+                {
+                    if (key == null)
+                        return DefaultValue;
+
+                    return (string)key.GetValue(Name, DefaultValue);
+                }
             }
             catch
             {
@@ -209,11 +219,13 @@ namespace CompanionService.Config
         {
             try
             {
-                RegistryKey key = OpenKey(Branch, false);
-                if (key == null)
-                    return DefaultValue;
+                using (RegistryKey key = OpenKey(Branch, false))
+                {
+                    if (key == null)
+                        return DefaultValue;
 
-                return (int)key.GetValue(Name, DefaultValue);
+                    return (int)key.GetValue(Name, DefaultValue);
+                }
             }
             catch
             {
@@ -326,15 +338,19 @@ namespace CompanionService.Config
         {
             try
             {
-                RegistryKey key = OpenKey(Branch, false);
-                if (key == null)
-                    return DefaultValue;
-                
-                RegistryKey subKey = key.OpenSubKey(Section, false);
-                if (subKey == null)
-                    return DefaultValue;
-                
-                return (string)subKey.GetValue(Name, DefaultValue);
+                using (RegistryKey key = OpenKey(Branch, false))
+                {
+                    if (key == null)
+                        return DefaultValue;
+
+                    using (RegistryKey subKey = key.OpenSubKey(Section, false))
+                    {
+                        if (subKey == null)
+                            return DefaultValue;
+
+                        return (string)subKey.GetValue(Name, DefaultValue);
+                    }
+                }
             }
             catch
             {
