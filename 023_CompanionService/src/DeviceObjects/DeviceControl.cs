@@ -206,6 +206,8 @@ namespace CompanionService.DeviceObjects
         public bool WriteUi(string json)
         {
             UiCommand args = JsonConvert.DeserializeObject<DeviceControl.UiCommand>(json);
+            if (args == null)
+                return false;
 
             if (!string.IsNullOrEmpty(args.Color))
             {
