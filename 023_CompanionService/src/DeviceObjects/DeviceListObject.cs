@@ -449,7 +449,7 @@ namespace CompanionService.DeviceObjects
                 if (usb.Vid == 0x1C34)
                 {
                     Device device;
-                    string deviceId = CompanionServiceUtils.ComputeId("usb", usb.GetHashCode().ToString());
+                    string deviceId = CompanionServiceUtils.ComputeId("usb", usb.DevicePath);
                     if (result.ContainsKey(deviceId))
                         device = result[deviceId];
                     else
@@ -1582,7 +1582,7 @@ namespace CompanionService.DeviceObjects
             {
                 if (!device.Direct.Control.GetSealSubject(out seal_subject))
                 {
-                    logger.debug("{0}: Failed to get the subject of the Seal from the device");
+                    logger.debug("{0}: Failed to get the subject of the Seal from the device", device.DeviceId);
                 }
                 else
                 {
@@ -1596,7 +1596,7 @@ namespace CompanionService.DeviceObjects
             {
                 if (!device.Direct.Control.ReadSealSignature(out seal_signature))
                 {
-                    logger.debug("{0}: Failed to get the signature of the Seal from the device");
+                    logger.debug("{0}: Failed to get the signature of the Seal from the device", device.DeviceId);
                 }
                 else
                 {
@@ -1754,7 +1754,7 @@ namespace CompanionService.DeviceObjects
 
             lock (listsLocker)
             {
-                directDeviceList_bak = this.directDeviceList;
+                directDeviceList_bak = new Dictionary<string, VeldaNix.DrariLio.Direct.DirectDevice>(this.directDeviceList);
             }
 
             logger.debug("Processing lost devices...");
