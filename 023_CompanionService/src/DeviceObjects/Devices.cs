@@ -111,7 +111,12 @@ namespace CompanionService.DeviceObjects
 
         public string[] GetIds()
         {
-            return deviceList.Keys.ToArray();
+            lock (listsLocker)
+            {
+                if (deviceList == null)
+                    return new string[0];
+                return deviceList.Keys.ToArray();
+            }
         }
 
         public string GetDeviceListHash()
@@ -164,7 +169,7 @@ namespace CompanionService.DeviceObjects
                     Device d;
                     string usbUniqueId;
 
-                    usbUniqueId = CompanionServiceUtils.ComputeId(finder.GetHashCode().ToString());
+                    usbUniqueId = CompanionServiceUtils.ComputeId(finder.SymbolicName);
                     if (result.ContainsKey(usbUniqueId))
                         d = result[usbUniqueId];
                     else
@@ -552,18 +557,18 @@ namespace CompanionService.DeviceObjects
                     device.FriendlyName = string.Format("{0} {1}", p[0], p[1]);
             }
 
-            if (!Fetch(device.DeviceId, "VendorName", out device.VendorName))
+            if (!Fetch(device.DeviceId, "OriginalVendorName", out device.VendorName))
             {
                 device.VendorName = device.Direct.GetOriginalVendorName();
                 Logger.Debug("{0}: VendorName: {1}", device.DeviceId, device.VendorName);
-                Store(device.DeviceId, "VendorName", device.VendorName);
+                Store(device.DeviceId, "OriginalVendorName", device.VendorName);
             }
 
-            if (!Fetch(device.DeviceId, "ProductName", out device.ProductName))
+            if (!Fetch(device.DeviceId, "OriginalProductName", out device.ProductName))
             {
                 device.ProductName = device.Direct.GetOriginalProductName();
                 Logger.Debug("{0}: ProductName: {1}", device.DeviceId, device.ProductName);
-                Store(device.DeviceId, "ProductName", device.ProductName);
+                Store(device.DeviceId, "OriginalProductName", device.ProductName);
             }
 
             if (!Fetch(device.DeviceId, "ProductVariant", out device.ProductVariant))
