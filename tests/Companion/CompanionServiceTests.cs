@@ -275,6 +275,7 @@ namespace VeldaNix.Tests.Companion
             using (var ws = new WsClient(f.WsPort))
             {
                 VeldaNix.DrariLio.Direct.Virtual.VirtualDirect.DetachNonPnpDevice(f.VirtualName);
+                int ends = f.HostEvents.Count(e => e.Contains("DeviceLookup.End"));
                 Json("POST", "/lookup/begin", "{\"Channel\":\"virtual\",\"Timeout\":3,\"VirtualName\":\"" + f.VirtualName + "\"}");
                 Assert.Equal("virtual", (string)ws.Event("DeviceLookup.Begin")["params"]["Channel"]);
                 string found = (string)ws.Event("DeviceLookup.Found")["params"]["DeviceId"];
@@ -282,6 +283,9 @@ namespace VeldaNix.Tests.Companion
                 Assert.Contains(found, Json("POST", "/lookup/end", "{\"Channel\":\"virtual\"}").Select(d => (string)d["DeviceId"]));
                 Assert.Contains(found, ws.Event("Devices.ListChange")["params"]["DeviceIds"].Select(d => (string)d));
                 Assert.Contains(f.HostEvents.ToArray(), e => e.Contains("Devices.ListChange"));
+                // an ended lookup does not end again when its timeout comes
+                Thread.Sleep(3500);
+                Assert.Equal(ends + 1, f.HostEvents.Count(e => e.Contains("DeviceLookup.End")));
 
                 // a found device that is not Plug'N'Play can be bound: the binding is kept in the config
                 Json("PUT", "/device/" + found + "/bind", "");

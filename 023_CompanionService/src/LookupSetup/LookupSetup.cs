@@ -369,9 +369,15 @@ namespace CompanionService.LookupSetup
 		protected void OnStop()
 		{
 			Running = false;
+			if (timerStop != null)
+			{
+				timerStop.Change(Timeout.Infinite, Timeout.Infinite);
+				timerStop = null;
+			}
 			LookupEndInfo info = new LookupEndInfo();
 			info.Channel = channel;
-			info.Count = foundDevices.Count();
+			lock (foundDevices)
+				info.Count = foundDevices.Count();
 			JsonRpcEvent evt = new JsonRpcEvent("DeviceLookup.End", info);
 			Globals.Service.BroadcastEventMessage(evt);
 			if (Globals.WebSocketServer != null)
@@ -380,8 +386,11 @@ namespace CompanionService.LookupSetup
 
 		protected void OnDeviceFound(FoundDevice foundDevice)
 		{
-			if (!foundDevices.ContainsKey(foundDevice.DeviceId))
-				foundDevices[foundDevice.DeviceId] = foundDevice;
+			lock (foundDevices)
+			{
+				if (!foundDevices.ContainsKey(foundDevice.DeviceId))
+					foundDevices[foundDevice.DeviceId] = foundDevice;
+			}
 			Globals.FoundDevices.Set(foundDevice);
 
 			JsonRpcEvent evt = new JsonRpcEvent("DeviceLookup.Found", foundDevice);
@@ -527,8 +536,11 @@ namespace CompanionService.LookupSetup
 				errorMsg = e.Message;
 			}
 
-			Logger.Trace("Returning {0} device(s)...", foundDevices.Values.Count);
-			return JsonConvert.SerializeObject(foundDevices.Values.ToArray(), Formatting.Indented);
+			FoundDevice[] devices;
+			lock (foundDevices)
+				devices = foundDevices.Values.ToArray();
+			Logger.Trace("Returning {0} device(s)...", devices.Length);
+			return JsonConvert.SerializeObject(devices, Formatting.Indented);
 		}
 
 		protected abstract bool Start(out string errorMsg);
@@ -713,7 +725,11 @@ namespace CompanionService.LookupSetup
 				device.Dispose();
 			}
 
-			timerLookup.Change(500, Timeout.Infinite);
+			lock (timerLookup)
+			{
+				if (Running)
+					timerLookup.Change(500, Timeout.Infinite);
+			}
 		}
 
 		// Start/stop the timer
@@ -721,6 +737,7 @@ namespace CompanionService.LookupSetup
 		{
 			logger.trace("Creating Serial Lookup");
 			logger.debug("Scheduling a lookup timer to poll every 250ms");
+			Running = true;
 			timerLookup.Change(250, Timeout.Infinite);
 
 			logger.trace("Report that we are running");
@@ -731,7 +748,11 @@ namespace CompanionService.LookupSetup
 
 		protected override void Stop()
 		{
-			timerLookup.Change(Timeout.Infinite, Timeout.Infinite);
+			lock (timerLookup)
+			{
+				Running = false;
+				timerLookup.Change(Timeout.Infinite, Timeout.Infinite);
+			}
 			OnStop();
 		}
 	}
