@@ -70,7 +70,7 @@ namespace CompanionService.Pcsc
 
 		internal bool IsVirtualDevice;
 
-		public bool ShouldSerializeHardwareID()
+		public bool ShouldSerializeHardwareId()
 		{
 			return !string.IsNullOrEmpty(this.HardwareId);
 		}
@@ -328,7 +328,7 @@ namespace CompanionService.Pcsc
 
 	public class PcscReaderListObject : JsonableObject
 	{
-		private int instanceCount = 0;
+		private static int instanceCount = 0;
 
 		private Logger logger;
 
@@ -417,6 +417,8 @@ namespace CompanionService.Pcsc
 		public void UpdateList()
 		{
 			this.mutexProtect.WaitOne();
+			try
+			{
 
 			if (SystemInfo.GetRuntimeSystem() == SystemInfo.RuntimeSystem.Windows)
 			{
@@ -495,8 +497,11 @@ namespace CompanionService.Pcsc
 				readerCardPresentList = newPresentList;
 				this.readerList = newList;
 			}
-
+			}
+			finally
+			{
 			this.mutexProtect.ReleaseMutex();
+			}
 		}
 
 		public bool UpdateBridgeReaders(DeviceListObject devices, out List<string> connectedReaderNames)
@@ -507,6 +512,8 @@ namespace CompanionService.Pcsc
 			List<string> newBridgeList = new List<string>();
 
 			this.mutexProtect.WaitOne();
+			try
+			{
 
 			foreach (string readerName in readerAreBridgeList)
 			{
@@ -534,6 +541,7 @@ namespace CompanionService.Pcsc
 						{
 							logger.trace("Bridge reader {0} added", readerName);
 							readerList.Add(entry.ReaderId, entry);
+							connectedReaderNames.Add(readerName);
 						}
 						else
 						{
@@ -561,7 +569,12 @@ namespace CompanionService.Pcsc
 			}
 
 
+			readerAreBridgeList = newBridgeList;
+			}
+			finally
+			{
 			this.mutexProtect.ReleaseMutex();
+			}
 
 			return somethingChanged;
 		}
