@@ -131,7 +131,10 @@ namespace CompanionService.Pcsc
                 return ResultError.Generic("Invalid channel");
 
             Logger.Trace("PCSC:Command={0}", o.Command);
-            CAPDU command = new CAPDU(o.Command);
+            byte[] commandBytes;
+            if (!BinConvert.TryHexToBytes(o.Command, out commandBytes))
+                return ResultError.Generic("Field 'Command' must be an hex. value.");
+            CAPDU command = new CAPDU(commandBytes);
             if (command == null)
                 return ResultError.Generic("Field 'Command' must be an hex. value.");
 
@@ -228,7 +231,8 @@ namespace CompanionService.Pcsc
             if (channel == null)
                 return ResultError.Generic("Invalid channel");
 
-            channel.ReconnectReset();
+            if (!channel.ReconnectReset())
+                return ResultError.ForChannel(channel);
 
             var ret = ResultSuccess.Generic();
             return ret;
