@@ -348,13 +348,16 @@ namespace CompanionService.PcscObjects
 		
 		private void OnTimedEvent(object source, ElapsedEventArgs e)
 		{
-			var channel = PcscCommon.GetClient(associatedToken).GetChannel();
+			var owner = PcscCommon.GetClient(associatedToken);
+			if (owner == null)
+				return;
+			var channel = owner.GetChannel();
 			Logger.Info(String.Format("PCSC:{0} not used by client {1} since {2}s -> disconnecting",
 					   channel.ReaderName,
 					   associatedToken,
 					   (CHANNEL_TIMEOUT / 1000)));
 			
-			PcscCommon.RemoveClient(PcscCommon.GetClient(associatedToken).GetToken());
+			PcscCommon.RemoveClient(owner.GetToken());
 		}
 	}
 
@@ -399,31 +402,50 @@ namespace CompanionService.PcscObjects
 		}
 
 		private static Dictionary<string, Tuple<PcscPersistentOwner, PcscPersistentTimer>> ClientsList = new Dictionary<string, Tuple<PcscPersistentOwner, PcscPersistentTimer>>();
+		private static readonly object ClientsListLock = new object();
 
 		public static void AddClient(PcscPersistentOwner owner, PcscPersistentTimer timer)
 		{
-			ClientsList.Add(owner.GetToken(), new Tuple<PcscPersistentOwner, PcscPersistentTimer>(owner, timer));
+			lock (ClientsListLock)
+			{
+				ClientsList.Add(owner.GetToken(), new Tuple<PcscPersistentOwner, PcscPersistentTimer>(owner, timer));
+			}
 		}
 
 		public static PcscPersistentOwner GetClient(String token)
 		{
-			if (ClientsList.Keys.Contains(token) == true)
+			lock (ClientsListLock)
 			{
-				return ClientsList[token].Item1;
-			}
-			else
-			{
-				return null;
+				if (ClientsList.Keys.Contains(token) == true)
+				{
+					return ClientsList[token].Item1;
+				}
+				else
+				{
+					return null;
+				}
 			}
 		}
 
 		public static void RemoveClient(String token)
 		{
-			if (ClientsList.ContainsKey(token))
+			lock (ClientsListLock)
 			{
-				ClientsList[token].Item1.RemoveChannel();
-				ClientsList[token].Item2.Remove();
-				ClientsList.Remove(token);
+				if (ClientsList.ContainsKey(token))
+				{
+					ClientsList[token].Item1.RemoveChannel();
+					ClientsList[token].Item2.Remove();
+					ClientsList.Remove(token);
+				}
+			}
+		}
+
+		private static void ResetClientTimer(String token)
+		{
+			lock (ClientsListLock)
+			{
+				if (ClientsList.ContainsKey(token))
+					ClientsList[token].Item2.ResetTimer();
 			}
 		}
 
@@ -638,7 +660,7 @@ namespace CompanionService.PcscObjects
 			else
 			{
 				// Valid token : Reset the connection timer
-				PcscCommon.ClientsList[action.Token].Item2.ResetTimer();
+				PcscCommon.ResetClientTimer(action.Token);
 			}
 			VeldaNix.PCSC.SCardChannel channel = owner.GetChannel();
 			if (channel == null)
@@ -806,10 +828,14 @@ namespace CompanionService.PcscObjects
 					return ResultError.Generic("Failed to connect to the PC/SC channel");					
 				}
 			}
+			else if (!owner.IsOwner(pcscReader.Name))
+			{
+				return ResultError.Generic("This token does not belong to this reader");
+			}
 			else
 			{
 				// Reset the timer, since we know the token is ok
-				PcscCommon.ClientsList[action.Token].Item2.ResetTimer();
+				PcscCommon.ResetClientTimer(action.Token);
 
 				// Then get the channel from the owner
 				channel = owner.GetChannel();
@@ -884,8 +910,8 @@ namespace CompanionService.PcscObjects
 				action.Token = "";
 			}
 
-			pcscReader.Owner = PcscCommon.IsOwner(pcscReader.Name, action.Token);
 			pcscReader.UpdateState();
+			pcscReader.Owner = PcscCommon.IsOwner(pcscReader.Name, action.Token);
 
 			return pcscReader;
 		}
