@@ -87,12 +87,13 @@ namespace CompanionService.Rest
                 {
                     if (FileName.StartsWith("file://"))
                     {
-                        ret.FileName = FileName.Substring(7);
+                        ret.FileName = Uri.TryCreate(FileName, UriKind.Absolute, out Uri fileUri) ? fileUri.LocalPath : FileName.Substring(7);
                         Logger.Trace("Must be local file {0}", ret.FileName);
                     }
                     else if (FileName.StartsWith("http://") || FileName.StartsWith("https://"))
                     {
                         ret.FileName = Path.GetTempFileName();
+                        ret.IsTemporary = true;
 
                         var client = new RestClient();
 
@@ -101,6 +102,7 @@ namespace CompanionService.Rest
                         if (!client.DownloadTextFile(FileName, ret.FileName))
                         {
                             errorResponse = CompanionRestController.RestResponse.Error("Download failed");
+                            ret.Release();
                             return null;
                         }
 
@@ -264,12 +266,13 @@ namespace CompanionService.Rest
                 {
                     if (FileName.StartsWith("file://"))
                     {
-                        ret.FileName = FileName.Substring(7);
+                        ret.FileName = Uri.TryCreate(FileName, UriKind.Absolute, out Uri fileUri) ? fileUri.LocalPath : FileName.Substring(7);
                         Logger.Trace("Must be local file {0}", ret.FileName);
                     }
                     else if (FileName.StartsWith("http://") || FileName.StartsWith("https://"))
                     {
                         ret.FileName = Path.GetTempFileName();
+                        ret.IsTemporary = true;
 
                         var client = new RestClient();
 
@@ -278,6 +281,7 @@ namespace CompanionService.Rest
                         if (!client.DownloadBinaryFile(FileName, ret.FileName))
                         {
                             errorResponse = CompanionRestController.RestResponse.Error("Download failed");
+                            ret.Release();
                             return null;
                         }
 
