@@ -553,6 +553,7 @@ namespace CompanionService.Rest
             string errorMessage;
 
             ok = device.LoadConfig(file.Content, flags, out deviceClosed, out info, out errorMessage);
+            file.Release();
             if (deviceClosed)
                 device.Direct.Close();
             else
