@@ -122,6 +122,9 @@ namespace CompanionService.Watchers
 				{
 					DirectDevice.IncomingEvent incomingEvent = Globals.eventQueue.Take();
 
+					try
+					{
+
 					logger.trace("Incoming event from device {0}, Sequence={1}, CLA={2:X02}, Data={3}",
 								incomingEvent.DeviceId,
 								incomingEvent.Sequence,
@@ -148,6 +151,15 @@ namespace CompanionService.Watchers
 						}
 					}
 					logger.debug("\tDone with this event");
+					}
+					catch (System.Threading.ThreadInterruptedException)
+					{
+						throw;
+					}
+					catch (Exception e)
+					{
+						logger.error("Event watcher exception: {0}", e.Message);
+					}
 				}
 			}
 			catch (System.Threading.ThreadInterruptedException)
