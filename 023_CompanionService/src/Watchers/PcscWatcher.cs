@@ -99,6 +99,7 @@ namespace CompanionService.Watchers
 				if (!m.WaitOne(0))
 				{
 					logger.trace("Mutex {0} is already locked", "Global\\VeldaNixPcscDriverOperation");
+					m.Dispose();
 					return false;
 				}
 			}
@@ -226,12 +227,16 @@ namespace CompanionService.Watchers
 		{
 			if (BeginExcludeDriver())
 			{
+				try
+				{
 				bool mustUpdateList = false;
 
 				logger.debug("PC/SC:Timer");
 				if (Globals.PcscReaders != null && Globals.Devices != null)
 				{
 					mutexProtect.WaitOne();
+					try
+					{
 					if (Globals.PcscReaders.UpdateBridgeReaders(Globals.Devices, out var sc) == true)
 						mustUpdateList = true;
 					if (sc != null)
@@ -242,15 +247,26 @@ namespace CompanionService.Watchers
 							IgnoreReaderStateChanges[i] = 2;
 						}
 					}
+					}
+					finally
+					{
 					mutexProtect.ReleaseMutex();
+					}
 				}
 
 				if (mustUpdateList)
 				{
 					UpdateReaderList();
 				}
-
+				}
+				catch (Exception ex)
+				{
+					logger.error("Exception while updating the readers: {0}", ex.Message);
+				}
+				finally
+				{
 				EndExcludeDriver();
+				}
 			}
 			ScheduleTimer();
 		}
