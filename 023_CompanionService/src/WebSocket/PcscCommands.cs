@@ -44,7 +44,7 @@ namespace CompanionService.WebSocket
                             if (reader == null)
                             {
                                 logger.debug("No such PC/SC reader!");
-                                result = JsonRpcError.Create(request, 404, "Not found");
+                                return JsonRpcError.Create(request, 404, "Not found");
                             }
                             else
                             {
@@ -58,14 +58,14 @@ namespace CompanionService.WebSocket
                                             result = PcscCommon.ProcessConnect(reader);
                                             break;
                                         case "transmit":
-                                            result = PcscCommon.ProcessTransmit(reader, request.Params.ToString());
+                                            result = PcscCommon.ProcessTransmit(reader, request.Params != null ? request.Params.ToString() : null);
                                             break;
                                         case "disconnect":
-                                            result = PcscCommon.ProcessDisconnect(reader, request.Params.ToString());
+                                            result = PcscCommon.ProcessDisconnect(reader, request.Params != null ? request.Params.ToString() : null);
                                             break;
 
                                         case "control":
-                                            result = PcscCommon.ProcessControl(reader, request.Params.ToString());
+                                            result = PcscCommon.ProcessControl(reader, request.Params != null ? request.Params.ToString() : null);
                                             break;
                                     }
                                 }
