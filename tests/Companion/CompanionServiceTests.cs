@@ -264,7 +264,7 @@ namespace VeldaNix.Tests.Companion
 
                 // the virtual device does not run a reader: it answers, and refuses
                 Assert.Equal("error", (string)ws.Call("reader.start." + VirtualDeviceId())["result"]["Result"]);
-                Assert.Equal(404, (int)ws.Call("reader.stop.NoSuchDevice")["result"]["error"]["code"]);
+                Assert.Equal(404, (int)ws.Call("reader.stop.NoSuchDevice")["error"]["code"]);
                 Assert.Equal(-32601, (int)ws.Call("device.list")["error"]["code"]);
             }
         }

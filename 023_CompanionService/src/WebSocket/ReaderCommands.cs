@@ -16,13 +16,13 @@ namespace CompanionService.WebSocket
             JsonableObject result = null;
 
             string[] routes = request.Method.Split(new char[] { '.' });
-            if (routes[0].ToLower() == "reader")
+            if (routes.Length >= 3 && routes[0].ToLower() == "reader")
             {
                 string readerId = routes[2];
                 var device = Globals.Devices.Get(readerId);
                 if (null == device)
                 {
-                    result = JsonRpcError.Create(request, 404, "Not found");
+                    return JsonRpcError.Create(request, 404, "Not found");
                 }
                 else
                 {
