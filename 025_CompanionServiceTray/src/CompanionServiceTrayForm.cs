@@ -572,9 +572,9 @@ namespace CompanionServiceTray
 		}
 
 		/// <summary>
-		/// SendKeys.SendWait blocks until the keys are processed. Prefix, data and suffix are read
-		/// as SendKeys syntax, so characters such as +, ^, %, ~ and braces act as modifiers or key
-		/// codes rather than literal text. Failures are only logged.
+		/// SendKeys.SendWait blocks until the keys are processed. Prefix and suffix are read as
+		/// SendKeys syntax, so characters such as +, ^, %, ~ and braces act as modifiers or key
+		/// codes, while tag data is escaped and typed as literal text. Failures are only logged.
 		/// </summary>
 		private void KeyboardWedge(string keys)
 		{
@@ -586,6 +586,19 @@ namespace CompanionServiceTray
 			{
 				logger.error("Keyboard wedge failed ({0})", ex.Message);
 			}
+		}
+
+		private static string EscapeSendKeys(string text)
+		{
+			var sb = new System.Text.StringBuilder();
+			foreach (var c in text)
+			{
+				if ("+^%~(){}[]".IndexOf(c) >= 0)
+					sb.Append('{').Append(c).Append('}');
+				else
+					sb.Append(c);
+			}
+			return sb.ToString();
 		}
 
 		/// <summary>
@@ -650,7 +663,7 @@ namespace CompanionServiceTray
 								}
 
 								if (!string.IsNullOrEmpty(chars))
-									KeyboardWedge(serviceConfig.Settings.KeyboardWedgePrefix + chars + serviceConfig.Settings.KeyboardWedgeSuffix);
+									KeyboardWedge(serviceConfig.Settings.KeyboardWedgePrefix + EscapeSendKeys(chars) + serviceConfig.Settings.KeyboardWedgeSuffix);
 							}
 						}
 						break;

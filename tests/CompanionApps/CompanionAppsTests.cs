@@ -277,6 +277,12 @@ namespace VeldaNix.Tests.CompanionApps
                     for (int i = 0; i < 50 && ui.Do(() => box.Text).Length < 8; i++)
                         Thread.Sleep(100);
                     Assert.Equal("04123456", ui.Do(() => box.Text));
+                    // tag content is typed as text: ^ makes no Ctrl key, ~ no Enter, + no Shift (Mono's SendKeys types no such sign)
+                    ui.Do(() => box.Text = "");
+                    ui.Do(() => tray.BroadcastEventMessage("{\"event\":\"Reader.TagRead\",\"params\":{\"IsRemove\":false,\"TagId\":\"1^2~3+4\"}}"));
+                    for (int i = 0; i < 50 && ui.Do(() => box.Text).Length < 4; i++)
+                        Thread.Sleep(100);
+                    Assert.Equal("1234", new string(ui.Do(() => box.Text).Where(char.IsDigit).ToArray()));
                 }
             }
             finally
