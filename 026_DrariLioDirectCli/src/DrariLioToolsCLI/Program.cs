@@ -313,7 +313,7 @@ namespace DrariLioToolsCLI
             if (flagList)
                 return true;
 
-            if (action == Action.Unknown)
+            if (action == Action.Unknown && !forceResetDevice)
             {
                 Console.WriteLine("Unknown action");
                 return false;
@@ -1123,8 +1123,14 @@ namespace DrariLioToolsCLI
             if (!device.Exchange(cla, command, out response))
                 return ExitCode.CTL_ERROR;
 
-            // The reply to 0x83 is only printed when it has text after the status byte. The result
-            // is never checked, so a reset is requested even if the device reports an error.
+            if (response.Length < 1 || response[0] != 0x00)
+            {
+                logger.error("Error while communicating with device");
+                return ExitCode.CTL_ERROR;
+            }
+
+            // The reply to 0x83 is only printed when it has text after the status byte. A reset is
+            // requested only when the device reports success.
             if (response.Length > 1 && response[0] == 0x00)
             {
                 ConsoleColor(ConsoleColor.Yellow);
@@ -1310,7 +1316,8 @@ namespace DrariLioToolsCLI
             // The original file name is appended to the temp name so its extension can still
             // select the parser. A URL without an extension leaves ".tmp", which is handled as
             // JSON below.
-            var tmpFileName = Path.GetTempFileName() + '-' + Path.GetFileName(inputFileName);
+            var tmpBaseFileName = Path.GetTempFileName();
+            var tmpFileName = tmpBaseFileName + '-' + Path.GetFileName(inputFileName.Split('?', '#')[0]);
             
             logger.trace("Downloading from URL {0}", inputFileName);
             logger.trace("Downloading to temp file {0}", tmpFileName);
@@ -1318,6 +1325,7 @@ namespace DrariLioToolsCLI
             RestClient restClient = new RestClient();
             if (!restClient.DownloadTextFile(inputFileName, tmpFileName))
             {
+                File.Delete(tmpBaseFileName);
                 ErrorMessage = String.Format("Failed to download from {0}", inputFileName);
                 return ExitCode.CONFIG_FILE_NOT_FOUND;
             }
@@ -1337,6 +1345,7 @@ namespace DrariLioToolsCLI
             // The temp file is removed after the write attempt, whether it succeeded or failed. An
             // exception thrown before this point leaves the file behind.
             File.Delete(tmpFileName);
+            File.Delete(tmpBaseFileName);
 
             return rc;
         }
