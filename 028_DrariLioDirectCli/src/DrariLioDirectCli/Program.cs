@@ -43,7 +43,7 @@ namespace DrariLioDirectCli
 
             if (action == Action.FlashFromUrl)
             {
-                string tempFilename = Path.GetTempFileName() + "-" + Path.GetFileName(inputFileName);
+                string tempFilename = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + "-" + Path.GetFileName(inputFileName.Split('?', '#')[0]));
                 logger.trace("Downloading from URL {0}", inputFileName);
                 logger.trace("Downloading to temp file {0}", tempFilename);
                 RestClient client = new RestClient();
@@ -136,6 +136,8 @@ namespace DrariLioDirectCli
                     if (!device.Dfu.Write(fileContent, writeOnlyMcu, resetAfterWrite, out uptodate, maxProtocolVersion))
                     {
                         Console.WriteLine("Failed to write the firmware!");
+                        if (action == Action.FlashFromUrl)
+                            File.Delete(inputFileName);
                         return CleanupCommon(ExitCode.UnknownError);
                     }
 
