@@ -53,7 +53,9 @@ namespace DrariLioFlashCli
 
             if (action == Action.FlashFromUrl)
             {
-                string filename = Path.GetTempFileName() + "-" + Path.GetFileName(inputFileName);
+                string tempFileName = Path.GetTempFileName();
+                File.Delete(tempFileName);
+                string filename = tempFileName + "-" + Path.GetFileName(inputFileName.Split('?', '#')[0]);
 
                 logger.trace("Downloading from URL {0}", inputFileName);
                 logger.trace("Downloading to temp file {0}", filename);
@@ -161,6 +163,10 @@ namespace DrariLioFlashCli
                         if (!device.Dfu.Write(inputFileBytes, resetAfterWrite, out upToDate, (byte)maxProtocolVersion))
                         {
                             System.Console.WriteLine("Failed to write the firmware!");
+                            if (action == Action.FlashFromUrl)
+                            {
+                                File.Delete(inputFileName);
+                            }
                             return CleanupCommon(ExitCode.UnknownError);
                         }
 
@@ -454,6 +460,7 @@ namespace DrariLioFlashCli
             options.Add(new LongOpt("firmware", Argument.Required, null, 'f'));
             options.Add(new LongOpt("url", Argument.Required, null, 'u'));
             options.Add(new LongOpt("reflash", Argument.None, null, 9));
+            options.Add(new LongOpt("read-back", Argument.Required, null, 8));
             options.Add(new LongOpt("autoflash", Argument.Required, null, 'Z'));
             options.Add(new LongOpt("begin", Argument.Required, null, 'b'));
             options.Add(new LongOpt("begin-addr", Argument.Required, null, 'b'));
