@@ -63,9 +63,11 @@ namespace DrariLioToolsCLI
             if (action == Action.FlashFromUrl)
             {
                 // The temp file name is kept whole and the URL's file name is appended, so the
-                // download gets a new path beside the empty file GetTempFileName creates; only the
-                // downloaded copy is deleted after a flash, never that empty file.
-                var downloadFileName = Path.GetTempFileName() + "-" + Path.GetFileName(inputFileName);
+                // download gets a new path beside the empty file GetTempFileName creates; that
+                // empty file is deleted at once, as only its name is needed.
+                var tempFileName = Path.GetTempFileName();
+                File.Delete(tempFileName);
+                var downloadFileName = tempFileName + "-" + Path.GetFileName(inputFileName.Split('?', '#')[0]);
                 logger.trace("Downloading from URL {0}", inputFileName);
                 logger.trace("Downloading to temp file {0}", downloadFileName);
                 var client = new RestClient();
@@ -93,6 +95,10 @@ namespace DrariLioToolsCLI
                 }
 
                 byte[] firmware = File.ReadAllBytes(inputFileName);
+
+                // The downloaded copy is no longer needed once its content is in memory.
+                if (action == Action.FlashFromUrl)
+                    File.Delete(inputFileName);
 
                 string errmsg;
 
@@ -247,8 +253,8 @@ namespace DrariLioToolsCLI
                             Console.WriteLine("The new firmware has been written into the device");
                         }
 
-                        // The temp copy is removed only after a successful write; every earlier
-                        // return leaves it on disk.
+                        // The temp copy was already removed once read; deleting a missing file
+                        // does nothing.
                         if (action == Action.FlashFromUrl)
                             File.Delete(inputFileName);
 
