@@ -40,7 +40,7 @@ namespace DrariLioDirectCli
 
             logger.info("Waiting for HCE events, use the ENTER key to exit");
             Console.ReadLine();
-            eventThread.Abort();
+            eventThread.Interrupt();
             return CleanupCommon(ExitCode.Success);
         }
 
@@ -59,18 +59,25 @@ namespace DrariLioDirectCli
                 while (true)
                 {
                     var ev = eventQueue.Take();
-                    logger.trace("Incoming event, Sequence={0}, CLA={1:X02}, Data={2}", ev.Sequence, ev.Class, BinConvert.ToHex(ev.Buffer));
-
-                    WriteEventToConsole(ev);
-
-                    if (ev.Sequence == uint.MaxValue)
+                    try
                     {
-                        logger.fatal("Device has been lost");
-                        Exit(ExitCode.DeviceRemoved);
-                        return;
-                    }
+                        logger.trace("Incoming event, Sequence={0}, CLA={1:X02}, Data={2}", ev.Sequence, ev.Class, BinConvert.ToHex(ev.Buffer));
 
-                    ev.Device.Hce.SendOutPdu();
+                        WriteEventToConsole(ev);
+
+                        if (ev.Sequence == uint.MaxValue)
+                        {
+                            logger.fatal("Device has been lost");
+                            Exit(ExitCode.DeviceRemoved);
+                            return;
+                        }
+
+                        ev.Device.Hce.SendOutPdu();
+                    }
+                    catch (Exception e) when (!(e is ThreadInterruptedException))
+                    {
+                        logger.error("Event watcher exception: {0}", e.Message);
+                    }
                 }
             }
             catch (ThreadInterruptedException)
