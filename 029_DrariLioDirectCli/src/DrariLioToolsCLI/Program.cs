@@ -47,9 +47,9 @@ namespace DrariLioToolsCLI
             logger.info("Waiting for HCE events, use the ENTER key to exit");
             Console.ReadLine();
 
-            // Abort raises ThreadAbortException in the watcher, which the general catch logs as an
-            // exception; being a background thread, it would not keep the process alive anyway.
-            eventThread.Abort();
+            // Interrupt raises ThreadInterruptedException in the watcher, which its dedicated catch handles;
+            // being a background thread, it would not keep the process alive anyway.
+            eventThread.Interrupt();
 
             return CleanupCommon(0);
         }
@@ -71,24 +71,30 @@ namespace DrariLioToolsCLI
                     // Take blocks until an event arrives; the queue is handed to StartupCommon,
                     // which is what fills it.
                     DirectDevice.IncomingEvent directEvent = eventQueue.Take();
-
-                    logger.trace("Incoming event, Sequence={0}, CLA={1:X02}, Data={2}", directEvent.Sequence, directEvent.Class, BinConvert.ToHex(directEvent.Buffer));
-
-                    WriteEventToConsole(directEvent);
-
-                    // A Sequence of UInt32.MaxValue marks device loss rather than a real event, so
-                    // it is logged like any other event first and then ends the tool with
-                    // PcscDisconnected instead of sending a response.
-                    if (directEvent.Sequence == UInt32.MaxValue)
+                    try
                     {
-                        logger.fatal("Device has been lost");
-                        Exit(ExitCode.PcscDisconnected);
-                        return;
-                    }
+                        logger.trace("Incoming event, Sequence={0}, CLA={1:X02}, Data={2}", directEvent.Sequence, directEvent.Class, BinConvert.ToHex(directEvent.Buffer));
 
-                    // Each event is answered by sending the pending outgoing response before the
-                    // next event is taken, so events are answered one at a time in queue order.
-                    directEvent.Device.Hce.SendOutPdu();
+                        WriteEventToConsole(directEvent);
+
+                        // A Sequence of UInt32.MaxValue marks device loss rather than a real event, so
+                        // it is logged like any other event first and then ends the tool with
+                        // PcscDisconnected instead of sending a response.
+                        if (directEvent.Sequence == UInt32.MaxValue)
+                        {
+                            logger.fatal("Device has been lost");
+                            Exit(ExitCode.PcscDisconnected);
+                            return;
+                        }
+
+                        // Each event is answered by sending the pending outgoing response before the
+                        // next event is taken, so events are answered one at a time in queue order.
+                        directEvent.Device.Hce.SendOutPdu();
+                    }
+                    catch (Exception e) when (!(e is ThreadInterruptedException))
+                    {
+                        logger.error("Event watcher exception: {0}", e.Message);
+                    }
                 }
             }
             catch (ThreadInterruptedException)
