@@ -749,7 +749,8 @@ namespace DrariLioDirectCli
 
         private ExitCode WriteMasterCardFromURL()
         {
-            string tmpFile = Path.GetTempFileName() + "-" + Path.GetFileName(inputFileName);
+            string tmpBase = Path.GetTempFileName();
+            string tmpFile = tmpBase + "-" + Path.GetFileName(inputFileName);
 
             logger.trace("Downloading from URL {0}", inputFileName);
             logger.trace("Downloading to temp file {0}", tmpFile);
@@ -758,6 +759,7 @@ namespace DrariLioDirectCli
             if (!rest.DownloadTextFile(inputFileName, tmpFile))
             {
                 ErrorMessage = String.Format("Failed to download from {0}", inputFileName);
+                File.Delete(tmpBase);
                 return ExitCode.FileNotFound;
             }
 
@@ -769,6 +771,7 @@ namespace DrariLioDirectCli
 
             ExitCode result = WriteMasterCardFromFile();
             File.Delete(tmpFile);
+            File.Delete(tmpBase);
 
             return result;
         }
