@@ -290,6 +290,12 @@ namespace DrariLioToolsCLI
                 case (int)ArgumentE.KeysetPass:
                     keysetPassword = arg;
                     break;
+                case (int)ArgumentE.FilePass:
+                    Interactions.ConfigPasswordInteraction = new QuietPasswordInteraction(arg);
+                    break;
+                case (int)ArgumentE.MasterKey:
+                    mainStrParam = arg;
+                    break;
                 default:
                     return false;
             }
@@ -649,9 +655,12 @@ namespace DrariLioToolsCLI
                 }
             }
 
-            // The result of SaveToFile is not checked, so this method returns success whenever
-            // protection succeeded.
-            keyset_file.SaveToFile(keysetFileName);
+            // A failed save is reported as an error, since the new keyset would otherwise be lost.
+            if (!keyset_file.SaveToFile(keysetFileName))
+            {
+                ErrorMessage = "Failed to save the keyset file";
+                return ExitCode.MC2_GEN_KEYS_FAIL;
+            }
 
             return 0;
         }
@@ -826,7 +835,8 @@ namespace DrariLioToolsCLI
             // The temp name already exists as an empty file; appending "-" plus the URL's file
             // name creates a second path, so the extension of the downloaded name survives for
             // type detection below.
-            string localFile = Path.GetTempFileName() + "-" + Path.GetFileName(inputFileName);
+            string tempFile = Path.GetTempFileName();
+            string localFile = tempFile + "-" + Path.GetFileName(inputFileName.Split('?', '#')[0]);
 
             logger.trace("Downloading from URL {0}", inputFileName);
             logger.trace("Downloading to temp file {0}", localFile);
@@ -835,6 +845,8 @@ namespace DrariLioToolsCLI
             if (!rest_client.DownloadTextFile(inputFileName, localFile))
             {
                 ErrorMessage = string.Format("Failed to download from {0}", inputFileName);
+                File.Delete(localFile);
+                File.Delete(tempFile);
                 return ExitCode.FILE_NOT_FOUND;
             }
 
@@ -850,11 +862,18 @@ namespace DrariLioToolsCLI
                 fileType = "JSON";
             }
 
-            ExitCode result = WriteMasterCardFromFile();
-
-            // Runs only after a download succeeded; on a failed download the method returns early
-            // and nothing is deleted here.
-            File.Delete(localFile);
+            ExitCode result;
+            try
+            {
+                result = WriteMasterCardFromFile();
+            }
+            finally
+            {
+                // Runs once a download succeeded, whether or not writing completes; a failed
+                // download deletes its files before returning early.
+                File.Delete(localFile);
+                File.Delete(tempFile);
+            }
 
             return result;
         }
