@@ -372,7 +372,7 @@ namespace DrariLioDirectCli
                     return false;
                 }
 
-                devicePath = devices[deviceIndex].IpAddress;
+                devicePath = devices[Math.Max(deviceIndex, 0)].IpAddress;
             }
 
             if (devicePath == null)
@@ -504,7 +504,7 @@ namespace DrariLioDirectCli
                 {
                     Console.WriteLine("Authentication failed");
 
-                    result = ExitCode.DeviceExchangeFailed;
+                    result = ExitCode.DeviceAuthenticationFailed;
                     return false;
                 }
             }
@@ -684,7 +684,7 @@ namespace DrariLioDirectCli
             argOptions.Add(new LongOpt("no-verbose-colors", Argument.No, null, 0x105));
             argOptions.Add(new LongOpt("no-console-colors", Argument.No, null, 0x106));
             argOptions.Add(new LongOpt("no-colors", Argument.No, null, 0x106));
-            argOptions.Add(new LongOpt("colors", Argument.No, null, 0x106));
+            argOptions.Add(new LongOpt("colors", Argument.No, null, 0x107));
             argOptions.Add(new LongOpt("help", Argument.No, null, 'h'));
             argOptions.Add(new LongOpt("version", Argument.No, null, 'V'));
             argOptions.Add(new LongOpt("versions", Argument.No, null, 0x102));
@@ -692,7 +692,7 @@ namespace DrariLioDirectCli
 
             OverrideArgsOptions(ref argOptions);
 
-            string argString = "lLi:n:pPU:A:bqC::DTN::S:v:hVBC::";
+            string argString = "lLi:n:pPU:A:bqC::DTN::S:v::hVBC::";
 
             OverrideArgsString(ref argString);
 
@@ -839,6 +839,11 @@ namespace DrariLioDirectCli
                     case 0x106:
                         // no-console-color
                         UseColors = false;
+                        break;
+
+                    case 0x107:
+                        // colors
+                        UseColors = true;
                         break;
 
                     case 0x10A:
