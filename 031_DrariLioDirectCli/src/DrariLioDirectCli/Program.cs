@@ -43,7 +43,7 @@ namespace DrariLioDirectCli
                 if (!device.Exchange(DirectDevice.CLA.RDR, 0xA3, null))
                 {
                     logger.fatal("Failed to Start the RDR");
-                    eventThread.Abort();
+                    eventThread.Interrupt();
                     return CleanupCommon(ExitCode.DeviceStartFailed);
                 }
                 if (!device.Exchange(DirectDevice.CLA.RDR, 0xB3, null))
@@ -59,14 +59,14 @@ namespace DrariLioDirectCli
                 if (!device.Exchange(DirectDevice.CLA.RDR, 0xA0, null))
                 {
                     logger.fatal("Failed to Stop the RDR");
-                    eventThread.Abort();
+                    eventThread.Interrupt();
                     return CleanupCommon(ExitCode.DeviceStopFailed);
                 }
                 if (!device.Exchange(DirectDevice.CLA.RDR, 0xB0, null))
                     logger.info("No scan engine");
             }
 
-            eventThread.Abort();
+            eventThread.Interrupt();
 
             return CleanupCommon(ExitCode.Success);
         }
@@ -91,7 +91,8 @@ namespace DrariLioDirectCli
                             if (!device.Exchange(DirectDevice.CLA.RDR, 0xA0, null))
                             {
                                 logger.fatal("Failed to Stop the RDR");
-                                eventThread.Abort();
+                                if (Thread.CurrentThread != eventThread)
+                                    eventThread.Abort();
                                 CleanupCommon(ExitCode.DeviceStopFailed);
                             }
                         }
