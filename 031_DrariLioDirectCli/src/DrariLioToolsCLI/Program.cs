@@ -55,7 +55,7 @@ namespace DrariLioToolsCLI
 				if (!device.Exchange(DirectDevice.CLA.VENDOR, 0xA3))
 				{
 					logger.fatal("Failed to Start the RDR");
-					eventThread.Abort();
+					eventThread.Interrupt();
 					return CleanupCommon(ExitCode.DevCmdFailed);
 				}
 				// 0xB3 failing only means there is no scan engine, so it is logged and the run
@@ -77,7 +77,7 @@ namespace DrariLioToolsCLI
 				if (!device.Exchange(DirectDevice.CLA.VENDOR, 0xA0))
 				{
 					logger.fatal("Failed to Stop the RDR");
-					eventThread.Abort();
+					eventThread.Interrupt();
 					return CleanupCommon(ExitCode.DevCmdFailed);
 				}
 				// As on start, 0xB0 failing is logged but not treated as an error.
@@ -86,7 +86,7 @@ namespace DrariLioToolsCLI
 					logger.info("No scan engine");
 				}
 			}
-			eventThread.Abort();
+			eventThread.Interrupt();
             return CleanupCommon(ExitCode.Success);
         }
 
@@ -111,12 +111,13 @@ namespace DrariLioToolsCLI
 							if (!device.Exchange(DirectDevice.CLA.VENDOR, 0xA0))
 							{
 								logger.fatal("Failed to Stop the RDR");
-								eventThread.Abort();
+								if (Thread.CurrentThread != eventThread)
+									eventThread.Abort();
 								CleanupCommon(ExitCode.DevCmdFailed);
 							}
 						}
-						// The process exits with the reset code even when the stop command failed,
-						// so the caller still sees a reset request.
+						// Reached when the stop succeeded or was skipped; a failed stop has already
+						// exited through CleanupCommon with DevCmdFailed.
 						Environment.Exit((int)ExitCode.DeviceErrorDoHardReset);
 					}
 					// Reset then Start restarts the timer for the next gap; each gap covers the
