@@ -905,6 +905,7 @@ namespace DrariLioToolsCLI
 							{
 								Console.WriteLine("Failed to write the certificate request into file {0}", outputFiles[0]);
 								Console.WriteLine("Error message: {0}", e.Message);
+								success = false;
 							}
 						}
 					}
@@ -920,14 +921,14 @@ namespace DrariLioToolsCLI
 
 		private bool ParseArgsX509(string[] args, ref int optind, ProgramParameters parameters)
 		{
-			logger.debug("Parsing X509 action={0}", args[optind]);
-
 			// X509 actions always take two words: the action and then a mode or certificate index.
 			if ((optind + 2) > args.Length)
 			{
 				Console.WriteLine("Not enough arguments for X509 operations");
 				return false;
 			}
+
+			logger.debug("Parsing X509 action={0}", args[optind]);
 
 			switch (args[optind])
 			{
@@ -1080,6 +1081,7 @@ namespace DrariLioToolsCLI
 								{
 									Console.WriteLine("Failed to write the certificate into file {0}", outputFiles[0]);
 									Console.WriteLine("Error message: {0}", e.Message);
+									success = false;
 								}
 							}
 						}
@@ -1116,6 +1118,12 @@ namespace DrariLioToolsCLI
 				// skipping the word "rsa".
 				switch (args[optind])
 				{
+					case "hash":
+						parameters.action = Action.Hash;
+						parameters.wantInputFiles = 1;
+						optind += 1;
+						break;
+
 					case "rsa":
 						optind += 1;
 						if (!ParseArgsSamAvRsa(args, ref optind, parameters))
@@ -1131,14 +1139,14 @@ namespace DrariLioToolsCLI
 
 		private bool ParseArgsSamAvRsa(string[] args, ref int optind, ProgramParameters parameters)
 		{
-			logger.debug("Parsing SamAv RSA action={0}", args[optind]);
-
 			// The key index and the action word are both required, and the index comes first.
 			if ((optind + 2) > args.Length)
 			{
 				Console.WriteLine("Not enough arguments for SamAv RSA operations");
 				return false;
 			}
+
+			logger.debug("Parsing SamAv RSA action={0}", args[optind]);
 
 			logger.debug("Parsing key index={0}", args[optind]);
 			if (!byte.TryParse(args[optind], out parameters.keyIndex))
@@ -1281,18 +1289,26 @@ namespace DrariLioToolsCLI
 					}
 					else
 					{
-						// success is set before the file write, so a failed write is reported but
-						// the command still returns success.
+						// success is set before the file write; a failed write clears it.
 						success = true;
 
-						try
+						if (outputFiles == null)
 						{
-							WriteRawFile(outputFiles[0], signature);
+							Console.WriteLine(BinConvert.ToHex(signature));
+							quiet = true;
 						}
-						catch (Exception e)
+						else
 						{
-							Console.WriteLine("Failed to write the signature into file {0}", outputFiles[0]);
-							Console.WriteLine("Error message: {0}", e.Message);
+							try
+							{
+								WriteRawFile(outputFiles[0], signature);
+							}
+							catch (Exception e)
+							{
+								Console.WriteLine("Failed to write the signature into file {0}", outputFiles[0]);
+								Console.WriteLine("Error message: {0}", e.Message);
+								success = false;
+							}
 						}
 					}
 					break;
@@ -1353,6 +1369,7 @@ namespace DrariLioToolsCLI
 							{
 								Console.WriteLine("Failed to write the public key into file {0}", outputFiles[0]);
 								Console.WriteLine("Error message: {0}", e.Message);
+								success = false;
 							}
 						}
 					}
@@ -1384,6 +1401,7 @@ namespace DrariLioToolsCLI
 							{
 								Console.WriteLine("Failed to write the private key into file {0}", outputFiles[0]);
 								Console.WriteLine("Error message: {0}", e.Message);
+								success = false;
 							}
 						}
 					}

@@ -158,6 +158,7 @@ namespace VeldaNix.Tests.Cli
         [InlineData("DrariLioMasterCard", "--generate", -1, "No keyset output file specified")]
         [InlineData("DrariLioRDR", "--virtual --monitor=5", -1, "Invalid argument on command line")]
         [InlineData("DrariLioSE", "--virtual x509 setcrt 1 missing.pem", -1, "does not exists")]
+        [InlineData("DrariLioSE", "--virtual x509", -1, "Not enough arguments for X509 operations")]
         [InlineData("DrariLioTool", "--virtual auth-key user 1234", -1, "16-byte value")]
         public void Mistake(string exe, string args, int code, string text)
         {
