@@ -160,6 +160,11 @@ namespace DrariLioDirectCli
 			else if (value is string)
 			{
 				value2 = (string) value;
+				
+				if (jsonOutput)
+				{
+					value2 = string.Format("\"{0}\"", value2);
+				}
 			}
 			else
 			{
@@ -822,7 +827,7 @@ namespace DrariLioDirectCli
                     }
 
                     bool verify = false;
-                    if (keyFileName == null)
+                    if (keyFileName != null)
                     {
                         verify = DirectDevice.IsSealValid_PublicFile(keyFileName, subject4verify, signature4verify);
                     }
@@ -1011,7 +1016,10 @@ namespace DrariLioDirectCli
                         /* No break here, want to test the signature file was created */
                     }
 
-                    DrariLioProgram.WriteRawFile(outputFiles[0], my_signature);
+                    if (outputFiles == null)
+                        Console.WriteLine("{0}={1}", "seal", BinConvert.ToHex(my_signature));
+                    else
+                        DrariLioProgram.WriteRawFile(outputFiles[0], my_signature);
 
                     res = true;
                     break;
@@ -1085,6 +1093,7 @@ namespace DrariLioDirectCli
 
                 case Action.PassToKeyAes:
                     Console.WriteLine(BinConvert.ToHex(secretKey));
+                    res = true;
                     break;
 
                 case Action.AuthenticateEcdh:
@@ -1462,7 +1471,7 @@ namespace DrariLioDirectCli
 
         protected override void OverrideArgsString(ref string optstring)
         {
-            optstring += "rk:K:nNujydF";
+            optstring += "r:k:K:nNujydF";
         }
 
         protected override bool OnParseArg(int c, string arg)
