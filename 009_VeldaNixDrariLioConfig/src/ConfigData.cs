@@ -1227,7 +1227,7 @@ namespace VeldaNix.DrariLio.Config
                 {
                     if (line.Equals("clear"))
                     {
-                        cfgRegs.Add(0xff, null);
+                        cfgRegs[0xff] = null;
                         continue;
                     }
 
@@ -1297,7 +1297,7 @@ namespace VeldaNix.DrariLio.Config
                     {
                         if (line.Equals("clear"))
                         {
-                            cfgRegs.Add(0xff, null);
+                            cfgRegs[0xff] = null;
                             continue;
                         }
 

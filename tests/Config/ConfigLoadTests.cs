@@ -31,6 +31,15 @@ namespace VeldaNix.Tests.Config
                 Assert.Equal("Door", data.Title);
         }
 
+        [Theory]
+        [InlineData(".cfg", "0C=0A0B\nFF=01\nclear\n")]
+        [InlineData(".ini", "[registers]\n0C=0A0B\nFF=01\nclear\n")]
+        public void RegisterFFBeforeClearLoads(string ext, string content)
+        {
+            ConfigData data = ConfigData.LoadFromFile(TempFile(ext, content));
+            Assert.Equal("0A0B", BinConvert.ToHex(data.GetRegisters1()[0x0C]));
+        }
+
         [Fact]
         public void ProtectedConfigRoundTrip()
         {
