@@ -404,9 +404,6 @@ namespace VeldaNix.DrariLio.Config
 
 			protected override bool LoadFromCfg(CfgFile cfgFile)
 			{
-				if (!base.LoadFromCfg(cfgFile))
-					return false;
-
 				string str = cfgFile.ReadString("private", "");
 				if (!string.IsNullOrEmpty(str))
 				{
@@ -420,6 +417,9 @@ namespace VeldaNix.DrariLio.Config
 					AuthKeyWrite = BinConvert.HexToBytes(str);
 					Logger.Debug("AuthKeyWrite loaded");
 				}
+
+				if (!base.LoadFromCfg(cfgFile))
+					return false;
 
 				return Valid;
 			}

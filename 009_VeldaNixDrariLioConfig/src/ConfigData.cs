@@ -1892,11 +1892,6 @@ namespace VeldaNix.DrariLio.Config
 
             protected override bool LoadFromCfg(CfgFile cfgFile)
             {
-                if (!base.LoadFromCfg(cfgFile))
-                {
-                    return false;
-                }
-
                 string value = cfgFile.ReadString("private", "");
                 if (!string.IsNullOrEmpty(value))
                 {
@@ -1936,6 +1931,11 @@ namespace VeldaNix.DrariLio.Config
                     NotificationInteraction.Show(
                         ENotificationType.Warning, string.Format(T._("Mandatory parameter '{0}' is missing"), "AuthKeyWrite")
                     );
+                    return false;
+                }
+
+                if (!base.LoadFromCfg(cfgFile))
+                {
                     return false;
                 }
 

@@ -66,6 +66,16 @@ namespace VeldaNix.Tests.Config
         }
 
         [Fact]
+        public void WriterKeysetLoadsFromCfg()
+        {
+            string cfg = TempFile(".cfg", "brand=1234\nkey=01020304\npublic=04" + new string('1', 128) + "\nread=" + new string('2', 32)
+                + "\nprivate=" + new string('3', 64) + "\nwrite=" + new string('4', 32) + "\n");
+            ConfigData.WriterKeys keys = ConfigData.WriterKeys.LoadFromFile(cfg);
+            Assert.Equal("01020304", BinConvert.ToHex(keys.KeyId));
+            Assert.Equal(new string('4', 32), BinConvert.ToHex(keys.AuthKeyWrite));
+        }
+
+        [Fact]
         public void KeysetTypes()
         {
             Assert.Equal(JSONConfig.TypeE.V2KeysetPublic | JSONConfig.TypeE.V2KeysetPrivate,
