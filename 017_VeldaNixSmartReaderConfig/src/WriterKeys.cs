@@ -204,7 +204,11 @@ namespace VeldaNix.SmartReader.Config
 			WriterKeys ret = new WriterKeys();
 
 			if (!ret.LoadFromJSON(jsonReader.Content, out interaction))
+			{
+				if (interaction == null)
+					interaction = new Interaction(InteractionType.KO, Translation.T("The key-set in file '{0}' is incomplete"), FileName);
 				return null;
+			}
 
 			return ret;
 		}
@@ -224,7 +228,11 @@ namespace VeldaNix.SmartReader.Config
 			WriterKeys ret = new WriterKeys();
 
 			if (!ret.LoadFromCfg(cfgFile, out interaction))
+			{
+				if (interaction == null)
+					interaction = new Interaction(InteractionType.KO, Translation.T("The key-set in file '{0}' is incomplete"), FileName);
 				return null;
+			}
 
 			return ret;
 		}
