@@ -200,6 +200,12 @@ namespace VeldaNix.SmartReader.MasterCardV2
             for (int n = 0; n < tags.Count; n++)
                 buffer.Append(tags[n].Serialize());
 
+            if (buffer.Length > TotalCapacity)
+            {
+                NotificationInteraction.Show(ENotificationType.Error, T._("The content is too large for the card"));
+                return false;
+            }
+
             return RawWrite(buffer.GetBytes(0, TotalCapacity));
         }
 
