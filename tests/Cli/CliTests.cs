@@ -100,6 +100,7 @@ namespace VeldaNix.Tests.Cli
         }
 
         [Theory]
+        [InlineData("DrariLioConfig", "--virtual -i 0 --load-defaults", -8, "Failed")]
         [InlineData("DrariLioControl", "--virtual -i 0 -t 0102", 0, "DrariLio Virtual")]
         [InlineData("DrariLioFlash", "--virtual --reset-dfu", -8, "Failed")]
         [InlineData("DrariLioHCE", "--virtual -i 0 --no-stop", 0, "Success")]

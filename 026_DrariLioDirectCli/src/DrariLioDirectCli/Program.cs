@@ -1154,8 +1154,12 @@ namespace DrariLioDirectCli
                 return ExitCode.DeviceExchangeFailed;
             }
 
-            // A failing status is not treated as an error here. The reset flag is set anyway, so
-            // the device is reset unless resets were disabled.
+            if (res.Length < 1 || res[0] != 0x00)
+            {
+                logger.error("Error while communicating with device");
+                return ExitCode.DeviceExchangeFailed;
+            }
+
             if (res.Length > 1 && res[0] == 0x00)
             {
                 ConsoleColor(System.ConsoleColor.Yellow);
@@ -1355,13 +1359,15 @@ namespace DrariLioDirectCli
 
             // The remote file name is appended to the temporary name so that its extension can
             // still choose the file type.
-            string tempFileName = Path.GetTempFileName() + "-" + Path.GetFileName(inputFileName);
+            string tempBaseName = Path.GetTempFileName();
+            string tempFileName = tempBaseName + "-" + Path.GetFileName(inputFileName.Split('?', '#')[0]);
             logger.trace("Downloading from URL {0}", inputFileName);
             logger.trace("Downloading to temp file {0}", tempFileName);
 
             var client = new RestClient();
             if (!client.DownloadTextFile(inputFileName, tempFileName))
             {
+                File.Delete(tempBaseName);
                 ErrorMessage = string.Format("Failed to download from {0}", inputFileName);
                 return ExitCode.FileNotFound;
             }
@@ -1383,6 +1389,7 @@ namespace DrariLioDirectCli
             // The temporary file is deleted only after the write returns normally. An exception
             // thrown during the write would leave the file behind.
             File.Delete(tempFileName);
+            File.Delete(tempBaseName);
 
             return res;
         }
