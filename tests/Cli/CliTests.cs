@@ -147,6 +147,7 @@ namespace VeldaNix.Tests.Cli
         {
             Check("DrariLioMasterCard", "--generate -K keys.json --no-keyset-pass -T JSON", 0, "Key ID");
             Assert.True(File.Exists(Path.Combine(work, "keys.json")));
+            Check("DrariLioMasterCard", "--generate -K nodir/keys.json --no-keyset-pass -T JSON", -51, "Failed to save the keyset file");
         }
 
         // ---- a harmless mistake per tool, each checked by its own code ----

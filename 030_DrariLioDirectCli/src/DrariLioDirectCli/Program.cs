@@ -615,7 +615,11 @@ namespace DrariLioDirectCli
                 }
             }
 
-            keysetConfig.SaveToFile(keysetFileName);
+            if (!keysetConfig.SaveToFile(keysetFileName))
+            {
+                ErrorMessage = "Failed to save the keyset file";
+                return ExitCode.InternalError;
+            }
 
             return ExitCode.Success;
         }
@@ -750,7 +754,7 @@ namespace DrariLioDirectCli
         private ExitCode WriteMasterCardFromURL()
         {
             string tmpBase = Path.GetTempFileName();
-            string tmpFile = tmpBase + "-" + Path.GetFileName(inputFileName);
+            string tmpFile = tmpBase + "-" + Path.GetFileName(inputFileName.Split('?', '#')[0]);
 
             logger.trace("Downloading from URL {0}", inputFileName);
             logger.trace("Downloading to temp file {0}", tmpFile);
