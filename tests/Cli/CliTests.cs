@@ -143,6 +143,16 @@ namespace VeldaNix.Tests.Cli
         }
 
         [Fact]
+        public void ToolPrintsTheSealWithDump()
+        {
+            File.WriteAllText(Path.Combine(work, "subject.bin"), "hello");
+            File.WriteAllText(Path.Combine(work, "k.pem"), "-----BEGIN EC PRIVATE KEY-----\n" +
+                "MHcCAQEEIIzN278TRsWkuQTz/mn6eLqA3elrVFFhxl+RUtDLeybNoAoGCCqGSM49\nAwEHoUQDQgAEJDzcTV+Z90vKZI9uAn6Fx3dWCuFmt/H7bAC1z/Z2eyOOJlLm/Cwq\n" +
+                "NH6yc8cqc52fmSe5VWSd5rcpQ/9ePe2aMA==\n-----END EC PRIVATE KEY-----\n");
+            Check("DrariLioTool", "--virtual --dump seal-create-file subject.bin -K k.pem", 0, "seal=30");
+        }
+
+        [Fact]
         public void MasterCardGeneratesKeyset()
         {
             Check("DrariLioMasterCard", "--generate -K keys.json --no-keyset-pass -T JSON", 0, "Key ID");

@@ -970,7 +970,10 @@ namespace DrariLioToolsCLI
                         }
 
                         // Write seal into output file
-                        WriteRawFile(outputFiles[0], signature);
+                        if (outputFiles == null)
+                            Console.WriteLine("{0}={1}", "seal", BinConvert.ToHex(signature));
+                        else
+                            WriteRawFile(outputFiles[0], signature);
 
                         actionSucceeded = true;
                     }
@@ -1377,9 +1380,8 @@ namespace DrariLioToolsCLI
 
         protected override void OverrideArgsString(ref string optstring)
         {
-            // Short options: -r takes no argument here, although its handler reads one; -k and -K
-            // take one; -N has no handler and is rejected by OnParseArg.
-            optstring += "rk:K:nNujydF";
+            // Short options: -r, -k and -K take one; -N has no handler and is rejected by OnParseArg.
+            optstring += "r:k:K:nNujydF";
         }
 
         protected override bool OnParseArg(int c, string arg)
