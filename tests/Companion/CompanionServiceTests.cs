@@ -260,11 +260,13 @@ namespace VeldaNix.Tests.Companion
                 Assert.Equal("success", (string)connect["Result"]);
                 JToken transmit = ws.Call("pcsc.reader." + id + ".transmit", new { Token = (string)connect["Token"], Command = "00A4040000" })["result"];
                 Assert.Equal("success", (string)transmit["Result"]);
+                Assert.Equal("error", (string)ws.Call("pcsc.reader." + id + ".transmit")["result"]["Result"]);
                 Assert.Equal("success", (string)ws.Call("pcsc.reader." + id + ".disconnect", new { Token = (string)connect["Token"] })["result"]["Result"]);
 
                 // the virtual device does not run a reader: it answers, and refuses
                 Assert.Equal("error", (string)ws.Call("reader.start." + VirtualDeviceId())["result"]["Result"]);
                 Assert.Equal(404, (int)ws.Call("reader.stop.NoSuchDevice")["error"]["code"]);
+                Assert.Equal(-32601, (int)ws.Call("reader.start")["error"]["code"]);
                 Assert.Equal(-32601, (int)ws.Call("device.list")["error"]["code"]);
             }
         }
