@@ -258,6 +258,8 @@ namespace VeldaNix.Tests.Companion
                 Assert.Contains(id, ws.Call("pcsc.readers")["result"]["ReaderIds"].Select(r => (string)r));
                 JToken connect = ws.Call("pcsc.reader." + id + ".connect")["result"];
                 Assert.Equal("success", (string)connect["Result"]);
+                Assert.True((bool)ws.Call("pcsc.reader." + id, new { Token = (string)connect["Token"] })["result"]["Owner"]);
+                Assert.Equal("error", (string)ws.Call("pcsc.reader." + id + ".transmit", new { Token = (string)connect["Token"], Command = "ZZ" })["result"]["Result"]);
                 JToken transmit = ws.Call("pcsc.reader." + id + ".transmit", new { Token = (string)connect["Token"], Command = "00A4040000" })["result"];
                 Assert.Equal("success", (string)transmit["Result"]);
                 Assert.Equal("error", (string)ws.Call("pcsc.reader." + id + ".transmit")["result"]["Result"]);

@@ -721,6 +721,8 @@ namespace CompanionService.Pcsc
 		private void OnTimedEvent (Object source, System.Timers.ElapsedEventArgs e)
 		{
 			var client = PcscCommon.GetClient(associatedToken);
+			if (client == null)
+				return;
 			var channel = client.GetChannel();
 
 			Logger.Info (string.Format (
@@ -728,7 +730,7 @@ namespace CompanionService.Pcsc
                 channel.ReaderName, associatedToken, CHANNEL_TIMEOUT/1000
                 ));
 
-  			PcscCommon.RemoveClient (PcscCommon.GetClient (associatedToken).GetToken ());
+  			PcscCommon.RemoveClient (client.GetToken ());
 		}
 	}
 

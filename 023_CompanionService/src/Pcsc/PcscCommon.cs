@@ -12,34 +12,51 @@ namespace CompanionService.Pcsc
     class PcscCommon
     {
         static Dictionary<string, Tuple<PcscPersistentOwner , PcscPersistentTimer>> ClientsList = new Dictionary<string, Tuple<PcscPersistentOwner, PcscPersistentTimer>>();
+        static readonly object ClientsListLock = new object();
 
 
 
 
         public static void AddClient(PcscPersistentOwner owner, PcscPersistentTimer timer)
         {
-            ClientsList.Add(owner.GetToken(), new Tuple<PcscPersistentOwner, PcscPersistentTimer>(owner, timer));
+            lock (ClientsListLock)
+                ClientsList.Add(owner.GetToken(), new Tuple<PcscPersistentOwner, PcscPersistentTimer>(owner, timer));
         }
 
 
 
         public static PcscPersistentOwner GetClient(string token)
         {
-            if (ClientsList.Keys.Contains(token))
-                return ClientsList[token].Item1;
-            else
-                return null;
+            lock (ClientsListLock)
+            {
+                if (ClientsList.Keys.Contains(token))
+                    return ClientsList[token].Item1;
+                else
+                    return null;
+            }
         }
 
 
 
         public static void RemoveClient(string token)
         {
-            if (ClientsList.ContainsKey(token))
+            lock (ClientsListLock)
             {
-                ClientsList[token].Item1.RemoveChannel();
-                ClientsList[token].Item2.Remove();
-                ClientsList.Remove(token);
+                if (ClientsList.ContainsKey(token))
+                {
+                    ClientsList[token].Item1.RemoveChannel();
+                    ClientsList[token].Item2.Remove();
+                    ClientsList.Remove(token);
+                }
+            }
+        }
+
+        static void ResetClientTimer(string token)
+        {
+            lock (ClientsListLock)
+            {
+                if (ClientsList.ContainsKey(token))
+                    ClientsList[token].Item2.ResetTimer();
             }
         }
 
@@ -124,7 +141,7 @@ namespace CompanionService.Pcsc
             if (!client.IsOwner(pcscReader.Name))
                 return ResultError.Generic("This token does not belong to this reader");
 
-            ClientsList[o.Token].Item2.ResetTimer();
+            ResetClientTimer(o.Token);
 
             SCardChannel channel = client.GetChannel();
             if (channel == null)
@@ -268,7 +285,9 @@ namespace CompanionService.Pcsc
             SCardChannel channel;
             if (client!=null)
             {
-                ClientsList[o.Token].Item2.ResetTimer();
+                if (!client.IsOwner(pcscReader.Name))
+                    return ResultError.Generic("This token does not belong to this reader");
+                ResetClientTimer(o.Token);
                 channel = client.GetChannel();
                 if (channel == null)
                 {
@@ -349,8 +368,8 @@ namespace CompanionService.Pcsc
                 o.Token = "";
             }
 
-            pcscReader.Owner = IsOwner(pcscReader.Name, o.Token);
             pcscReader.UpdateState();
+            pcscReader.Owner = IsOwner(pcscReader.Name, o.Token);
             
             return pcscReader;
         }
