@@ -186,12 +186,13 @@ namespace VeldaNix.Tests.Companion
         [InlineData("GET", "/device/NoSuchDevice", null, 410)]
         [InlineData("POST", "/device/NoSuchDevice/wink", null, 410)]
         [InlineData("PUT", "/service/ui", "{not json", 406)]
+        [InlineData("PUT", "/device/{virtual}/ui", "null", 499)]
         [InlineData("GET", "/no/such/route", null, 404)]
         [InlineData("OPTIONS", "/devices", null, 200)]
         [InlineData("POST", "/utilities/firmware-info", "{\"Blob\":\"AAEC\"}", 422)]
         public void ErrorPaths(string method, string path, string body, int status)
         {
-            Json(method, path, body, status);
+            Json(method, path.Replace("{virtual}", VirtualDeviceId()), body, status);
         }
 
         [Fact]

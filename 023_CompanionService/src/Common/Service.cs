@@ -82,6 +82,8 @@ namespace CompanionService.Common
 		public bool Ui(string json)
 		{
 			var command = Newtonsoft.Json.JsonConvert.DeserializeObject<UiCommand>(json);
+			if (command == null)
+				return false;
 
 			if (!string.IsNullOrEmpty(command.Text))
 			{
@@ -94,6 +96,8 @@ namespace CompanionService.Common
 		public bool Control(string json)
 		{
 			var command = Newtonsoft.Json.JsonConvert.DeserializeObject<ControlCommand>(json);
+			if (command == null)
+				return false;
 
 			if (!string.IsNullOrEmpty(command.Command) && (command.Command.ToLower() == "stop"))
 			{

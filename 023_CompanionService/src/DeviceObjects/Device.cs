@@ -1813,6 +1813,9 @@ namespace CompanionService.DeviceObjects
                 return false;
             }
 
+            if (command == null)
+                return false;
+
             if (!string.IsNullOrEmpty(command.Color) || !string.IsNullOrEmpty(command.Pattern) || (command.Buzzer != 0))
                 Direct.Control.SetAutoSequences(false);
 
