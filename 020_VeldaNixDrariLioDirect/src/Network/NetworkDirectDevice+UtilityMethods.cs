@@ -56,7 +56,7 @@ namespace VeldaNix.DrariLio.Direct.Network
             std_frame[1] = cla;
             std_frame[2] = 0;
             std_frame[3] = 0;
-            if (send != null)
+            if (len > 0)
             {
                 std_frame[2] = (byte)(((len - 1) / 256));
                 std_frame[3] = (byte)(((len - 1) % 256));
