@@ -821,6 +821,11 @@ namespace VeldaNix.DrariLio.Direct.Network
             if (!disposedValue)
             {
                 logger.debug("UDP Direct device dispose...");
+                if (monitorTimer != null)
+                {
+                    monitorTimer.Dispose();
+                    monitorTimer = null;
+                }
 
                 if (localClient != null)
                 {
@@ -1453,7 +1458,7 @@ namespace VeldaNix.DrariLio.Direct.Network
 
                 if (!extended)
                 {
-                    if (0x80 != (sendBuffer[0] | 0x80))
+                    if (0x80 != (recvBuffer[0] & 0x80))
                     {
                         logger.warning("Wrong PCB");
                         SetLastDeviceError(DeviceError.ProtocolViolation);

@@ -922,7 +922,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 					return false;
 				}
 
-				if (!requestTimeExtension && (0x80 != (send_buffer[0] | 0x80)))
+				if (!requestTimeExtension && (0x80 != (recv_buffer[0] & 0x80)))
 				{
 					logger.warning("Wrong PCB");
 					SetLastDeviceError(DeviceError.ProtocolViolation);
