@@ -101,8 +101,9 @@ namespace VeldaNix.DrariLio.Direct.Usb
                     devices[devicePath] = winusb;
                     return winusb;
                 }
-                catch 
+                catch (Exception e)
                 {
+                    logger.error("Exception {0} while creating device {1}", e.Message, devicePath);
                     return null;
                 }
             }
