@@ -109,7 +109,9 @@ namespace CompanionService.Pcsc
             else
             {
                 Logger.Trace("PCSC:Connect failed");
-                return ResultError.ForChannel(channel);
+                var error = ResultError.ForChannel(channel);
+                channel.Dispose();
+                return error;
             }
         }
 
@@ -297,7 +299,10 @@ namespace CompanionService.Pcsc
                         return ResultError.Generic("Failed to create a PC/SC channel to this reader.");
 
                     if (!channel.Connect())
+                    {
+                        channel.Dispose();
                         return ResultError.Generic("Failed to connect to the PC/SC channel");
+                    }
                 }
                 else
                 {
@@ -312,7 +317,10 @@ namespace CompanionService.Pcsc
                     return ResultError.Generic("Failed to create a PC/SC channel to this reader.");
 
                 if (!channel.Connect())
+                {
+                    channel.Dispose();
                     return ResultError.Generic("Failed to connect to the PC/SC channel");
+                }
             }
 
             JsonableObject ret;
@@ -337,7 +345,10 @@ namespace CompanionService.Pcsc
                 
             }
             if (!explicitConnect)
+            {
                 channel.Disconnect();   // We did Connect, so let's Disconnect
+                channel.Dispose();
+            }
 
             return ret;
         }
