@@ -34,6 +34,7 @@ namespace CompanionService.DeviceObjects
                 var scc = new SCardChannel(PcscReaders[i]);
                 if (scc.ConnectDirect())
                     return scc;
+                scc.Dispose();
             }
 
             Logger.Trace("Failed to connect to the PC/SC reader");

@@ -623,7 +623,9 @@ namespace CompanionService.PcscObjects
 			else
 			{
 				Logger.Debug("PCSC:Connect failed");
-				return ResultError.ForChannel(channel);
+				var error = ResultError.ForChannel(channel);
+				channel.Dispose();
+				return error;
 			}
 		}
 
@@ -825,6 +827,7 @@ namespace CompanionService.PcscObjects
 
 				if (!channel.Connect())
 				{
+					channel.Dispose();
 					return ResultError.Generic("Failed to connect to the PC/SC channel");					
 				}
 			}
@@ -849,6 +852,7 @@ namespace CompanionService.PcscObjects
 					}
 					if (!channel.Connect())
 					{
+						channel.Dispose();
 						return ResultError.Generic("Failed to connect to the PC/SC channel");
 					}
 				}
@@ -880,7 +884,10 @@ namespace CompanionService.PcscObjects
 			}
 
 			if (!channelAlreadyExists)
+			{
 				channel.Disconnect();
+				channel.Dispose();
+			}
 
 			return result;
 		}
