@@ -42,13 +42,14 @@ namespace CompanionService
 
         public static string ExecToString(string FileName, string Arguments = null)
         {
-            Process process = ExecDetached(FileName, Arguments);
+            using (Process process = ExecDetached(FileName, Arguments))
+            {
+                string stdout = process.StandardOutput.ReadToEnd();
 
-            string stdout = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
 
-            process.WaitForExit();
-
-            return stdout;
+                return stdout;
+            }
         }
 
         public static Process ExecDetached(string FileName, string Arguments = null)
