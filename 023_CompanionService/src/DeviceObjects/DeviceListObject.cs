@@ -36,7 +36,7 @@ namespace CompanionService.DeviceObjects
     public class DeviceListObject : JsonableObject
     {
         private Logger logger;
-        private int instance;
+        private static int instance;
 
         /**
          * \brief Check if a device is already bound

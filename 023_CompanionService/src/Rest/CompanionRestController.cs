@@ -18,7 +18,7 @@ namespace CompanionService.Rest
     public class CompanionRestController
     {
         Logger logger;
-        int instance;
+        static int instance;
 
         #region HTTP tools
 

@@ -22,7 +22,7 @@ namespace CompanionService.Watchers
         private int nextInterval;
 
         private Logger logger = null;
-        private int instance = 0;
+        private static int instance = 0;
         public DeviceWatcher(int firstIntervalMs, int nextIntervalMs)
 		{
             logger = new Logger(this, (instance++).ToString());

@@ -40,7 +40,7 @@ namespace CompanionService.Watchers
 		System.Threading.Mutex mutexProtect = new System.Threading.Mutex();
 
 		private Logger logger = null;
-		private int instance = 0;
+		private static int instance = 0;
 
 		private Dictionary<string,int> IgnoreReaderStateChanges = new Dictionary<string,int>();
 

@@ -49,7 +49,7 @@ namespace CompanionService.WebSocket
         private bool Open;
 
         private Logger logger = null;
-        private int instance = 0;
+        private static int instance = 0;
 
         private object wsClientsLock = new object();
         private List<WebSocketServer.UserContext> wsClients = new List<WebSocketServer.UserContext>();
