@@ -92,7 +92,8 @@ namespace CompanionService.WebSocket
 				while (true)
 				{
 					VeldaNix.DrariLio.Direct.DirectDevice.IncomingEvent e = CompanionService.Common.Globals.eventQueue.Take();
-					
+					try
+					{
 					Logger.Trace("Incoming event from device {0}, Sequence={1}, CLA={2:X02}, Data={3}",
 					             e.DeviceId, e.Sequence, (byte) e.Class, BinConvert.ToHex(e.Buffer));
 					Logger.Debug("\tCreating the event object");
@@ -105,6 +106,15 @@ namespace CompanionService.WebSocket
 						this.wsServer.Broadcast(jsonEvt);
 					}
 					Logger.Debug("\tDone with this event");
+					}
+					catch (ThreadInterruptedException)
+					{
+						throw;
+					}
+					catch (Exception ex)
+					{
+						Logger.Error("Event watcher exception: {0}", ex.Message);
+					}
 				}
 			}
 			catch (ThreadInterruptedException)
