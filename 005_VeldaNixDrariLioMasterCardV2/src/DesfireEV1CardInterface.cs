@@ -65,7 +65,7 @@ namespace VeldaNix.DrariLio.MasterCardV2
 			if (desfire.GetVersion(ref version) == Desfire.ST_SUCCESS)
 			{
 				int sz = version.bSwStorageSize >> 1;
-				sz = (int)(1 << sz);
+				sz = 1 << sz;
 				TotalCapacity = (UInt32)sz;
 			}
 		}
@@ -141,7 +141,7 @@ namespace VeldaNix.DrariLio.MasterCardV2
 			if (secretKey != null)
 			{
 				Logger.Debug("Authenticating with the read key");
-				ret = desfire.AuthenticateAes((byte)ReadKeyId, secretKey);
+				ret = desfire.AuthenticateAes(ReadKeyId, secretKey);
 				if (ret != Desfire.ST_SUCCESS)
 				{
 					Logger.Debug("Is the Desfire card formatted? -> NO (authentication failed with read key, rc={0})", ret);
@@ -155,7 +155,7 @@ namespace VeldaNix.DrariLio.MasterCardV2
 			if (secretKey != null)
 			{
 				Logger.Debug("Authenticating with the write key");
-				ret = desfire.AuthenticateAes((byte)WriteKeyId, secretKey);
+				ret = desfire.AuthenticateAes(WriteKeyId, secretKey);
 				if (ret != Desfire.ST_SUCCESS)
 				{
 					Logger.Debug("Is the Desfire card formatted? -> NO (authentication failed with write key, rc={0})", ret);
@@ -375,7 +375,7 @@ namespace VeldaNix.DrariLio.MasterCardV2
 
 			Logger.Debug("Setting new write key");
 
-			ret = desfire.AuthenticateAes((byte)WriteKeyId, secretKey);
+			ret = desfire.AuthenticateAes(WriteKeyId, secretKey);
 			if (ret != Desfire.ST_SUCCESS)
 			{
 				Logger.Debug("AuthenticateAes (write key) failed, rc={0})", ret);
@@ -437,7 +437,7 @@ namespace VeldaNix.DrariLio.MasterCardV2
 
 			Logger.Debug("Authenticating with the write key");
 
-			ret = desfire.AuthenticateAes((byte)WriteKeyId, secretKey);
+			ret = desfire.AuthenticateAes(WriteKeyId, secretKey);
 			if (ret != Desfire.ST_SUCCESS)
 			{
 				Logger.Debug("AuthenticateAes (write key) failed, rc={0})", ret);
@@ -528,7 +528,7 @@ namespace VeldaNix.DrariLio.MasterCardV2
 
 			Logger.Debug("Authenticating with the read key");
 
-			ret = desfire.AuthenticateAes((byte)ReadKeyId, secretKey);
+			ret = desfire.AuthenticateAes(ReadKeyId, secretKey);
 			if (ret != Desfire.ST_SUCCESS)
 			{
 				Logger.Debug("AuthenticateAes (read key) failed, rc={0})", ret);

@@ -339,8 +339,8 @@ namespace VeldaNix.DrariLio.Config
         /// <returns>True if the config register belongs to the "ex-config" (which was specified with its 2-byte address), or if no special register was specified.</returns>
         public bool GetConfigurationRegister(UInt16 address, out byte[] value)
         {
-            byte group = (byte)((UInt16)address / 256);
-            byte entry = (byte)((UInt16)address % 256);
+            byte group = (byte)(address / 256);
+            byte entry = (byte)(address % 256);
             if ((group < 1) || (group > 15))
             {
                 throw new ArgumentOutOfRangeException("group must be between 1 and 15");
@@ -356,8 +356,8 @@ namespace VeldaNix.DrariLio.Config
         /// <param name="value">Value of the configuration register, or null</param>
         public void SetConfigurationRegister(UInt16 address, byte[] value)
         {
-            byte group = (byte)((UInt16)address / 256);
-            byte entry = (byte)((UInt16)address % 256);
+            byte group = (byte)(address / 256);
+            byte entry = (byte)(address % 256);
             if ((group < 1) || (group > 15))
             {
                 throw new ArgumentOutOfRangeException("group must be between 1 and 15");

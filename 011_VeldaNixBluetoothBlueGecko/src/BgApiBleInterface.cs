@@ -187,7 +187,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
             {
                 foreach (BgApiBle.GattService s in this.deviceServices)
                 {
-                    if (serviceUuid.Equals((BluetoothUuid)s.Uuid))
+                    if (serviceUuid.Equals(s.Uuid))
                     {
                         return s.Id;
                     }
@@ -206,7 +206,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
             {
                 foreach (BgApiBle.GattCharacteristic c in this.deviceCharacteristics)
                 {
-                    if (characteristicUuid.Equals((BluetoothUuid)c.Uuid))
+                    if (characteristicUuid.Equals(c.Uuid))
                     {
                         return c.Id;
                     }

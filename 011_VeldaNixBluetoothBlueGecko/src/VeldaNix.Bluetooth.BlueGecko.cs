@@ -47,7 +47,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
                 // than the buffer cannot index out of range. A null array parses as empty and
                 // leaves Uuid and Name null.
                 uint i = 0;
-                uint datalen = (uint)length;
+                uint datalen = length;
                 if (data == null)
                     datalen = 0;
                 else if (datalen > (uint)data.Length)
@@ -101,7 +101,7 @@ namespace VeldaNix.Bluetooth.BlueGecko
                     }
                     // Advance past the type and payload. i already points at the type byte, so
                     // adding the length lands on the next length byte.
-                    i = (uint)(i + dataLength);
+                    i = i + dataLength;
                 }
             }
         }

@@ -377,7 +377,7 @@ namespace VeldaNix.DrariLio.Direct.Serial
 
             // Assign the correct parameters for Send
             int send_len = send != null ? send.Length : 0;
-            byte[] send_frame = new byte[6 + (int)send_len];
+            byte[] send_frame = new byte[6 + send_len];
 
             recv = null;
 

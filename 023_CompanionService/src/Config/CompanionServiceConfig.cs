@@ -133,8 +133,8 @@ namespace CompanionService.Config
                 if (_InstallFlavour != EInstallFlavour.Unknown)
                     return _InstallFlavour;
 
-                int user_inst = (int)config.ReadInteger(ConfigBranch.User, InstallFlavourKey, 0);
-                int machine_inst = (int)config.ReadInteger(ConfigBranch.Machine, InstallFlavourKey, 0);
+                int user_inst = config.ReadInteger(ConfigBranch.User, InstallFlavourKey, 0);
+                int machine_inst = config.ReadInteger(ConfigBranch.Machine, InstallFlavourKey, 0);
 
                 int my_int = 0;
                 if (machine_inst > 0)
@@ -354,7 +354,7 @@ namespace CompanionService.Config
             }
             get
             {
-                int port = (int)ReadInteger(RestApiPortKey, CompanionServiceConfig.DefaultRestPort);
+                int port = ReadInteger(RestApiPortKey, CompanionServiceConfig.DefaultRestPort);
 
                 if (port == 0)
                     port = DefaultRestPort;

@@ -102,7 +102,7 @@ namespace CompanionService.Config
             }
             get
             {
-                return (int)config.ReadInteger(MyRegistryBranch(), VersionCheckIntervalKey, 0);
+                return config.ReadInteger(MyRegistryBranch(), VersionCheckIntervalKey, 0);
             }
         }
 

@@ -356,7 +356,7 @@ namespace DrariLioToolsCLI
                     // bar is 51 columns wide.
                     if (percent < 100)
                     {
-                        while (progressOutput.Length < (int)(percent / 2)) progressOutput += "=";
+                        while (progressOutput.Length < percent / 2) progressOutput += "=";
                         progressOutput += ">";
                         while (progressOutput.Length <= 50) progressOutput += " ";
                     }
