@@ -639,8 +639,7 @@ namespace CompanionService.DeviceObjects
                 }
             }
 
-            string jsonText = Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
-            return jsonText;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
         }
 
         private string GuessStatusMessage(DirectDevice.ProtocolI.STA lastStatus)
@@ -777,8 +776,7 @@ namespace CompanionService.DeviceObjects
                 }
             }
 
-            string jsonText = Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
-            return jsonText;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
         }
 
         bool _WriteConfigCore(ConfigData configData, WriteConfigFlags writeFlags, out bool resetRequired, out byte[] newConfigGuid, out Dictionary<string, string> detailedOutput, out string errorMsg)
@@ -1524,8 +1522,7 @@ namespace CompanionService.DeviceObjects
                 }
             }
 
-            string jsonText = Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
-            return jsonText;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
         }
 
         protected virtual bool ReadFirmwareInfo(out CompanionRestData.FirmwareInfo value)
@@ -1726,8 +1723,7 @@ namespace CompanionService.DeviceObjects
                 }
             }
 
-            string jsonText = Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
-            return jsonText;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(ret, Newtonsoft.Json.Formatting.Indented);
         }
 
         public byte GetPattern(string name)

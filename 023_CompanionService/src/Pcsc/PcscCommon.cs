@@ -253,8 +253,7 @@ namespace CompanionService.Pcsc
             if (!channel.ReconnectReset())
                 return ResultError.ForChannel(channel);
 
-            var ret = ResultSuccess.Generic();
-            return ret;
+            return ResultSuccess.Generic();
         }
 
 

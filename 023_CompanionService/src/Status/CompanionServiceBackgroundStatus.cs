@@ -17,9 +17,7 @@ namespace CompanionService.Status
             {
                 var str = CompanionServiceUtils.ExecToString("VeldaNixCompanionSvc.exe", "--status");
 
-                CompanionServiceBackgroundStatus ret = JsonConvert.DeserializeObject<CompanionServiceBackgroundStatus>(str);
-
-                return ret;
+                return JsonConvert.DeserializeObject<CompanionServiceBackgroundStatus>(str);
             }
             catch
             {

@@ -62,9 +62,7 @@ namespace DrariLioDirectCli
 
             inst.ImplementsAuthentication = true;
 
-            int rc = inst.main(args);
-
-            return rc;
+            return inst.main(args);
         }
 
         int main(string[] args)
