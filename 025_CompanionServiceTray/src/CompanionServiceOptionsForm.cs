@@ -417,8 +417,8 @@ namespace CompanionServiceTray
         /// </summary>
         private void UpdateFormState()
         {
-            lkSystemRestPortDefault.Visible = eSystemRestPort.Value != 3998;
-            lkSystemWsPortDefault.Visible = eSystemWsPort.Value != 3997;
+            lkSystemRestPortDefault.Visible = eSystemRestPort.Value != CompanionServiceConfig.DefaultRestPort;
+            lkSystemWsPortDefault.Visible = eSystemWsPort.Value != CompanionServiceConfig.DefaultWebSocketPort;
 
             btnSave.Enabled = changed;
         }
@@ -691,12 +691,12 @@ namespace CompanionServiceTray
         /// </summary>
         private void lkSystemRestPortDefault_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            eSystemRestPort.Value = 3998;
+            eSystemRestPort.Value = CompanionServiceConfig.DefaultRestPort;
         }
 
         private void lkSystemWsPortDefault_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
-            eSystemWsPort.Value = 3997;
+            eSystemWsPort.Value = CompanionServiceConfig.DefaultWebSocketPort;
         }
 
         /// <summary>
@@ -705,7 +705,7 @@ namespace CompanionServiceTray
         /// </summary>
         private void eSystemRestPort_ValueChanged(object sender, EventArgs e)
         {
-            lkSystemRestPortDefault.Visible = eSystemRestPort.Value != 3998;
+            lkSystemRestPortDefault.Visible = eSystemRestPort.Value != CompanionServiceConfig.DefaultRestPort;
             ContentChanged();
         }
 
@@ -714,7 +714,7 @@ namespace CompanionServiceTray
         /// </summary>
         private void eSystemWsPort_ValueChanged(object sender, EventArgs e)
         {
-            lkSystemWsPortDefault.Visible = eSystemWsPort.Value != 3997;
+            lkSystemWsPortDefault.Visible = eSystemWsPort.Value != CompanionServiceConfig.DefaultWebSocketPort;
             ContentChanged();
         }
 

@@ -1386,8 +1386,8 @@ namespace CompanionService.DeviceObjects
             }
 
             Direct.OnProgress = onFlashProgress;
-            Direct.Exchange((DirectDevice.CLA)0x58, 0x22, new byte[] { 0xff });
-            Direct.Exchange((DirectDevice.CLA)0x58, 0xA0, null);
+            Direct.Exchange(DirectDevice.CLA.Control, 0x22, new byte[] { 0xff });
+            Direct.Exchange(DirectDevice.CLA.Control, 0xA0, null);
 
             if (!Direct.Dfu.Write(firmwareBuffer, true, out alreadyUpToDate))
             {

@@ -337,7 +337,7 @@ namespace CompanionService.PcscObjects
 		public void ResetTimer()
 		{
 			this.timer.Stop();
-			this.timer.Interval = 10000;
+			this.timer.Interval = CHANNEL_TIMEOUT;
 			this.timer.Start();
 		}
 
