@@ -7,9 +7,9 @@ namespace VeldaNix.Tests.LibCs
 {
     public class CoreGetoptTests
     {
-        // Optstrings of the two CLI bases (019 DrariLioToolCLI, 031 DrariLioProgram), 'C::' repeated as they have it.
-        const string Opt019 = "lLi:n:p::P::U:A:bqC::D::TN::S:v:hVBC::";
-        const string Opt031 = "lLi:n:pPU:A:bqC::DTN::S:v:hVBC::";
+        // Optstrings of the two CLI bases (DrariLioToolCLI, DrariLioProgram) while -v still took a required level, 'C::' repeated as they have it.
+        const string ToolCliOptstring = "lLi:n:p::P::U:A:bqC::D::TN::S:v:hVBC::";
+        const string DrariLioProgramOptstring = "lLi:n:pPU:A:bqC::DTN::S:v:hVBC::";
 
         static readonly LongOpt[] Longs =
         {
@@ -38,22 +38,22 @@ namespace VeldaNix.Tests.LibCs
         {
             string[] args = { "pos1", "-i", "2", "--network=127.0.0.1", "-v", "4", "pos2", "--auth-user", "00FF", "-p3", "-C", "--virt", "--", "-x" };
             Getopt g;
-            var seen = Run(Opt019, args, out g);
+            var seen = Run(ToolCliOptstring, args, out g);
             Assert.Equal(new[] { "105=2", "78=127.0.0.1", "118=4", "85=00FF", "112=3", "67=null", "266=null" }, seen);
             Assert.Equal(new[] { "pos1", "pos2", "-x" }, args.Skip(g.Optind));
         }
 
         [Theory]
-        [InlineData(Opt019, "--network host", "78=null", "host")]   // optional long arg only with '='
-        [InlineData(Opt019, "--index 7", "105=7", "")]              // required long arg from the next word
-        [InlineData(Opt019, "-p=1", "112==1", "")]                  // callers strip the '='
-        [InlineData(Opt031, "-p 3", "112=null", "3")]               // 031: -p takes no argument
-        [InlineData(Opt019, "--list-de", "76=null", "")]            // prefix shared by options with the same val
-        [InlineData(Opt019, "--li", "63=null", "")]                 // ambiguous prefix
-        [InlineData(Opt019, "--bogus a", "63=null", "a")]
-        [InlineData(Opt019, "-Z", "63=null", "")]
-        [InlineData(Opt019, "--list=1", "63=null", "")]
-        [InlineData(Opt019, "-i", "63=null", "")]                   // missing required argument
+        [InlineData(ToolCliOptstring, "--network host", "78=null", "host")]   // optional long arg only with '='
+        [InlineData(ToolCliOptstring, "--index 7", "105=7", "")]              // required long arg from the next word
+        [InlineData(ToolCliOptstring, "-p=1", "112==1", "")]                  // callers strip the '='
+        [InlineData(DrariLioProgramOptstring, "-p 3", "112=null", "3")]               // DrariLioProgram: -p takes no argument
+        [InlineData(ToolCliOptstring, "--list-de", "76=null", "")]            // prefix shared by options with the same val
+        [InlineData(ToolCliOptstring, "--li", "63=null", "")]                 // ambiguous prefix
+        [InlineData(ToolCliOptstring, "--bogus a", "63=null", "a")]
+        [InlineData(ToolCliOptstring, "-Z", "63=null", "")]
+        [InlineData(ToolCliOptstring, "--list=1", "63=null", "")]
+        [InlineData(ToolCliOptstring, "-i", "63=null", "")]                   // missing required argument
         public void HandlesArgumentsAndErrors(string optstring, string line, string first, string rest)
         {
             string[] args = line.Split(' ');

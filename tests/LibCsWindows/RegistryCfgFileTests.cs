@@ -7,7 +7,7 @@ namespace VeldaNix.Tests.LibCsWindows
 {
     public class RegistryCfgFileTests
     {
-        // The round trip of 020 SharedStatus: the writer fills a volatile key made with the free access rule,
+        // The round trip of the Direct library's SharedStatus: the writer fills a volatile key made with the free access rule,
         // a reader opens the same key read-only and reads the values back.
         [Fact]
         public void WriterValuesReadBackThroughReadOnlyKey()

@@ -11,7 +11,7 @@ namespace VeldaNix.Tests.LibCsWindows
 {
     public class RestClientTests
     {
-        // The Seal service call of 033: a POST with HTTP Basic authentication that answers JSON;
+        // The Seal service call of DrariLioTool: a POST with HTTP Basic authentication that answers JSON;
         // a failed download answers false (the callers then report "Download failed").
         [Fact]
         public void PostSendsBasicAuthAndDownloadFailureIsFalse()

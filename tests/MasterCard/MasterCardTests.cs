@@ -249,7 +249,7 @@ namespace VeldaNix.Tests.MasterCard
             Assert.Empty(card.Apps);
             Assert.Equal(new byte[16], card.PiccKey);
 
-            // The transport keyset, stripped (zero keys in 009), can't sign: nothing is written
+            // The transport keyset, stripped (zero keys in VeldaNix.DrariLio.Config), can't sign: nothing is written
             Assert.False(Write(card, ConfigData.WriterKeys.Create(ConfigData.DefaultKeysE.Default), Config(new byte[] { 7 })));
             Assert.Equal(new byte[2048], card.Apps[0x4D4332].Files[2].Data);
         }
