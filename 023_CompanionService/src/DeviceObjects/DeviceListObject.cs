@@ -588,7 +588,7 @@ namespace CompanionService.DeviceObjects
             List<VeldaNix.LibCs.Windows.WMI.DeviceInfo> CDC_Devices = VeldaNix.LibCs.Windows.SERIAL.EnumDevices();
 
             logger.debug("Looking for PC/SC readers...");
-            Dictionary<string, string> ReaderNamesse = VeldaNix.PCSC.SCARD.ListReadersByInstanceId(null);
+            Dictionary<string, string> readerNamesByInstanceId = VeldaNix.PCSC.SCARD.ListReadersByInstanceId(null);
 
             // ---------------------------------------------------------------------------
             //  Second, list all USB interfaces to identify devices
@@ -725,7 +725,7 @@ namespace CompanionService.DeviceObjects
                                 break;
                             device.Pcsc = new Device.PcscInfo();
 
-                            string[] names = GetPcscReaderNamesForDevice(usb.DeviceId, ReaderNamesse);
+                            string[] names = GetPcscReaderNamesForDevice(usb.DeviceId, readerNamesByInstanceId);
                             if (names != null && names.Length > 0)
                             {
                                 logger.debug("Found {0} PC/SC reader name(s) for device {1}", names.Length, usb.DeviceId);
@@ -955,24 +955,24 @@ namespace CompanionService.DeviceObjects
          **/
         public void Cleanup()
         {
-            Dictionary<string, VeldaNix.DrariLio.Direct.DirectDevice> deviceList_bak = null;
-            Dictionary<string, Device> deviceList_bak2 = null;
+            Dictionary<string, VeldaNix.DrariLio.Direct.DirectDevice> directDeviceListCopy = null;
+            Dictionary<string, Device> deviceListCopy = null;
 
             lock (listsLocker)
             {
                 if (directDeviceList != null)
-                    deviceList_bak = new Dictionary<string, VeldaNix.DrariLio.Direct.DirectDevice>(directDeviceList);
+                    directDeviceListCopy = new Dictionary<string, VeldaNix.DrariLio.Direct.DirectDevice>(directDeviceList);
                 directDeviceList = null;
 
                 if (deviceList != null)
-                    deviceList_bak2 = new Dictionary<string, Device>(deviceList);
+                    deviceListCopy = new Dictionary<string, Device>(deviceList);
                 deviceList = null;
             }
 
-            if (deviceList_bak != null)
+            if (directDeviceListCopy != null)
             {
                 logger.debug("Cleanup list of Direct devices...");
-                foreach (KeyValuePair<string, VeldaNix.DrariLio.Direct.DirectDevice> kp in deviceList_bak)
+                foreach (KeyValuePair<string, VeldaNix.DrariLio.Direct.DirectDevice> kp in directDeviceListCopy)
                 {
                     if (kp.Value != null)
                     {
@@ -987,13 +987,13 @@ namespace CompanionService.DeviceObjects
                         }
                     }
                 }
-                deviceList_bak.Clear();
+                directDeviceListCopy.Clear();
             }
 
-            if (deviceList_bak2 != null)
+            if (deviceListCopy != null)
             {
                 logger.debug("Cleanup list of devices...");
-                foreach (KeyValuePair<string, Device> kp in deviceList_bak2)
+                foreach (KeyValuePair<string, Device> kp in deviceListCopy)
                 {
                     Device device = kp.Value;
 
@@ -1010,7 +1010,7 @@ namespace CompanionService.DeviceObjects
                         }
                     }
                 }
-                deviceList_bak2.Clear();
+                deviceListCopy.Clear();
             }
         }
 
