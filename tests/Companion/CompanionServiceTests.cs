@@ -34,7 +34,7 @@ namespace VeldaNix.Tests.Companion
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             Process.Start("/bin/sh", Path.Combine(root, "tests", "pcsc-up.sh")).WaitForExit(60000);
             // the service reads virtual-devices.json (and keeps the virtual devices' data) in its working directory
-            string devices = Path.Combine(root, "020_VeldaNixDrariLioDirect", "virtual-devices.json");
+            string devices = Path.Combine(root, "VeldaNix.DrariLio.Direct", "virtual-devices.json");
             string work = Path.Combine(Path.GetTempPath(), "companion-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(work);
             File.Copy(devices, Path.Combine(work, "virtual-devices.json"));

@@ -30,7 +30,7 @@ namespace VeldaNix.Tests.Direct
                 string dir = AppDomain.CurrentDomain.BaseDirectory, json = null;
                 for (; dir != null && json == null; dir = Path.GetDirectoryName(dir))
                 {
-                    foreach (string candidate in new[] { Path.Combine(dir, "virtual-devices.json"), Path.Combine(dir, "020_VeldaNixDrariLioDirect", "virtual-devices.json") })
+                    foreach (string candidate in new[] { Path.Combine(dir, "virtual-devices.json"), Path.Combine(dir, "VeldaNix.DrariLio.Direct", "virtual-devices.json") })
                         if (File.Exists(candidate))
                             json = candidate;
                 }
