@@ -253,11 +253,6 @@ namespace DrariLioToolsCLI
                             Console.WriteLine("The new firmware has been written into the device");
                         }
 
-                        // The temp copy was already removed once read; deleting a missing file
-                        // does nothing.
-                        if (action == Action.FlashFromUrl)
-                            File.Delete(inputFileName);
-
                         break;
                     case Action.AutoFlashFile:
                         NetworkDirect.OnDeviceFound = OnDeviceFound;
