@@ -32,6 +32,9 @@ namespace VeldaNix.Tests.Direct
         [InlineData("timeExtension", true, DirectDevice.DeviceError.OK)]
         [InlineData("wrongClass", false, DirectDevice.DeviceError.WrongResponseClass)]
         [InlineData("truncated", false, DirectDevice.DeviceError.ProtocolViolation)]
+        [InlineData("replayed", false, DirectDevice.DeviceError.ProtocolViolation)]
+        [InlineData("retry", true, DirectDevice.DeviceError.OK)]
+        [InlineData("retryPcsc", true, DirectDevice.DeviceError.OK)]
         public void UdpFrameChecks(string script, bool ok, DirectDevice.DeviceError error)
         {
             var requests = new List<byte[]>();
@@ -55,10 +58,17 @@ namespace VeldaNix.Tests.Direct
                             }
                             lock (requests)
                                 requests.Add(frame);
+                            if (script.StartsWith("retry") && requests.Count == 1)
+                                continue;   // the first send gets no answer
+                            // the reply acknowledges the host sequence of the request, a replayed one an older one
+                            byte[] ack = HostSequence(frame).Take(4).ToArray();
+                            if (script == "replayed")
+                                ack[3]--;
                             var replies = new List<byte[]>();
                             if (script == "timeExtension" && requests.Count == 1)
                                 replies.Add(new byte[] { 0x80, 0x00, 0x00, 0x00, 0x00, 0x00, 0xF0 });
-                            replies.Add(new byte[] { 0x80, (byte)(script == "wrongClass" ? frame[1] + 1 : frame[1]), 0x00, 0x00, 0x00, (byte)(script == "truncated" ? 5 : 0), 0x00 });
+                            replies.Add(new byte[] { 0x80, (byte)(script == "wrongClass" ? frame[1] + 1 : frame[1]), 0x08, 0x00, 0x00, (byte)(script == "truncated" ? 13 : 8) }
+                                .Concat(ack).Concat(new byte[] { 0x00, 0x00, 0x00, 0x01, 0x00 }).ToArray());
                             for (int i = 0; i < replies.Count; i++)
                             {
                                 if (i > 0)
@@ -73,12 +83,15 @@ namespace VeldaNix.Tests.Direct
                 }) { IsBackground = true }.Start();
 
                 int port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-                DirectDevice device = NetworkDirectDevice.Create("127.0.0.1:" + port);
+                DirectDevice device = script == "retryPcsc" ? (DirectDevice)NetDirectDevice.Create("127.0.0.1:" + port) : NetworkDirectDevice.Create("127.0.0.1:" + port);
+                var options = new DirectDevice.ExchangeOptions { TimeoutMs = 1000, MaxRetries = 1 };
                 try
                 {
                     Assert.True(device.Open());
-                    Assert.Equal(ok, device.Exchange(DirectDevice.CLA.Control, 0x06, new byte[] { 0xAB }));
+                    Assert.Equal(ok, device.Exchange((byte)DirectDevice.CLA.Control, 0x06, new byte[] { 0xAB }, out byte[] recv, options));
                     Assert.Equal(error, device.GetLastError());
+                    if (script.StartsWith("retry"))
+                        Assert.True(device.Exchange((byte)DirectDevice.CLA.Control, 0x06, new byte[] { 0xAB }, out recv, options));
                 }
                 finally
                 {
@@ -87,12 +100,43 @@ namespace VeldaNix.Tests.Direct
                 Thread.Sleep(100);
             }
 
+            if (script.StartsWith("retry"))
+            {
+                // the resend keeps the sequence of the first send, the next command takes the next one
+                Assert.Equal(3, requests.Count);
+                Assert.Equal(HostSequence(requests[0]), HostSequence(requests[1]));
+                Assert.Equal(VeldaNix.LibCs.BinUtils.ToDword(HostSequence(requests[0])) + 1, VeldaNix.LibCs.BinUtils.ToDword(HostSequence(requests[2])));
+                return;
+            }
             Assert.Single(requests);   // a time extension is waited for, the command is not sent again
             byte[] f = requests[0];
             Assert.Equal(new byte[] { 0x00, 0x58, 0x0F, 0x00 }, f.Take(4).ToArray());   // PCB, CLA, reply-to+MAC+token+sequence
             Assert.Equal(f.Length - 7, f[4] * 256 + f[5]);
             Assert.Equal(6 + 6 + 6 + 16 + 8 + 2, f.Length);
             Assert.Equal(new byte[] { 0x06, 0xAB }, f.Skip(f.Length - 2).ToArray());
+        }
+
+        [Fact]
+        public void UdpOpenAgainAfterAFailedOpen()
+        {
+            // the local port cannot be bound, so the open fails after the device address is registered; opening again fails the same way
+            var device = VeldaNix.DrariLio.Direct.Network.UdpDirectDevice.Create(70000, IPAddress.Loopback, DirectTestEnv.StandInPort());
+            try
+            {
+                Assert.False(device.Open());
+                Assert.False(device.Open());
+            }
+            finally
+            {
+                device.Close();
+            }
+        }
+
+        /// <summary>The host's own sequence counter in a request: the second counter, after reply-to, MAC and token</summary>
+        static byte[] HostSequence(byte[] frame)
+        {
+            int p = 6 + 6 + 6 + ((frame[2] & 0x04) != 0 ? 16 : 0) + 4;
+            return frame.Skip(p).Take(4).ToArray();
         }
 
         // ---- Descriptor TLV of the network GET_DESCRIPTOR ----

@@ -67,6 +67,7 @@ namespace VeldaNix.DrariLio.Direct.Network
             else if (protocolIsTcp)
                 createdDevice = new TcpDirectDevice(server, port);
 
+            createdDevice.eventQueue = eventQueue;
             return createdDevice;
         }
     }

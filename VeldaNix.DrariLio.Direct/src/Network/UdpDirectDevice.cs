@@ -88,7 +88,7 @@ namespace VeldaNix.DrariLio.Direct.Network
         // respond to our request and let us believe we have found a device
         // --------------------------------------------------------
 
-        private static ManualResetEvent mediumIsIdle = new System.Threading.ManualResetEvent(true);
+        private static AutoResetEvent mediumIsIdle = new System.Threading.AutoResetEvent(true);
         private Timer mediumReleaseTimer;
         private Boolean mediumOwner = false;
 
@@ -567,7 +567,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                             throw new Exception("ADDRESS ALREADY IN USE");
                         }
                     }
-                    activeInstances[remoteIpAddr.ToString()] = null;
+                    activeInstances[remoteIpAddr.ToString()] = this;
                     break;
             }
 
@@ -694,6 +694,14 @@ namespace VeldaNix.DrariLio.Direct.Network
                 catch (Exception e)
                 {
                     logger.error("Exception while listening on local UDP port {0}: {1}", localPort, e.Message);
+                    if (isCurrentlyOpen && (e is SocketException))
+                    {
+                        try
+                        {
+                            localClient.BeginReceive(new AsyncCallback(onIncomingFrame), null);
+                        }
+                        catch { }
+                    }
                 }
             }
         }
@@ -1294,7 +1302,9 @@ namespace VeldaNix.DrariLio.Direct.Network
             {
                 sequenceReceived = BinUtils.ToDword(BinUtils.Copy(recvBuffer, p, 4));
                 p += 4;
-                deviceSequence = BinUtils.ToDword(BinUtils.Copy(recvBuffer, p, 4));
+                sequenceOk = (sequenceReceived == hostSequence);
+                if (sequenceOk)
+                    deviceSequence = BinUtils.ToDword(BinUtils.Copy(recvBuffer, p, 4));
                 p += 4;
             }
 
@@ -1315,7 +1325,7 @@ namespace VeldaNix.DrariLio.Direct.Network
             }
             if (!sequenceOk)
             {
-                logger.warning("Bad SEQUENCE in response (received {0}, expected {1})", sequenceReceived, deviceSequence);
+                logger.warning("Bad SEQUENCE in response (received {0}, expected {1})", sequenceReceived, hostSequence);
 
                 SetLastDeviceError(DeviceError.TokenOrSequenceNotOK);
                 cla = 0x00;
@@ -1428,6 +1438,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                         {
                             logger.warning("No response, retrying");
                             usePreviousSequence = true;
+                            sendBuffer = encodeSendBuffer(0x00, cla, FLAG_REPLY_TO | FLAG_MAC_ADDRESS | FLAG_SESSION_TOKEN | FLAG_SEQUENCE_COUNTERS, send);
                             BeforeExchange(sendBuffer.Length);
                             recvBuffer = BulkExchange(sendBuffer, 2000, true);
                         }
@@ -1485,6 +1496,7 @@ namespace VeldaNix.DrariLio.Direct.Network
                         {
                             logger.trace("Time extension");
                             extended = true;
+                            usePreviousSequence = true;
                             continue;
                         }
                         logger.trace("Protocol error {0:X02} signaled by the device", recvSta);

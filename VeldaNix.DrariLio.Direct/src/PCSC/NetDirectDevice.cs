@@ -112,6 +112,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
                 lowLevelDevice = new TcpDirectDevice(host, port);
             }
 
+            lowLevelDevice.eventQueue = eventQueue;
             return lowLevelDevice;
         }
     }

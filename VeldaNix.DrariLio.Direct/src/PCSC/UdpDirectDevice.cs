@@ -240,8 +240,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 
 		/// <summary>
 		/// Completion callback of the receive loop. Each datagram is passed on and the next receive
-		/// is started. An exception stops the loop because BeginReceive is not issued again, and
-		/// Close ends it by clearing active first.
+		/// is started, also after a socket error, and Close ends it by clearing active first.
 		/// </summary>
 		void onIncomingFrame(IAsyncResult ar)
 		{ 
@@ -261,6 +260,16 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 				catch (Exception e)
 				{
 					logger.error("Exception while listening on local UDP port {0}: {1}", LocalServerPort, e.Message);
+					if (active && (e is SocketException))
+					{
+						try
+						{
+							localEndpoint.BeginReceive(new AsyncCallback(onIncomingFrame), null);
+						}
+						catch
+						{
+						}
+					}
 				}
 			}
 		}
@@ -881,9 +890,10 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 					{
 						while (retryCount != 0)
 						{
-							// The frame already built is resent unchanged, so this flag only
-							// affects the next frame that encodeSendBuffer builds.
+							// The frame is built again with the same sequence, which clears
+							// the flag.
 							this.usePreviousSequence = true;
+							send_buffer = encodeSendBuffer(0x00, cla, FLAG_REPLY_TO | FLAG_MAC_ADDRESS | FLAG_SEQUENCE_COUNTERS, send);
 							BeforeExchange(send_buffer.Length);
 							recv_buffer = BulkExchange(send_buffer, 2000 /* 2s again */, true);
 							if (recv_buffer == null)
@@ -947,6 +957,7 @@ namespace VeldaNix.DrariLio.Direct.PCSC
 					{
 						logger.trace("Time extension");
 						requestTimeExtension = true;
+						usePreviousSequence = true;
 						continue;
 					}
 					else
