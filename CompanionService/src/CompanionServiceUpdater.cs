@@ -81,7 +81,7 @@ namespace CompanionService
             }
         }
 
-        /// <summary>Copies sourceDirectory over the installed files once this process has exited, then opens the launcher again</summary>
+        /// <summary>Copies sourceDirectory, a folder inside the data directory, over the installed files once this process has exited, then opens the launcher again</summary>
         public void RunCopy(CompanionServiceConfig config, string sourceDirectory)
         {
             string target = config.ServiceDirectory;
@@ -89,9 +89,12 @@ namespace CompanionService
                 target = AppInfo.ExecutionDirectory;
             string launcher = Path.Combine(target, CompanionServiceConfig.LauncherFileName);
 
-            if (string.IsNullOrEmpty(sourceDirectory) || !Directory.Exists(sourceDirectory))
+            string dataDirectory = Path.GetFullPath(config.DataDirectory);
+            if (!string.IsNullOrEmpty(sourceDirectory))
+                sourceDirectory = Path.GetFullPath(Path.Combine(dataDirectory, sourceDirectory));
+            if (string.IsNullOrEmpty(sourceDirectory) || !sourceDirectory.StartsWith(dataDirectory + Path.DirectorySeparatorChar) || !Directory.Exists(sourceDirectory))
             {
-                logger.error("Nothing to copy: the source folder '{0}' does not exist", sourceDirectory);
+                logger.error("Nothing to copy: the source folder '{0}' does not exist in the data folder {1}", sourceDirectory, dataDirectory);
                 return;
             }
 

@@ -193,6 +193,19 @@ namespace VeldaNix.Tests.CompanionApps
         }
 
         [Fact]
+        public void LauncherCopiesAnUpdateOnlyFromTheDataFolder()
+        {
+            string outside = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            OnFreePorts(port =>
+            {
+                string output;
+                Main(Launcher, out output, "com.veldanix.companion:update-local?debug&source=" + outside);
+                Assert.Contains("does not exist in the data folder", output);
+            });
+            Directory.Delete(outside);
+        }
+
+        [Fact]
         public void PridaFenOptionsAndStatusWindow()
         {
             string output;
