@@ -157,6 +157,7 @@ namespace VeldaNix.Tests.Cli
         {
             Check("DrariLioMasterCard", "--generate -K keys.json --no-keyset-pass -T JSON", 0, "Key ID");
             Assert.True(File.Exists(Path.Combine(work, "keys.json")));
+            Check("DrariLioMasterCard", "--generate -K keys2.json --no-keyset-pass -T JSON --master-key 00112233445566778899AABBCCDDEEFF", 0, "Key ID");
             Check("DrariLioMasterCard", "--generate -K nodir/keys.json --no-keyset-pass -T JSON", -51, "Failed to save the keyset file");
         }
 

@@ -280,6 +280,10 @@ namespace DrariLioDirectCli
                 case ArgumentE.FilePass:
                     Interactions.ConfigPasswordInteraction = new QuietPasswordInteraction(arg);
                     return true;
+
+                case ArgumentE.MasterKey:
+                    mainStrParam = arg;
+                    return true;
             }
 
             return false;

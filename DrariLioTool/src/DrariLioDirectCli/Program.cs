@@ -1013,7 +1013,7 @@ namespace DrariLioDirectCli
                     if (my_signature == null)
                     {
                         Console.WriteLine("Failed to compute the signature of the Seal");
-                        /* No break here, want to test the signature file was created */
+                        break;
                     }
 
                     if (outputFiles == null)
