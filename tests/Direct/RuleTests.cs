@@ -61,7 +61,7 @@ namespace VeldaNix.Tests.Direct
                             if (script.StartsWith("retry") && requests.Count == 1)
                                 continue;   // the first send gets no answer
                             // the reply acknowledges the host sequence of the request, a replayed one an older one
-                            byte[] ack = HostSequence(frame).Take(4).ToArray();
+                            byte[] ack = HostSequence(frame);
                             if (script == "replayed")
                                 ack[3]--;
                             var replies = new List<byte[]>();
